@@ -74,13 +74,13 @@ namespace Quatetec
         }
 
 
-        public List<GenericEntry> GetEntriesFiltered(GenericEntry.EntryType type = GenericEntry.EntryType.EntryUndefined, string sCategory = "", string sFilter = "", bool fSort = false)
+        public List<GenericEntry> GetEntriesFiltered(GenericEntry.EntryType type = GenericEntry.EntryType.Undefined, string sCategory = "", string sFilter = "", bool fSort = false)
         {
             List<GenericEntry> copyOfEntries = new List<GenericEntry>();
             foreach (var kvp in Entries)
             {
                 // EntryUndefined and an empty category or filter each disable that criterion.
-                if ((type == GenericEntry.EntryType.EntryUndefined) || (kvp.Value.Type == type))
+                if ((type == GenericEntry.EntryType.Undefined) || (kvp.Value.Type == type))
                 {
                     if ((sCategory == "") || (kvp.Value.GetData("category", "") == sCategory))
                     {

@@ -72,7 +72,7 @@ namespace Quatetec
 					return SubFileResult.UnknownError;
 			}
 
-			return SubFileResult.OK;
+			return SubFileResult.Success;
 		}
 
 		public override bool ChangePassword(String sNewPassword)

@@ -5,7 +5,6 @@ using System.Linq;
 
 using Quatetec.SubFileSystem;
 using Quatetec.SubWallet.Model;
-using Quatetec.SubWallet.Model.Search;
 using Quatetec.SubWallet;
 using Quatetec.Util;
 using Quatetec.Csv;
@@ -223,8 +222,8 @@ namespace Quatetec
                     { GenericEntry.EntryType.Password, "record.png"},
                     { GenericEntry.EntryType.BankAccount, "record__bankaccount.png"},
                     { GenericEntry.EntryType.CreditCard, "record__creditcard.png"},
-					{ GenericEntry.EntryType.SocialSecurityInformation, "record__personal_identity.png"},
-					{ GenericEntry.EntryType.PrivateStuff, "record__private_favorite.png"}
+					{ GenericEntry.EntryType.PersonalIdentity, "record__personal_identity.png"},
+					{ GenericEntry.EntryType.PrivateFavorite, "record__private_favorite.png"}
 				};
 
                 if (!iconDictionary.ContainsKey(m_entry.Type))
@@ -589,8 +588,8 @@ namespace Quatetec
                 { "password", GenericEntry.EntryType.Password }, 
                 { "bankaccount", GenericEntry.EntryType.BankAccount }, 
                 { "creditcard", GenericEntry.EntryType.CreditCard }, 
-                { "private_favorite", GenericEntry.EntryType.PrivateStuff },
-                { "personal_identity", GenericEntry.EntryType.SocialSecurityInformation } 
+                { "private_favorite", GenericEntry.EntryType.PrivateFavorite },
+                { "personal_identity", GenericEntry.EntryType.PersonalIdentity } 
             };
 
             foreach (WalletSchema schema in m_aWallet.Model.Schemas)

@@ -1,10 +1,6 @@
 using System;
 
 using Android.Content;
-using Android.Runtime;
-using Android.Views;
-using Android.Widget;
-using Android.Graphics;
 
 using Quatetec.SubFileSystem;
 using Quatetec.SubWallet.Model;

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Collections.Concurrent;
 
 using Quatetec.Util;
-using Quatetec.Cloud;
 using Quatetec.SubFileSystem;
 
 #if PORTABLE

@@ -174,7 +174,7 @@ namespace Quatetec
 				aWalletInfo = new WalletInfo( this, sFilePath, Util.NTPServerRequest.Get() );
 			}
 			SubFileResult aResult = aWalletInfo.Create( sPassword );
-			if ( aResult == SubFileResult.OK ) {
+			if ( aResult == SubFileResult.Success ) {
 				// If a matching entry is found, for example one known only from the cloud, it is
 				// updated in place instead of being added twice.
 				int nIndex = m_vWalletList.BinarySearch( aWalletInfo );
@@ -696,13 +696,13 @@ namespace Quatetec
 
 		public ICloudService Cloud { get { return m_aCloud; } }
 		public bool CloudAvailable { get {
-			return m_aCloud != null && m_aCloud.State != CloudState.Disconnected && m_aCloud.State != CloudState.Unavailable;
+			return m_aCloud != null && m_aCloud.State != CloudState.Null && m_aCloud.State != CloudState.Disposed;
 		} }
 		/// <summary>
 		/// Unlike CloudAvailable, this also excludes AuthorizationPending.
 		/// </summary>
 		public bool CloudAuthorized { get {
-			return m_aCloud != null && m_aCloud.State != CloudState.AuthorizationPending && m_aCloud.State != CloudState.Unavailable && m_aCloud.State != CloudState.Disconnected;
+			return m_aCloud != null && m_aCloud.State != CloudState.Authorizing && m_aCloud.State != CloudState.Disposed && m_aCloud.State != CloudState.Null;
 		} }
 		public bool CloudHaveFileInfos { get {
 			return m_vCloudFiles != null;
@@ -751,11 +751,11 @@ namespace Quatetec
 			if ( m_aCloud != null ) {
 				CloudState eState = m_aCloud.State;
 				switch ( eState ) {
-				case CloudState.AuthorizationPending:
-				case CloudState.Ready:
-				case CloudState.FindFilesInProgress:
-				case CloudState.PullFileInProgress:
-				case CloudState.PushFileInProgress:
+				case CloudState.Authorizing:
+				case CloudState.Authorized:
+				case CloudState.FindingAllFiles:
+				case CloudState.PullingFile:
+				case CloudState.PushingFile:
 					m_aCloud.Cancel();
 					break;
 				}
@@ -766,7 +766,7 @@ namespace Quatetec
 			m_fnInvoker( () => {
 				// Only a disconnect is acted on. It drops the cloud listing so sync states fall
 				// back to local-only until the next FindAllFiles.
-				if ( m_aCloud.State == CloudState.Disconnected ) {
+				if ( m_aCloud.State == CloudState.Null ) {
 					m_vCloudFiles	= null;
 					// wait for authorization...
 					RefreshWalletList( false );

@@ -1,4 +1,3 @@
-using Subsembly.SubFS;
 
 namespace Quatetec
 {

@@ -11,7 +11,6 @@ using Quatetec.Util;
 using Quatetec.Csv;
 using Quatetec.SubFileSystem;
 using Quatetec.Encryption;
-using Quatetec.Encryption.Keychain;
 
 using gfoidl.HashFunktionen;
 
