@@ -3,7 +3,6 @@ using System.IO;
 
 //Android
 using Android.Content;
-using Android.Preferences;
 
 //Quatetec
 using Quatetec.Util;
