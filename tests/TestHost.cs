@@ -37,7 +37,9 @@ namespace Security.Tests
                         string sRoot = RepoRoot;
                         Android.Host.AssetsFolder = Path.Combine(sRoot, "001_Quatetec", "Assets");
                         Android.Host.StringsXml = Path.Combine(sRoot, "001_Quatetec", "Resources", "values", "Strings.xml");
-                        Android.Host.DocumentsFolder = Path.Combine(Path.GetTempPath(), "SecurityTests-" + Guid.NewGuid().ToString("N"));
+                        string sDocuments = Path.Combine(Path.GetTempPath(), "SecurityTests-" + Guid.NewGuid().ToString("N"));
+                        Android.Host.DocumentsFolder = sDocuments;
+                        AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(sDocuments, true); } catch { } };
                         g_aApp = App.CreateAppSingleton(new Android.Content.Context());
                     }
                     return g_aApp;
