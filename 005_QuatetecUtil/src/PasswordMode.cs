@@ -1,0 +1,10 @@
+namespace Quatetec.Util
+{
+	public enum PasswordMode
+	{
+		Digits,
+		Text,
+		Random,
+		Crazy
+	}
+}

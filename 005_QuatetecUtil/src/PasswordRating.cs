@@ -1,0 +1,10 @@
+namespace Quatetec.Util
+{
+	public enum PasswordRating
+	{
+		Weak,
+		Medium,
+		Strong,
+		VeryStrong
+	}
+}
