@@ -64,6 +64,19 @@ namespace Security.Tests
             return kc;
         }
 
+        // The info cache of the keychain in dir, keyed like Keychain.SetPassword keys it.
+        private static Keychain.InfoCacheEntry InfoCache(string dir)
+        {
+            Keychain kc = NewKeychain(dir);
+            var header = new Keychain.HeaderEntry();
+            header.SetKeychain(kc);
+            header.Prefetch();
+            var cache = new Keychain.InfoCacheEntry();
+            cache.SetKeychain(kc);
+            cache.SetPassword(header._DerivePassword(Encoding.UTF8.GetBytes(PW), header.Salt, header.Rounds));
+            return cache;
+        }
+
         [Fact]
         public void WrittenKeychainOpensWithItsPasswordOnly()
         {
@@ -124,9 +137,13 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void EntryWithHeaderRoundsIsResavedWithEntryRoundsOnFullOpenOnly()
+        public void EntryAndInfoCacheWithHeaderRoundsAreResavedWithEntryRoundsOnFullOpenOnly()
         {
             string guid = Write(m_dir, EncryptionLayer.ROUNDS, ("Mail", EntryType.Password, "alice"))[0];
+            Keychain.InfoCacheEntry cache = InfoCache(m_dir);
+            cache.Rounds = EncryptionLayer.ROUNDS;
+            cache.SetData("count", "1");
+            Assert.True(cache.Save());
 
             Open(m_dir, bMetaOnly: true);
             Assert.Equal(EncryptionLayer.ROUNDS, Open(m_dir, bMetaOnly: true).Entries[guid].Rounds);
@@ -135,6 +152,10 @@ namespace Security.Tests
             Keychain kc = Open(m_dir);
             Assert.Equal(EncryptionLayer.ROUNDS_ENTRY, kc.Entries[guid].Rounds);
             Assert.Equal("alice", kc.Entries[guid].GetData("user"));
+            cache = InfoCache(m_dir);
+            Assert.Equal(0, cache.Open());
+            Assert.Equal(EncryptionLayer.ROUNDS_ENTRY, cache.Rounds);
+            Assert.Equal("1", cache.GetData("count"));
         }
     }
 }

@@ -533,7 +533,7 @@ namespace Quatetec.Encryption
             if (m_infocache.Open(bMetaOnly) == 0 && !bMetaOnly && m_infocache.Rounds >= EncryptionLayer.ROUNDS)
             {
                 m_infocache.Rounds = EncryptionLayer.ROUNDS_ENTRY;
-                m_infocache.Save();
+                m_infocache.Save(true);
             }
 
             IEnumerable<string> asKeychainEntryFiles = System.IO.Directory.EnumerateFiles(Path, Name + "*.spe");
