@@ -29,12 +29,11 @@ namespace Quatetec.Crypto
         {
             byte[] vSalt = RandomNumberGenerator.GetBytes(SALT_SIZE);
             byte[] vIV = RandomNumberGenerator.GetBytes(IV_SIZE);
-            byte[] vCipher;
             using (Aes aAes = Aes.Create())
             {
                 aAes.Key = DeriveKey(vSalt, out byte[] vMacKey);
                 byte[] vPlain = Encoding.UTF8.GetBytes(sPlain);
-                vCipher = aAes.EncryptCbc(vPlain, vIV, PaddingMode.PKCS7);
+                byte[] vCipher = aAes.EncryptCbc(vPlain, vIV, PaddingMode.PKCS7);
                 byte[] vOut = new byte[SALT_SIZE + IV_SIZE + vCipher.Length + MAC_SIZE];
                 Buffer.BlockCopy(vSalt, 0, vOut, 0, SALT_SIZE);
                 Buffer.BlockCopy(vIV, 0, vOut, SALT_SIZE, IV_SIZE);
