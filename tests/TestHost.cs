@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
+using System.Text;
+using Quatetec;
+using Quatetec.Encryption;
 using Quatetec.AppBase;
 using Xunit;
 
@@ -45,6 +49,51 @@ namespace Security.Tests
                     return g_aApp;
                 }
             }
+        }
+    }
+
+    /// <summary>The host's start: launches StartActivity and waits until the UI thread is idle.</summary>
+    public static class TestStart
+    {
+        public static WalletManager Start()
+        {
+            App a = TestHost.App;
+            Android.Host.Launch<StartActivity>();
+            Android.Host.WaitUntilIdle();
+            return Main.WalletManager;
+        }
+
+        /// <summary>
+        /// Writes a keychain &lt;name&gt;.spm with its entries into sFolder through the keychain's own
+        /// public API, as another device would have made it; returns the entries' guids.
+        /// </summary>
+        public static string[] WriteKeychain(string sFolder, string sName, string sPassword,
+            params (string sTitle, Keychain.GenericEntry.EntryType eType, Dictionary<string, string> vData)[] vEntries)
+        {
+            Directory.CreateDirectory(sFolder);
+            var kc = new Keychain();
+            kc.Create();
+            kc.FullPath = Path.Combine(sFolder, sName + ".spm");
+            var header = new Keychain.HeaderEntry();
+            header.SetKeychain(kc);
+            header.Rounds = EncryptionLayer.ROUNDS;
+            header.SetPassword(header._DerivePassword(Encoding.UTF8.GetBytes(sPassword), header.Salt, header.Rounds));
+            header.SetData("deleted_entries", "");
+            header.Save();
+
+            kc.SetPassword(sPassword);
+            var vGuids = new List<string>();
+            foreach (var e in vEntries)
+            {
+                var entry = new Keychain.GenericEntry(e.eType);
+                entry.Title = e.sTitle;
+                foreach (var kv in e.vData)
+                    entry.SetData(kv.Key, kv.Value);
+                kc.AttachEntry(entry);
+                entry.Save();
+                vGuids.Add(entry.GetGuid());
+            }
+            return vGuids.ToArray();
         }
     }
 
