@@ -104,10 +104,6 @@ namespace CloudStandIn
 							return Response.Xml(405, DavError("The resource you tried to create already exists"));
 						Directory.CreateDirectory(m_aStore.Dir);
 						return new Response(201);
-					case "DELETE":
-						if (m_aStore.Exists)
-							Directory.Delete(m_aStore.Dir, true);
-						return new Response(204);
 				}
 				return Response.Xml(405, DavError("Method not allowed on the folder"));
 			}
@@ -127,10 +123,6 @@ namespace CloudStandIn
 					if (aFile == null)
 						return Response.Xml(404, DavError("File with name " + sName + " could not be located"));
 					return Response.Bytes(200, File.ReadAllBytes(aFile.FullName)).With("ETag", ETag(aFile)).With("Last-Modified", aFile.LastWriteTimeUtc.ToString("r", CultureInfo.InvariantCulture));
-				case "PROPFIND":
-					if (aFile == null)
-						return Response.Xml(404, DavError("File with name " + sName + " could not be located"));
-					return Response.Xml(207, "<?xml version=\"1.0\"?>\n<d:multistatus xmlns:d=\"DAV:\">" + Entry(sFolderHref + Uri.EscapeDataString(aFile.Name), aFile) + "</d:multistatus>");
 				case "DELETE":
 					if (aFile == null)
 						return Response.Xml(404, DavError("File with name " + sName + " could not be located"));

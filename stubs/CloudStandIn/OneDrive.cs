@@ -1,8 +1,8 @@
 // Part of the cloud stand-in (see StandIn.cs): stands in for OneDrive as CloudMicrosoft uses it:
 // the sign-in page login.live.com/oauth20_authorize.srf, the token endpoint oauth20_token.srf,
 // and on api.onedrive.com the app folder (approot) children listing with @odata.nextLink paging,
-// item lookup and delete by path, upload sessions (createSession, then PUT with Content-Range to
-// the uploadUrl) and item content. The app folder is <data>/onedrive/; an item's id is derived
+// item lookup and delete by path, item content, and upload sessions (createSession, then PUT with
+// Content-Range to the uploadUrl). The app folder is <data>/onedrive/; an item's id is derived
 // from its name.
 using System;
 using System.Collections.Generic;
@@ -40,8 +40,7 @@ namespace CloudStandIn
 		{
 			aHosts["login.live.com"] = r =>
 				r.Path == "/oauth20_authorize.srf" ? m_aAuth.Authorize(r, SERVICE) :
-				r.Path == "/oauth20_token.srf" ? m_aAuth.Token(r, SERVICE) :
-				r.Path == "/oauth20_logout.srf" ? Response.Text(200, "Signed out") : Response.Text(404, "not found");
+				r.Path == "/oauth20_token.srf" ? m_aAuth.Token(r, SERVICE) : Response.Text(404, "not found");
 			aHosts["api.onedrive.com"] = Api;
 		}
 
@@ -96,10 +95,8 @@ namespace CloudStandIn
 			{
 				string[] v = r.Path.Substring(ITEMS.Length).Split('/');
 				FileInfo f = m_aStore.Get(FileStore.NameOf(v[0]));
-				if (v.Length == 2 && v[1] == "content" && r.Method == "GET")
-					return f == null ? Error(404, "itemNotFound", "Item does not exist") : Response.Bytes(200, File.ReadAllBytes(f.FullName));
-				if (v.Length == 1)
-					return ByName(r, f);
+				if (f != null && v.Length == 2 && v[1] == "content" && r.Method == "GET")
+					return Response.Bytes(200, File.ReadAllBytes(f.FullName));
 			}
 			return Error(404, "itemNotFound", "Item does not exist");
 		}
