@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Quatetec;
+using Quatetec.SubWallet.Model;
+using Quatetec.Util;
+using Xunit;
+using EntryType = Quatetec.Encryption.Keychain.GenericEntry.EntryType;
+
+namespace Security.Tests
+{
+    [Collection("App")]
+    public class StartTests
+    {
+        private const string GUID = "0f8fad5b-d9cb-469f-a165-70867728950e";
+
+        private static string LogPath
+        {
+            get { return Path.Combine(TestHost.App.AppDataPath, "SecurityError.txt"); }
+        }
+
+        private static long LogLength()
+        {
+            return File.Exists(LogPath) ? new FileInfo(LogPath).Length : 0;
+        }
+
+        private static void AssertNoExceptionLoggedSince(long nLength)
+        {
+            byte[] vb = File.Exists(LogPath) ? File.ReadAllBytes(LogPath) : new byte[0];
+            Assert.DoesNotContain("Exception", Encoding.UTF8.GetString(vb, (int)nLength, vb.Length - (int)nLength));
+        }
+
+        [Fact]
+        public void StartBuildsModelAndListsKeychainOfDocumentsFolder()
+        {
+            string sPath = Path.Combine(TestHost.App.AppDataPath, "StartHome.spm");
+            TestStart.WriteKeychain(TestHost.App.AppDataPath, "StartHome", "start pw",
+                ("Mail", EntryType.Password, new Dictionary<string, string> { { "user", "alice" } }));
+            long nLog = LogLength();
+
+            WalletManager aManager = TestStart.Start();
+
+            WalletSchema[] vSchemas = Main.Model.Schemas.GetSchemas().Where(s => s.IsKeychainSchema).ToArray();
+            Assert.Equal(new[] { "bankaccount", "creditcard", "password", "personal_identity", "private_favorite" },
+                vSchemas.Select(s => s.RawName).OrderBy(s => s));
+            Assert.DoesNotContain(null, vSchemas.Select(s => s.Name));
+
+            KeychainInfo aInfo = Assert.Single(aManager.OfType<KeychainInfo>(), k => k.WalletName == "StartHome");
+            Assert.Equal(sPath, aInfo.FilePath);
+            Assert.Equal(WalletSyncState.NoCloud, aInfo.SyncState);
+            Assert.DoesNotContain(aManager, w => w.FileName.EndsWith(".spe"));
+            AssertNoExceptionLoggedSince(nLog);
+        }
+
+        [Fact]
+        public void CreateWalletWritesEncryptedLegacyWallet()
+        {
+            const string PW = "legacy wallet pw";
+            WalletManager aManager = TestStart.Start();
+            long nLog = LogLength();
+
+            WalletInfo aInfo = aManager.CreateWallet("Legacy.wlt", PW);
+
+            Assert.True(aInfo.IsWallet);
+            Assert.Equal("Legacy", aInfo.WalletName);
+            Assert.Contains(aInfo, aManager);
+            long nEmpty = new FileInfo(aInfo.FilePath).Length;
+            aInfo.Close(false);
+            byte[] vbFile = File.ReadAllBytes(aInfo.FilePath);
+            Assert.True(vbFile.Length > nEmpty);   // the default folders were written on close
+
+            var vPlain = Main.Model.Schemas.GetSchemas().Select(s => s.PresetName).Where(s => !string.IsNullOrEmpty(s)).ToList();
+            vPlain.AddRange(new[] { TxtImpl.Get("Wallet_TextNotes"), "Legacy", PW });
+            foreach (string s in vPlain)
+                foreach (Encoding e in new[] { Encoding.UTF8, Encoding.Unicode })
+                    Assert.Equal(-1, vbFile.AsSpan().IndexOf(e.GetBytes(s)));
+            AssertNoExceptionLoggedSince(nLog);
+        }
+
+        [Fact]
+        public void FileNameRulesOfListAndSync()
+        {
+            WalletManager aManager = TestStart.Start();
+            string sDir = TestHost.App.AppDataPath;
+            KeychainInfo aHome = new KeychainInfo(aManager, Path.Combine(sDir, "Home.spm"));
+
+            // entry files: "<keychain>_<guid>.spe"; keychain "My" does not claim "My_Home"'s files
+            Assert.Equal(GUID, WalletManager.GetEntryGuidFromFilename("Home_" + GUID + ".spe", "Home"));
+            Assert.Equal(GUID, WalletManager.GetEntryGuidFromFilename("My_Home_" + GUID + ".spe", "My_Home"));
+            Assert.Equal("", WalletManager.GetEntryGuidFromFilename("My_Home_" + GUID + ".spe", "My"));
+            Assert.Equal("", WalletManager.GetEntryGuidFromFilename("Home_" + GUID + ".bin", "Home"));
+            Assert.Equal("", WalletManager.GetEntryGuidFromFilename("Home_" + GUID + "0.spe", "Home"));
+
+            // attachments: "<keychain>_<guid>.bin"
+            Assert.Equal(GUID, WalletManager.GetAttachmentGuidFromFilename("Home_" + GUID + ".bin", "Home"));
+            Assert.Equal("", WalletManager.GetAttachmentGuidFromFilename("My_Home_" + GUID + ".bin", "My"));
+            Assert.Equal("", WalletManager.GetAttachmentGuidFromFilename("Home_" + GUID + ".spe", "Home"));
+            Assert.Equal("", WalletManager.GetAttachmentGuidFromFilename("Homer_" + GUID + ".bin", "Home"));
+
+            // containers: "<keychain>_<10-digit seconds>.entries"; a further '_' gives time 0
+            Assert.Equal(1700000000L, KeychainContainerFile.GetTimestampFromFilename("Home_1700000000.entries", "Home"));
+            Assert.Equal(0L, KeychainContainerFile.GetTimestampFromFilename("Home_x_1700000000.entries", "Home"));
+            Assert.Null(KeychainContainerFile.GetTimestampFromFilename("Home_1700000000.spe", "Home"));
+            Assert.Null(KeychainContainerFile.GetTimestampFromFilename("Homer_1700000000.entries", "Home"));
+            Assert.Null(KeychainContainerFile.GetTimestampFromFilename("Home_170000000.entries", "Home"));
+            Assert.Null(KeychainContainerFile.GetTimestampFromFilename("Home_17000000xy.entries", "Home"));
+            Assert.True(KeychainContainerFile.IsContainerFile(Path.Combine(sDir, "Home_1700000000.entries"), aHome));
+            Assert.False(KeychainContainerFile.IsContainerFile(Path.Combine(sDir, "Work_1700000000.entries"), aHome));
+            Assert.True(KeychainContainerFile.IsContainerFile("Work_1700000000.entries", null));
+            Assert.False(KeychainContainerFile.IsContainerFile("Home_1700000000.spe", null));
+
+            // wallet names: .spm/.wlt/.esf are stripped whatever their case; only ".spm" is a keychain
+            var vNames = new[] { "Home.spm", "Home.SPM", "Old.wlt", "Box.esf", "notes.txt" }
+                .Select(s => new KeychainInfo(aManager, Path.Combine(sDir, s)))
+                .Select(w => w.WalletName + (w.IsKeychain ? " keychain" : ""));
+            Assert.Equal(new[] { "Home keychain", "Home", "Old", "Box", "notes.txt" }, vNames);
+        }
+    }
+}
