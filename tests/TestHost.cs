@@ -45,10 +45,6 @@ namespace Security.Tests
                         Android.Host.DocumentsFolder = sDocuments;
                         AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(sDocuments, true); } catch { } };
                         g_aApp = App.CreateAppSingleton(new Android.Content.Context());
-                        // NTPServerRequest would ask outside time servers: the tests take the
-                        // device clock as network time (offset zero), so none is contacted.
-                        typeof(Quatetec.Util.NTPServerRequest).GetField("m_diffToDevice",
-                            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, TimeSpan.Zero);
                     }
                     return g_aApp;
                 }
