@@ -1,0 +1,29 @@
+using System;
+using Quatetec.Util;
+using Xunit;
+
+namespace Security.Tests
+{
+    public class NtpTests
+    {
+        [Fact]
+        public void NetworkTimeIsTheServersTime()
+        {
+            // The stand-in answers NTP on 127.0.0.1:123 with this machine's clock.
+            Assert.NotNull(CloudHost.StandIn);
+            DateTime tNet = NTPServerRequest.GetNetworkTime(default, "localhost");
+            Assert.Equal(DateTimeKind.Utc, tNet.Kind);
+            Assert.InRange(tNet, DateTime.UtcNow.AddSeconds(-3), DateTime.UtcNow.AddSeconds(3));
+        }
+
+        [Fact]
+        public void WithoutAnsweringServerDefaultAndThenDeviceClock()
+        {
+            DateTime tDefault = new DateTime(2001, 2, 3, 4, 5, 6, DateTimeKind.Utc);
+            // Nothing listens on 127.0.0.2:123.
+            Assert.Equal(tDefault, NTPServerRequest.GetNetworkTime(tDefault, "127.0.0.2"));
+            // The app's own servers don't resolve here, so Get falls back to the device clock.
+            Assert.InRange(NTPServerRequest.Get(), DateTime.UtcNow.AddSeconds(-1), DateTime.UtcNow.AddSeconds(1));
+        }
+    }
+}
