@@ -240,7 +240,8 @@ namespace Security.Tests
                 foreach (string sDir in new[] { sDocuments, sCloud })
                     foreach (string sFile in Directory.GetFiles(sDir, sName + "*"))
                         File.Delete(sFile);
-                OnUi(() => { aManager.RefreshWalletList(); return true; });
+                // Drops the removed files' records from the modified-times file, then lists again.
+                OnUi(() => { aManager.ModifiedTimes.Save(true); aManager.RefreshWalletList(); return true; });
             }
         }
     }

@@ -20,8 +20,16 @@ namespace Security.Tests
         public void WithoutAnsweringServerDefaultAndThenDeviceClock()
         {
             DateTime tDefault = new DateTime(2001, 2, 3, 4, 5, 6, DateTimeKind.Utc);
-            // Nothing listens on 127.0.0.2:123.
-            Assert.Equal(tDefault, NTPServerRequest.GetNetworkTime(tDefault, "127.0.0.2"));
+            Assert.NotNull(CloudHost.StandIn);
+            CloudStandIn.StandIn.NtpAnswers = false;
+            try
+            {
+                Assert.Equal(tDefault, NTPServerRequest.GetNetworkTime(tDefault, "localhost"));
+            }
+            finally
+            {
+                CloudStandIn.StandIn.NtpAnswers = true;
+            }
             // The app's own servers don't resolve here, so Get falls back to the device clock.
             Assert.InRange(NTPServerRequest.Get(), DateTime.UtcNow.AddSeconds(-1), DateTime.UtcNow.AddSeconds(1));
         }

@@ -44,7 +44,7 @@ namespace CloudStandIn
 				try { vIn = m_aUdp.Receive(ref aFrom); }
 				catch (SocketException) { continue; }
 				catch (ObjectDisposedException) { return; }
-				if (vIn.Length < 48)
+				if (vIn.Length < 48 || !StandIn.NtpAnswers)
 					continue;
 				DateTime tNow = DateTime.UtcNow;
 				byte[] vOut = new byte[48];

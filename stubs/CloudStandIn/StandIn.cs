@@ -33,6 +33,9 @@ namespace CloudStandIn
 		public const int LeewaySeconds = 30;
 		/// <summary>Entries per listing page (Dropbox, Google Drive, OneDrive).</summary>
 		public static int PageSize = 25;
+		/// <summary>False makes the NTP responder read requests and answer none, as a server that
+		/// does not answer.</summary>
+		public static bool NtpAnswers = true;
 
 		static readonly List<StandIn> s_vRunning = new List<StandIn>();
 		static readonly bool s_bLog = Environment.GetEnvironmentVariable("CLOUDSTANDIN_LOG") == "1";
