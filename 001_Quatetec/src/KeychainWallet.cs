@@ -320,7 +320,7 @@ namespace Quatetec
                         // as "2021-03-04". A value shorter than 10 throws in Substring and is then
                         // kept unchanged.
                         if (DateTime.TryParseExact(sValue.Substring(0, 10), "yyyy-MM-dd", null,
-                            System.Globalization.DateTimeStyles.AssumeUniversal, out dateValue))
+                            System.Globalization.DateTimeStyles.AssumeLocal, out dateValue))
                             sValue = dateValue.ToShortDateString();
                     }
                     catch (Exception)  // ignore any exception (or just leave sValue as is)
