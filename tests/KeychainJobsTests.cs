@@ -181,8 +181,8 @@ namespace Security.Tests
             aState.Navigate(Folder("Passwords"));
             WalletObject[] vObjects = aState.CurrentFolder.GetAllObjects(true);
 
-            aState.SelectObject(vObjects[0]);
             aState.SelectObject(vObjects[1]);
+            aState.SelectObject(vObjects[0]);
             Thread.Sleep(1100); // visit stamps count seconds
             for (int i = 2; i < 20; i++)
                 aState.SelectObject(vObjects[i]);
@@ -235,7 +235,7 @@ namespace Security.Tests
             KeychainInfo aInfo = Open(NewName(), E("Mail", EntryType.Password, "username", "alice"));
             MainState aState = Main.MainState;
             aState.Navigate(Folder("Passwords"));
-            aState.CurrentFolder.GetAllContent(false);
+            aState.CurrentFolder.GetAllContent(false); // the UI lists the folder it shows
 
             WalletObject aNew = aState.NewObject();
             aNew.Name = "Shop";
@@ -280,6 +280,8 @@ namespace Security.Tests
             KeychainInfo aInfo = OpenExisting(sName);
             WalletFolder aPasswords = Folder("Passwords");
 
+            aPasswords.DeleteObject(12345); // no such entry: nothing goes
+            Assert.Empty(aInfo.Keychain.DeletedEntries);
             aPasswords.DeleteObject(Find(aPasswords, "Mail").OID);
 
             Assert.False(File.Exists(Path.Combine(Docs, sName + "_" + vGuids[0] + ".spe")));
