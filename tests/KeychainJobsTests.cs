@@ -74,9 +74,6 @@ namespace Security.Tests
 
         internal static KeychainInfo OpenExisting(string sName)
         {
-            // Saving an entry stamps it with network time; the device clock stands in for it, so
-            // no time server is asked.
-            typeof(NTPServerRequest).GetField("m_diffToDevice", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, TimeSpan.Zero);
             KeychainInfo aInfo = (KeychainInfo)TestStart.Start().FindWalletByName(sName, true);
             Assert.Equal(SubFileResult.Success, aInfo.StartOpen(PW, false));
             aInfo.OpenModel();
