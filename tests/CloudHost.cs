@@ -22,7 +22,10 @@ namespace Security.Tests
                     if (g_aStandIn == null)
                     {
                         string sData = Path.Combine(Path.GetTempPath(), "SecurityCloud-" + Guid.NewGuid().ToString("N"));
-                        g_aStandIn = StandIn.Start(StandIn.DefaultPort, sData, StandIn.DefaultCaPem);
+                        // The port HTTPS_PROXY names (cloud.runsettings, or a copy given with --settings).
+                        Uri aProxy;
+                        int nPort = Uri.TryCreate(Environment.GetEnvironmentVariable("HTTPS_PROXY"), UriKind.Absolute, out aProxy) ? aProxy.Port : StandIn.DefaultPort;
+                        g_aStandIn = StandIn.Start(nPort, sData, StandIn.DefaultCaPem);
                         AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(sData, true); } catch { } };
                     }
                     return g_aStandIn;

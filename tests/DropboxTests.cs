@@ -8,6 +8,10 @@ using System.Threading;
 using System.Web;
 using Quatetec;
 using Quatetec.Util;
+using Quatetec.SubFileSystem;
+using Quatetec.SubWallet.Model;
+using System.Collections.Generic;
+using EntryType = Quatetec.Encryption.Keychain.GenericEntry.EntryType;
 using Xunit;
 
 namespace Security.Tests
@@ -32,6 +36,20 @@ namespace Security.Tests
                     Assert.Fail("Timed out waiting for " + sWhat);
                 Thread.Sleep(20);
             }
+        }
+
+        /// <summary>Runs fAction on the UI thread, as the app's screens call the manager, and waits for it.</summary>
+        static T Ui<T>(Func<T> fAction)
+        {
+            T aResult = default(T);
+            Main.StartActivity.RunOnUiThread(() => aResult = fAction());
+            Android.Host.WaitUntilIdle();
+            return aResult;
+        }
+
+        static void Ui(Action fAction)
+        {
+            Ui(() => { fAction(); return 0; });
         }
 
         /// <summary>Signs a new Dropbox client in as a UI would: DoAuth, the sign-in page, the code.</summary>
@@ -124,14 +142,14 @@ namespace Security.Tests
                 Assert.Null(aDeleted.Error);
                 Assert.False(File.Exists(Path.Combine(sCloudFolder, sName)));
 
-                aManager.ConnectCloud(aCloud);
-                aManager.ConnectCloud(null);
+                Ui(() => aManager.ConnectCloud(aCloud));
+                Ui(() => aManager.ConnectCloud(null));
                 Assert.Equal(CloudState.Null, ((CloudDropbox2)CloudFactory.Create("Dropbox2")).State);
             }
             finally
             {
                 CloudStandIn.StandIn.ExpiresIn = 3600;
-                aManager.ConnectCloud(null);
+                Ui(() => aManager.ConnectCloud(null));
                 File.Delete(sLocal);
             }
         }
@@ -142,7 +160,7 @@ namespace Security.Tests
         static CloudDropbox2 Connect(WalletManager aManager)
         {
             CloudDropbox2 aCloud = SignIn();
-            aManager.ConnectCloud(aCloud);
+            Ui(() => aManager.ConnectCloud(aCloud));
             Assert.True(aManager.CloudAuthorized);
             FindAll(aManager);
             return aCloud;
@@ -156,7 +174,7 @@ namespace Security.Tests
             aManager.AsyncCompleted += fHandler;
             try
             {
-                Assert.True(fStart());
+                Assert.True(Ui(fStart));
                 WaitFor(() => aArgs != null, typeof(T).Name);
             }
             finally
@@ -180,7 +198,7 @@ namespace Security.Tests
             aManager.KeychainEntriesMerged += fHandler;
             try
             {
-                if (aManager.CloudStartMergeKeychainEntries())
+                if (Ui(aManager.CloudStartMergeKeychainEntries))
                     WaitFor(() => bMerged, "KeychainEntriesMerged");
             }
             finally
@@ -193,45 +211,126 @@ namespace Security.Tests
         /// <summary>Signs out and removes the keychain's files locally and in the cloud.</summary>
         static void CleanUp(WalletManager aManager, string sName)
         {
-            aManager.ConnectCloud(null);
-            Main.CloseModel(null, false);
+            Ui(() => aManager.ConnectCloud(null));
             foreach (string sFolder in new[] { Android.Host.DocumentsFolder, CloudHost.Folder("dropbox") })
                 foreach (string sFile in Directory.GetFiles(sFolder, sName + "*"))
                     File.Delete(sFile);
-            aManager.RefreshWalletList();
+            Ui(() => aManager.RefreshWalletList());
         }
 
-        static string[] ModelTitles(Quatetec.Encryption.Keychain.GenericEntry.EntryType eType)
+        static string[] ModelTitles(EntryType eType)
         {
             return Main.MainState.CurrentWallet.GetFolder(KeychainWalletFolders.GetOidByEntryType(eType))
                 .GetAllObjects(true).Select(o => o.Name).OrderBy(n => n).ToArray();
+        }
+
+        /// <summary>
+        /// Puts a keychain with these entries (title, user) in the cloud, saved ten minutes ago by
+        /// another device; returns the entries' guids.
+        /// </summary>
+        static string[] PutInCloud(string sName, params string[] vTitles)
+        {
+            string[] vGuids = TestStart.WriteKeychain(CloudHost.Folder("dropbox"), sName, PW,
+                vTitles.Select(t => (t, EntryType.Password, new Dictionary<string, string> { { "user", t.ToLower() } })).ToArray());
+            foreach (string sFile in Directory.GetFiles(CloudHost.Folder("dropbox"), sName + "*"))
+                File.SetLastWriteTimeUtc(sFile, DateTime.UtcNow.AddMinutes(-10));
+            return vGuids;
+        }
+
+        /// <summary>
+        /// The phone's way to a keychain that is in the cloud: listed, header pulled, opened with
+        /// its password and merged.
+        /// </summary>
+        static KeychainInfo OpenFromCloud(WalletManager aManager, string sName, WalletSyncState eExpected = WalletSyncState.RemoteOnly)
+        {
+            FindAll(aManager);
+            KeychainInfo aInfo = (KeychainInfo)aManager.FindWallet(sName + ".spm");
+            Assert.Equal(eExpected, aInfo.SyncState);
+            Complete<CloudPullFileAsyncCompletedEventArgs>(aManager, () => aManager.SyncKeychainHeader(aInfo));
+            Assert.Equal(WalletSyncState.InSync, aInfo.SyncState);
+            SubFileResult eOpened = Ui(() => aInfo.StartOpen(PW, true));
+            Assert.Equal(aManager.NeedsCloudSync ? SubFileResult.UnknownError : SubFileResult.Success, eOpened);
+            Merge(aManager);
+            return aInfo;
+        }
+
+        static string Local(string sFileName)
+        {
+            return Path.Combine(Android.Host.DocumentsFolder, sFileName);
+        }
+
+        static string Cloud(string sFileName)
+        {
+            return Path.Combine(CloudHost.Folder("dropbox"), sFileName);
+        }
+
+        /// <summary>Creates and saves entries in the open keychain's model, as the phone's UI does.</summary>
+        static string[] CreateOnPhone(params string[] vTitles)
+        {
+            return Ui(() =>
+            {
+            WalletFolder aFolder = Main.MainState.CurrentWallet.GetFolder(KeychainWalletFolders.GetOidByEntryType(EntryType.Password));
+            return vTitles.Select(t =>
+            {
+                KeychainWalletRecordObject aObject = (KeychainWalletRecordObject)aFolder.CreateObject();
+                aObject.Name = t;
+                aObject.Save();
+                return aObject.KeychainEntry.FilePath;
+            }).ToArray();
+            });
         }
 
         [Fact]
         public void CloudKeychainIsListedPulledAndMerged()
         {
             const string sName = "DbPull";
-            string[] vGuids = TestStart.WriteKeychain(CloudHost.Folder("dropbox"), sName, PW,
-                ("Mail", Quatetec.Encryption.Keychain.GenericEntry.EntryType.Password, new System.Collections.Generic.Dictionary<string, string> { { "user", "alice" } }),
-                ("Shop", Quatetec.Encryption.Keychain.GenericEntry.EntryType.Password, new System.Collections.Generic.Dictionary<string, string> { { "user", "bob" } }));
+            string[] vGuids = PutInCloud(sName, "Mail", "Shop");
             WalletManager aManager = TestStart.Start();
             try
             {
                 Connect(aManager);
-                KeychainInfo aInfo = (KeychainInfo)aManager.FindWallet(sName + ".spm");
-                Assert.Equal(WalletSyncState.RemoteOnly, aInfo.SyncState);
-
-                Complete<CloudPullFileAsyncCompletedEventArgs>(aManager, () => aManager.SyncKeychainHeader(aInfo));
-                Assert.True(File.Exists(Path.Combine(Android.Host.DocumentsFolder, sName + ".spm")));
-                Assert.Equal(WalletSyncState.InSync, aInfo.SyncState);
-
-                Assert.Equal(Quatetec.SubFileSystem.SubFileResult.UnknownError, aInfo.StartOpen(PW, true));
-                Merge(aManager);
+                KeychainInfo aInfo = OpenFromCloud(aManager, sName);
                 foreach (string sGuid in vGuids)
-                    Assert.True(File.Exists(Path.Combine(Android.Host.DocumentsFolder, sName + "_" + sGuid + ".spe")));
+                    Assert.Equal(File.ReadAllBytes(Cloud(sName + "_" + sGuid + ".spe")), File.ReadAllBytes(Local(sName + "_" + sGuid + ".spe")));
 
-                aInfo.OpenModel();
-                Assert.Equal(new[] { "Mail", "Shop" }, ModelTitles(Quatetec.Encryption.Keychain.GenericEntry.EntryType.Password));
+                Ui(aInfo.OpenModel);
+                Assert.Equal(new[] { "Mail", "Shop" }, ModelTitles(EntryType.Password));
+            }
+            finally
+            {
+                CleanUp(aManager, sName);
+            }
+        }
+
+        [Fact]
+        public void PhoneEntryIsPushedAndEntryDeletedInCloudIsDeletedOnPhone()
+        {
+            const string sName = "DbEdit";
+            string[] vGuids = PutInCloud(sName, "Mail", "Shop");
+            WalletManager aManager = TestStart.Start();
+            try
+            {
+                Connect(aManager);
+                KeychainInfo aInfo = OpenFromCloud(aManager, sName);
+                Ui(aInfo.OpenModel);
+                string sNew = CreateOnPhone("Phone")[0];
+                Ui(() => aManager.MergeKeychainFiles(aInfo));
+                Merge(aManager);
+                Assert.Equal(File.ReadAllBytes(sNew), File.ReadAllBytes(Cloud(Path.GetFileName(sNew))));
+
+                // Another device deletes "Shop" from the cloud copy.
+                var aOther = new Quatetec.Encryption.Keychain();
+                aOther.Create();
+                aOther.FullPath = Cloud(sName + ".spm");
+                aOther.SetPassword(PW);
+                Assert.Equal(0, aOther.Open());
+                aOther.DeleteEntry(aOther.Entries[vGuids[1]]);
+
+                aInfo = OpenFromCloud(aManager, sName, WalletSyncState.LocalOutdated);
+                Assert.False(File.Exists(Local(sName + "_" + vGuids[1] + ".spe")));
+                Assert.True(File.Exists(sNew));
+                Ui(aInfo.OpenModel);
+                Assert.Equal(new[] { "Mail", "Phone" }, ModelTitles(EntryType.Password));
             }
             finally
             {

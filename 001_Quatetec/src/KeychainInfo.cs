@@ -180,7 +180,7 @@ namespace Quatetec
 					continue;
 
 				var entryId = file.Substring(file.LastIndexOf('_') + 1, file.LastIndexOf('.') - (file.LastIndexOf('_') + 1));
-				var guid = WalletManager.GetEntryGuidFromFilename(file, WalletName);
+				var guid = WalletManager.GetEntryGuidFromFilename(Path.GetFileName(file), WalletName);
 				if (m_aKeychain.DeletedEntries.Contains(guid))
 				{
 					System.IO.File.Delete(file);
