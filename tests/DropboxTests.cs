@@ -144,6 +144,7 @@ namespace Security.Tests
 
                 Ui(() => aManager.ConnectCloud(aCloud));
                 Ui(() => aManager.ConnectCloud(null));
+                Assert.Null(TestHost.App.Settings.GetValue("Dropbox2_TokenSecret"));
                 Assert.Equal(CloudState.Null, ((CloudDropbox2)CloudFactory.Create("Dropbox2")).State);
             }
             finally
@@ -190,15 +191,15 @@ namespace Security.Tests
             Complete<CloudFindAllFilesAsyncCompletedEventArgs>(aManager, aManager.CloudStartFindAllFiles);
         }
 
-        /// <summary>Runs the merge queue until KeychainEntriesMerged.</summary>
-        static void Merge(WalletManager aManager)
+        /// <summary>Runs the merge queue (or what fStart starts) until KeychainEntriesMerged.</summary>
+        static void Merge(WalletManager aManager, Func<bool> fStart = null)
         {
             bool bMerged = false;
             EventHandler fHandler = (s, e) => bMerged = true;
             aManager.KeychainEntriesMerged += fHandler;
             try
             {
-                if (Ui(aManager.CloudStartMergeKeychainEntries))
+                if (Ui(fStart ?? aManager.CloudStartMergeKeychainEntries))
                     WaitFor(() => bMerged, "KeychainEntriesMerged");
             }
             finally
@@ -288,6 +289,8 @@ namespace Security.Tests
             WalletManager aManager = TestStart.Start();
             try
             {
+                // Three files on two pages: the listing must continue.
+                CloudStandIn.StandIn.PageSize = 2;
                 Connect(aManager);
                 KeychainInfo aInfo = OpenFromCloud(aManager, sName);
                 foreach (string sGuid in vGuids)
@@ -298,6 +301,7 @@ namespace Security.Tests
             }
             finally
             {
+                CloudStandIn.StandIn.PageSize = 25;
                 CleanUp(aManager, sName);
             }
         }
@@ -335,6 +339,109 @@ namespace Security.Tests
             finally
             {
                 CleanUp(aManager, sName);
+            }
+        }
+
+        /// <summary>
+        /// Bundles these cloud entry files into a container &lt;name&gt;_&lt;timestamp&gt;.entries as
+        /// KeychainContainerFile writes one (4-byte header length, JSON header, the files) and
+        /// removes the single files; returns the container's name.
+        /// </summary>
+        static string PutContainerInCloud(string sName, DateTime tCreated, params string[] vGuids)
+        {
+            string[] vFiles = vGuids.Select(g => Cloud(sName + "_" + g + ".spe")).ToArray();
+            JsonValue[] vHeader = vFiles.Select(f =>
+            {
+                JsonValue aEntry = new JsonValue(JsonType.JSON_OBJECT);
+                aEntry["filename"] = new JsonValue(JsonType.JSON_STRING, Path.GetFileName(f));
+                aEntry["size"] = new JsonValue(JsonType.JSON_NUMBER, new FileInfo(f).Length);
+                aEntry["modified"] = new JsonValue(File.GetLastWriteTimeUtc(f));
+                return aEntry;
+            }).ToArray();
+            byte[] vHead = System.Text.Encoding.UTF8.GetBytes(new JsonValue(JsonType.JSON_ARRAY, vHeader).ToString());
+            string sContainer = sName + "_" + TimeHelper.GetString(TimeHelper.GetTimestamp(tCreated, false), false) + ".entries";
+            using (FileStream aOut = File.Create(Cloud(sContainer)))
+            {
+                aOut.Write(BitConverter.GetBytes(vHead.Length));
+                aOut.Write(vHead);
+                foreach (string sFile in vFiles)
+                    aOut.Write(File.ReadAllBytes(sFile));
+            }
+            File.SetLastWriteTimeUtc(Cloud(sContainer), tCreated);
+            foreach (string sFile in vFiles)
+                File.Delete(sFile);
+            return sContainer;
+        }
+
+        [Fact]
+        public void CloudContainerIsExtractedAndRebuiltOnceTenEntriesAreNewer()
+        {
+            const string sName = "DbBox";
+            string[] vGuids = PutInCloud(sName, "Alpha", "Beta", "Gamma");
+            string sOld = PutContainerInCloud(sName, DateTime.UtcNow.AddMinutes(-5), vGuids[0], vGuids[1]);
+            WalletManager aManager = TestStart.Start();
+            try
+            {
+                Connect(aManager);
+                KeychainInfo aInfo = OpenFromCloud(aManager, sName);
+                Assert.True(File.Exists(Local(sOld)));
+                Ui(aInfo.OpenModel);
+                Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, ModelTitles(EntryType.Password));
+
+                // Gamma and nine new entries are newer than the container.
+                CreateOnPhone(Enumerable.Range(1, 9).Select(n => "New " + n).ToArray());
+                Ui(() => aManager.MergeKeychainFiles(aInfo));
+                Merge(aManager);
+                string[] vCloud = Directory.GetFiles(CloudHost.Folder("dropbox"), sName + "*").Select(Path.GetFileName).ToArray();
+                string sNew = vCloud.Single(f => f.EndsWith(".entries"));
+                Assert.NotEqual(sOld, sNew);
+                Assert.Equal(new[] { sName + ".spm", sNew }, vCloud.OrderBy(f => f.EndsWith(".entries")).ToArray());
+                byte[] vContainer = File.ReadAllBytes(Cloud(sNew));
+                string sHeader = System.Text.Encoding.UTF8.GetString(vContainer, 4, BitConverter.ToInt32(vContainer, 0));
+                Assert.Equal(12, JsonValue.Parse(sHeader).ValueAsArray.Length);
+            }
+            finally
+            {
+                CleanUp(aManager, sName);
+            }
+        }
+
+        [Fact]
+        public void DeletedKeychainGoesFromCloudAndFromAnotherDevice()
+        {
+            const string sName = "DbGone";
+            PutInCloud(sName, "Mail", "Shop");
+            WalletManager aManager = TestStart.Start();
+            string sCopy = Path.Combine(Path.GetTempPath(), "dropbox-device2-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                Connect(aManager);
+                KeychainInfo aInfo = OpenFromCloud(aManager, sName);
+                Ui(() => aInfo.Close(false));
+                Directory.CreateDirectory(sCopy);
+                foreach (string sFile in Directory.GetFiles(Android.Host.DocumentsFolder, sName + "*"))
+                    File.Copy(sFile, Path.Combine(sCopy, Path.GetFileName(sFile)));
+
+                Merge(aManager, () => { aManager.DeleteWallet(aInfo, true); return true; });
+                Assert.Equal(new[] { sName + ".deleted" }, Directory.GetFiles(Android.Host.DocumentsFolder, sName + "*").Select(Path.GetFileName));
+                Assert.Equal(new[] { sName + ".deleted" }, Directory.GetFiles(CloudHost.Folder("dropbox"), sName + "*").Select(Path.GetFileName));
+
+                // Another device still holds the keychain (and no marker): the app starts there
+                // with the cloud service from its settings and lists the cloud by itself.
+                File.Delete(Local(sName + ".deleted"));
+                foreach (string sFile in Directory.GetFiles(sCopy))
+                    File.Copy(sFile, Local(Path.GetFileName(sFile)));
+                aManager = TestStart.Start();
+                Assert.True(aManager.CloudAuthorized);
+                WaitFor(() => aManager.CloudHaveFileInfos, "the listing at start");
+                Android.Host.WaitUntilIdle();
+                Assert.Null(aManager.FindWallet(sName + ".spm"));
+                Assert.Equal(new[] { sName + ".deleted" }, Directory.GetFiles(Android.Host.DocumentsFolder, sName + "*").Select(Path.GetFileName));
+            }
+            finally
+            {
+                CleanUp(aManager, sName);
+                Directory.Delete(sCopy, true);
             }
         }
     }
