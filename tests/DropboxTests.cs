@@ -23,8 +23,10 @@ namespace Security.Tests
     [Collection("App")]
     public class DropboxTests
     {
+        const string PW = "dropbox horse";
+
         /// <summary>Lets the UI thread run and polls until bDone, failing after a timeout.</summary>
-        internal static void WaitFor(Func<bool> bDone, string sWhat, int nSeconds = 30)
+        static void WaitFor(Func<bool> bDone, string sWhat, int nSeconds = 30)
         {
             Stopwatch aWatch = Stopwatch.StartNew();
             while (true)
@@ -53,7 +55,7 @@ namespace Security.Tests
         }
 
         /// <summary>Signs a new Dropbox client in as a UI would: DoAuth, the sign-in page, the code.</summary>
-        internal static CloudDropbox2 SignIn()
+        static CloudDropbox2 SignIn()
         {
             Assert.NotNull(CloudHost.StandIn);
             CloudDropbox2 aCloud = (CloudDropbox2)CloudFactory.Create("Dropbox2");
@@ -154,8 +156,6 @@ namespace Security.Tests
                 File.Delete(sLocal);
             }
         }
-
-        const string PW = "dropbox horse";
 
         /// <summary>Signs in, connects the manager to the client and lists the cloud.</summary>
         static CloudDropbox2 Connect(WalletManager aManager)
@@ -268,17 +268,14 @@ namespace Security.Tests
         /// <summary>Creates and saves entries in the open keychain's model, as the phone's UI does.</summary>
         static string[] CreateOnPhone(params string[] vTitles)
         {
-            return Ui(() =>
-            {
             WalletFolder aFolder = Main.MainState.CurrentWallet.GetFolder(KeychainWalletFolders.GetOidByEntryType(EntryType.Password));
-            return vTitles.Select(t =>
+            return Ui(() => vTitles.Select(t =>
             {
                 KeychainWalletRecordObject aObject = (KeychainWalletRecordObject)aFolder.CreateObject();
                 aObject.Name = t;
                 aObject.Save();
                 return aObject.KeychainEntry.FilePath;
-            }).ToArray();
-            });
+            }).ToArray());
         }
 
         [Fact]
@@ -441,7 +438,8 @@ namespace Security.Tests
             finally
             {
                 CleanUp(aManager, sName);
-                Directory.Delete(sCopy, true);
+                if (Directory.Exists(sCopy))
+                    Directory.Delete(sCopy, true);
             }
         }
     }
