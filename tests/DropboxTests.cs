@@ -304,7 +304,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void PhoneEntryIsPushedAndEntryDeletedInCloudIsDeletedOnPhone()
+        public void EntriesCreatedAndDeletedOnEitherSideAreMerged()
         {
             const string sName = "DbEdit";
             string[] vGuids = PutInCloud(sName, "Mail", "Shop");
@@ -332,6 +332,14 @@ namespace Security.Tests
                 Assert.True(File.Exists(sNew));
                 Ui(aInfo.OpenModel);
                 Assert.Equal(new[] { "Mail", "Phone" }, ModelTitles(EntryType.Password));
+
+                // Deleted on the phone: the entry file goes from the cloud, the header goes up.
+                WalletFolder aFolder = Main.MainState.CurrentWallet.GetFolder(KeychainWalletFolders.GetOidByEntryType(EntryType.Password));
+                Ui(() => aFolder.DeleteObject(aFolder.GetAllObjects(true).Single(o => o.Name == "Mail").OID));
+                Ui(() => aManager.MergeKeychainFiles(aInfo));
+                Merge(aManager);
+                Assert.False(File.Exists(Cloud(sName + "_" + vGuids[0] + ".spe")));
+                Assert.Equal(File.ReadAllBytes(Local(sName + ".spm")), File.ReadAllBytes(Cloud(sName + ".spm")));
             }
             finally
             {
