@@ -347,6 +347,30 @@ namespace Security.Tests
             }
         }
 
+        [Fact]
+        public void EntryGoneFromCloudBeforeItsPullIsSkipped()
+        {
+            const string sName = "DbGap";
+            string[] vGuids = PutInCloud(sName, "Mail", "Shop", "Bank");
+            WalletManager aManager = TestStart.Start();
+            try
+            {
+                Connect(aManager);
+                KeychainInfo aInfo = (KeychainInfo)aManager.FindWallet(sName + ".spm");
+                Complete<CloudPullFileAsyncCompletedEventArgs>(aManager, () => aManager.SyncKeychainHeader(aInfo));
+                Assert.Equal(SubFileResult.UnknownError, Ui(() => aInfo.StartOpen(PW, true)));
+                File.Delete(Cloud(sName + "_" + vGuids[1] + ".spe"));
+                Merge(aManager);
+                Assert.True(File.Exists(Local(sName + "_" + vGuids[0] + ".spe")));
+                Assert.False(File.Exists(Local(sName + "_" + vGuids[1] + ".spe")));
+                Assert.True(File.Exists(Local(sName + "_" + vGuids[2] + ".spe")));
+            }
+            finally
+            {
+                CleanUp(aManager, sName);
+            }
+        }
+
         /// <summary>
         /// Bundles these cloud entry files into a container &lt;name&gt;_&lt;timestamp&gt;.entries as
         /// KeychainContainerFile writes one (4-byte header length, JSON header, the files) and

@@ -638,10 +638,10 @@ namespace Quatetec.Util
                     { sContent = "Error readinf reponsestream: " + exc.Message; }
                     reader.Close();
                     dataStream.Close();
+                    // StatusCode is read before Close: a closed response refuses it here.
+                    HttpStatusCode nStatusCode = response.StatusCode;
                     response.Close();
-                    // StatusCode is read after Close, which works because the code is already
-                    // buffered in the response object.
-                    return response.StatusCode;
+                    return nStatusCode;
                 }
             }
             else
