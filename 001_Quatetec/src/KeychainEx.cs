@@ -79,7 +79,7 @@ namespace Quatetec
             List<GenericEntry> copyOfEntries = new List<GenericEntry>();
             foreach (var kvp in Entries)
             {
-                // EntryUndefined and an empty category or filter each disable that criterion.
+                // Undefined and an empty category or filter each disable that criterion.
                 if ((type == GenericEntry.EntryType.Undefined) || (kvp.Value.Type == type))
                 {
                     if ((sCategory == "") || (kvp.Value.GetData("category", "") == sCategory))

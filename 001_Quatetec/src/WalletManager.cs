@@ -699,7 +699,7 @@ namespace Quatetec
 			return m_aCloud != null && m_aCloud.State != CloudState.Null && m_aCloud.State != CloudState.Disposed;
 		} }
 		/// <summary>
-		/// Unlike CloudAvailable, this also excludes AuthorizationPending.
+		/// Unlike CloudAvailable, this also excludes Authorizing.
 		/// </summary>
 		public bool CloudAuthorized { get {
 			return m_aCloud != null && m_aCloud.State != CloudState.Authorizing && m_aCloud.State != CloudState.Disposed && m_aCloud.State != CloudState.Null;
