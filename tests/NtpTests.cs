@@ -30,7 +30,8 @@ namespace Security.Tests
             {
                 CloudStandIn.StandIn.NtpAnswers = true;
             }
-            // The app's own servers don't resolve here, so Get falls back to the device clock.
+            // Get gives the servers' time (localhost for the tests, see TestHost) or, when none
+            // answers, the device clock.
             Assert.InRange(NTPServerRequest.Get(), DateTime.UtcNow.AddSeconds(-1), DateTime.UtcNow.AddSeconds(1));
         }
     }

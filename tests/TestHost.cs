@@ -30,6 +30,18 @@ namespace Security.Tests
             }
         }
 
+        /// <summary>
+        /// NTPServerRequest asks the app's outside time servers (a DNS query for each already
+        /// leaves this machine); before any test runs they are pointed at localhost, where the
+        /// cloud stand-in answers NTP, so no other address is contacted.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void KeepTimeServersLocal()
+        {
+            typeof(Quatetec.Util.NTPServerRequest).GetField("m_vServers",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, new[] { "localhost" });
+        }
+
         public static App App
         {
             get
