@@ -93,22 +93,5 @@ namespace Security.Tests
             Assert.Contains("[Title] Something failed", aScreen.ToString());
             Assert.Contains("[Caption] No caption given", aScreen.ToString());
         }
-
-        [Fact]
-        public void OnlineStatusFollowsTheDeviceNetwork()
-        {
-            MsgBoxImpl.SetContext(new Context(), TestHost.App.Caption);
-            try
-            {
-                Android.Host.NetworkAvailable = false;
-                Assert.False(OnlineStatus.IsOnline(""));
-                Android.Host.NetworkAvailable = true;
-                Assert.True(OnlineStatus.IsOnline(""));
-            }
-            finally
-            {
-                Android.Host.NetworkAvailable = null;
-            }
-        }
     }
 }

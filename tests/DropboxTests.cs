@@ -100,7 +100,7 @@ namespace Security.Tests
                 CloudStandIn.StandIn.ExpiresIn = 3600;
                 aFirst.Dispose();
 
-                string sPrefs = string.Concat(Directory.GetFiles(Path.Combine(Android.Host.DataFolder ?? Android.Host.DocumentsFolder, "shared_prefs")).Select(File.ReadAllText));
+                string sPrefs = string.Concat(Directory.GetFiles(Path.Combine(Android.Host.DocumentsFolder, "shared_prefs")).Select(File.ReadAllText));
                 Assert.Contains("Dropbox2_TokenSecret", sPrefs);
                 Assert.All(IssuedTokens(), t => Assert.DoesNotContain(t, sPrefs));
 

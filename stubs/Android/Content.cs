@@ -39,7 +39,7 @@ namespace Android.Content
 			return Res.Resources.GetText(resId);
 		}
 
-		/// <summary>Preferences kept in shared_prefs/&lt;name&gt;.xml of the app's private folder.</summary>
+		/// <summary>Preferences kept in shared_prefs/&lt;name&gt;.xml of the app's documents folder.</summary>
 		public ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode)
 		{
 			return new SharedPreferences(Path.Combine(Host.PreferencesFolder, name + ".xml"));

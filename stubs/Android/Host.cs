@@ -18,16 +18,7 @@ namespace Android
 		/// <summary>The app's string resources, a Resources/values/Strings.xml file.</summary>
 		public static string StringsXml;
 
-		/// <summary>
-		/// The app's private folder; shared preferences are kept in its shared_prefs/ subfolder.
-		/// Null means the documents folder.
-		/// </summary>
-		public static string DataFolder;
-
 		public static string PackageName = "quatetec.security";
-
-		/// <summary>Null asks this machine whether it has a network; true/false pretends.</summary>
-		public static bool? NetworkAvailable;
 
 		/// <summary>
 		/// Creates the activity and queues its OnCreate(null) on the UI thread, as the device does
@@ -61,7 +52,7 @@ namespace Android
 
 		internal static string PreferencesFolder
 		{
-			get { return System.IO.Path.Combine(DataFolder ?? DocumentsFolder, "shared_prefs"); }
+			get { return System.IO.Path.Combine(DocumentsFolder, "shared_prefs"); }
 		}
 
 		// The UI thread: one thread, one action at a time, in the order posted. An action posted

@@ -1,6 +1,5 @@
 // Stand-in for Android.Net (ConnectivityManager, NetworkInfo) of the Android runtime for C#: the
-// active network is available when this machine has a network (or as Android.Host.NetworkAvailable
-// says).
+// active network is available when this machine has a network.
 namespace Android.Net
 {
 	public class ConnectivityManager
@@ -12,7 +11,7 @@ namespace Android.Net
 	{
 		public bool IsAvailable
 		{
-			get { return Host.NetworkAvailable ?? System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable(); }
+			get { return System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable(); }
 		}
 	}
 }
