@@ -23,8 +23,6 @@ namespace CloudStandIn
 		public const int DefaultPort = 18443;
 		public const string DefaultDataDir = "/tmp/security-cloud-standin/data";
 		public const string DefaultCaPem = "/tmp/security-cloud-standin/ca.pem";
-		public const string MagentaUserId = Magenta.UserId;
-		public const string MagentaEMail = Magenta.EMail;
 
 		/// <summary>expires_in sent with every access token, in seconds. The stand-in itself accepts
 		/// a token for LeewaySeconds longer, so a client that refreshes on its own clock is not
@@ -53,8 +51,6 @@ namespace CloudStandIn
 		public string DataDir { get; private set; }
 		public string CaPemPath { get; private set; }
 		public string ProxyUrl { get { return "http://127.0.0.1:" + Port; } }
-		/// <summary>The app password core/getapppassword hands out; kept in the data folder.</summary>
-		public string MagentaAppPassword { get { return m_aAuth.MagentaAppPassword; } }
 
 		readonly OAuth m_aAuth;
 		readonly Dictionary<string, Func<Request, Response>> m_aHosts = new Dictionary<string, Func<Request, Response>>();
