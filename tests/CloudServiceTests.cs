@@ -57,7 +57,7 @@ namespace Security.Tests
         }
 
         /// <summary>DoAuth, the sign-in page's redirect, RequestToken with its code, then Authorized.</summary>
-        private static void SignIn(OAuth2CloudService aCloud)
+        internal static void SignIn(OAuth2CloudService aCloud)
         {
             var aAuthorized = new ManualResetEventSlim();
             AsyncCompletedEventArgs aResult = null;

@@ -3,9 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Threading;
-using System.Web;
 using Quatetec;
 using Quatetec.Util;
 using Quatetec.SubFileSystem;
@@ -59,20 +57,7 @@ namespace Security.Tests
         {
             Assert.NotNull(CloudHost.StandIn);
             CloudDropbox2 aCloud = (CloudDropbox2)CloudFactory.Create("Dropbox2");
-            AsyncCompletedEventArgs aAuthorized = null;
-            aCloud.Authorized += (s, e) => aAuthorized = e;
-            aCloud.DoAuth();
-            string sUrl = aCloud.BuildAuthorizationUrl();
-            using (HttpClient aHttp = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
-            {
-                HttpResponseMessage aResponse = aHttp.GetAsync(sUrl).Result;
-                Assert.Equal(302, (int)aResponse.StatusCode);
-                string sCode = HttpUtility.ParseQueryString(aResponse.Headers.Location.Query)["code"];
-                Assert.True(aCloud.RequestToken(sCode));
-            }
-            WaitFor(() => aAuthorized != null, "Authorized");
-            Assert.Null(aAuthorized.Error);
-            Assert.Equal(CloudState.Authorized, aCloud.State);
+            CloudServiceTests.SignIn(aCloud);
             return aCloud;
         }
 
