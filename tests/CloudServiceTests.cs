@@ -201,9 +201,11 @@ namespace Security.Tests
             try
             {
                 SignIn(aGoogle);
-                string[] vGuids = TestStart.WriteKeychain(sCloud, sName, sPassword,
+                // More entry files than the stand-in's PageSize (25): Google's own default page is 100.
+                string[] vGuids = TestStart.WriteKeychain(sCloud, sName, sPassword, new[] {
                     ("Mail", EntryType.Password, new Dictionary<string, string> { { "user", "alice" } }),
-                    ("Bank", EntryType.BankAccount, new Dictionary<string, string> { { "user", "bob" } }));
+                    ("Bank", EntryType.BankAccount, new Dictionary<string, string> { { "user", "bob" } }) }
+                    .Concat(Enumerable.Range(0, 28).Select(i => ("Note " + i, EntryType.Password, new Dictionary<string, string>()))).ToArray());
                 OnUi(() => { aManager.ConnectCloud(aGoogle); return true; });
                 WaitManager(aManager, aManager.CloudStartFindAllFiles);
 

@@ -95,8 +95,9 @@ namespace CloudStandIn
 			string sToken = r.Q("pageToken");
 			if (sToken != null && (!sToken.StartsWith("page-") || !int.TryParse(sToken.Substring(5), out nOffset)))
 				return Error(400, "Invalid Value: pageToken");
+			// files.list (v2) answers up to 100 items a page when maxResults is not given.
 			if (!int.TryParse(r.Q("maxResults"), out nMax) || nMax <= 0)
-				nMax = StandIn.PageSize;
+				nMax = 100;
 			List<FileInfo> vFiles = new List<FileInfo>();
 			foreach (FileSystemInfo f in m_aStore.List() ?? new FileSystemInfo[0])
 				if (f is FileInfo)

@@ -29,7 +29,7 @@ namespace CloudStandIn
 		/// refused in between.</summary>
 		public static int ExpiresIn = 3600;
 		public const int LeewaySeconds = 30;
-		/// <summary>Entries per listing page (Dropbox, Google Drive, OneDrive).</summary>
+		/// <summary>Entries per listing page (Dropbox, OneDrive).</summary>
 		public static int PageSize = 25;
 		/// <summary>False makes the NTP responder read requests and answer none, as a server that
 		/// does not answer.</summary>
