@@ -61,7 +61,7 @@ namespace Example
                 Android.Host.WaitUntilIdle();
             }
 
-            foreach (WalletInfo aInfo in Quatetec.Main.WalletManager)
+            foreach (WalletInfo aInfo in aManager)
                 Console.WriteLine(aInfo.WalletName + "\t" + aInfo.SyncState);
             return 0;
         }
