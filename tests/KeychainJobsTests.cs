@@ -194,6 +194,22 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void HistoryReadInAgainGetsNewOidsBesideTheLoadedOnes()
+        {
+            KeychainInfo aInfo = Open(NewName(), E("Mail", EntryType.Password), E("Bank", EntryType.Password));
+            MainState aState = Main.MainState;
+            aState.Navigate(Folder("Passwords"));
+            foreach (WalletObject aObject in aState.CurrentFolder.GetAllObjects(true))
+                aState.SelectObject(aObject);
+            Reopen(aInfo);
+
+            WalletLinkFolder aHistory = Main.MainState.CurrentWallet.HistoryFolder;
+            using (Stream aStream = File.OpenRead(Path.Combine(TestHost.App.AppDataPath, aInfo.WalletName + ".history")))
+                aHistory.LoadTable(aStream, true);
+            Assert.Equal(4, aHistory.GetAllObjects(false).Select(o => o.OID).Distinct().Count());
+        }
+
+        [Fact]
         public void CategoriesFolderHoldsOneFolderPerCategoryWithItsEntries()
         {
             Open(NewName(),
@@ -246,6 +262,13 @@ namespace Security.Tests
             Reopen(aInfo);
             Assert.Equal(new[] { "Mail", "Shop" }, Names(Folder("Passwords").GetAllObjects(true)));
             Assert.Equal("carol", Find(Folder("Passwords"), "Shop")["username"]);
+
+            // a folder not listed before: the new entry is in it once
+            Main.MainState.Navigate(Folder("Bank accounts"));
+            aNew = Main.MainState.NewObject();
+            aNew.Name = "Savings";
+            Main.MainState.AddObject(aNew);
+            Assert.Equal(new[] { "Savings" }, Names(Folder("Bank accounts").GetAllObjects(true)));
         }
 
         [Fact]

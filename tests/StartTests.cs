@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Xml;
 using Quatetec;
+using Quatetec.Csv;
+using Quatetec.SubFileSystem;
 using Quatetec.SubWallet.Model;
 using Quatetec.Util;
 using Xunit;
@@ -52,6 +56,69 @@ namespace Security.Tests
             Assert.Equal(WalletSyncState.NoCloud, aInfo.SyncState);
             Assert.DoesNotContain(aManager, w => w.FileName.EndsWith(".spe"));
             AssertNoExceptionLoggedSince(nLog);
+        }
+
+        /// <summary>A legacy wallet container as WalletInfo.Create makes it, in a folder of its own.</summary>
+        private static SubFile CreateLegacyContainer(string sName)
+        {
+            string sDir = Path.Combine(TestHost.App.AppDataPath, "Legacy");
+            Directory.CreateDirectory(sDir);
+            SubFile aSubFile = new SubFile();
+            Assert.Equal(SubFileResult.Success, aSubFile.Create(Path.Combine(sDir, sName + ".wlt"), 512, "pw", 0,
+                MainBase.WALLETTYPEGUID, 0, SubFileCipher.AESwithHamacSHA256));
+            return aSubFile;
+        }
+
+        [Fact]
+        public void CreateWalletFolderTableReadsBackUnderACultureWithItsOwnMinusSign()
+        {
+            TestStart.Start();
+            CultureInfo aCulture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("sv-SE"); // minus sign U+2212
+            try
+            {
+                SubFile aSubFile = CreateLegacyContainer("Culture");
+                Wallet aWallet = Wallet.CreateWallet(Main.Model, aSubFile, "Culture");
+                aWallet.CreateDefaultContent();
+
+                CsvReader aReader = new CsvReader(new CsvFile { Asv = true },
+                    new StreamReader(aSubFile.RootDir.GetEntry("_Folders").OpenRead(), Encoding.UTF8));
+                var vParents = new List<int>();
+                for (CsvRecord aRecord = new CsvRecord(7); aReader.ReadRecord(aRecord) != 0; aRecord = new CsvRecord(7))
+                    vParents.Add(WalletFolderFactory.CreateFolder(aWallet, aRecord).ParentOID);
+                Assert.Equal(-1, vParents[0]);   // the root
+                Assert.All(vParents.Skip(1), n => Assert.Equal(0, n));
+                aSubFile.Close();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = aCulture;
+            }
+        }
+
+        [Fact]
+        public void CreateWalletStoresItsSchemasWithTheirFieldLengthLimits()
+        {
+            const string SITE = "6d1c2a8e-3b0f-4c55-9e1a-2f7b8c9d0e11";
+            TestStart.Start();
+            string sDir = Path.Combine(TestHost.App.AppDataPath, "UserSchemas");
+            Directory.CreateDirectory(sDir);
+            File.WriteAllText(Path.Combine(sDir, "Site.xml"), "<WalletSchema><GUID>" + SITE + "</GUID><Name>Site</Name><Fields>"
+                + "<Field><ColName>url</ColName><Caption>Web</Caption><Type>URL</Type><MinLength>4</MinLength><MaxLength>80</MaxLength></Field>"
+                + "<Field><ColName>pin</ColName><Caption>PIN</Caption><Type>Token</Type><MaxLength>6</MaxLength></Field>"
+                + "<Field><ColName>mail</ColName><Caption>Mail</Caption><Type>EMail</Type><MinLength>3</MinLength></Field>"
+                + "</Fields></WalletSchema>");
+            WalletModel aModel = new WalletModel(null, TestHost.App.AppDataPath, sDir, null);
+            SubFile aSubFile = CreateLegacyContainer("Limits");
+            Wallet aWallet = Wallet.CreateWallet(aModel, aSubFile, "Limits");
+
+            aWallet.Folders.Create(aModel.Schemas.GetSchema(SITE).GetFolderInfo()); // stores the schema in the wallet
+            WalletSchema aStored = new WalletSchema();
+            aStored.ReadXml(new XmlTextReader(aSubFile.RootDir.GetEntry(SITE).OpenRead()));
+            var vFields = aStored.Fields.Cast<WalletSchemaField>().ToArray();
+            Assert.Equal(new[] { 4, 0, 3 }, vFields.Select(f => f.MinLength));
+            Assert.Equal(new[] { 80, 6, 2048 }, vFields.Select(f => f.MaxLength));
+            aSubFile.Close();
         }
 
         [Fact]

@@ -368,9 +368,15 @@ namespace Quatetec.SubWallet.Model
 
             Stream aStream = this.OpenWrite (sSchemaGUID, true);
             XmlTextWriter aXmlWriter = new XmlTextWriter (aStream, null);
-            aSchema.WriteXml (aXmlWriter);
-            aXmlWriter.Close ();
-            aStream.Close ();
+            try
+            {
+                aSchema.WriteXml (aXmlWriter);
+            }
+            finally
+            {
+                aXmlWriter.Close ();
+                aStream.Close ();
+            }
         }
 
 

@@ -663,7 +663,7 @@ namespace Quatetec.SubWallet.Model
         internal void FillRecord (CsvRecord aFolderRecord)
         {
             aFolderRecord[0] = m_nOID.ToString ();
-            aFolderRecord[1] = m_nParentOID.ToString();
+            aFolderRecord[1] = m_nParentOID.ToString (CultureInfo.InvariantCulture);
             aFolderRecord[2] = m_sName;
             aFolderRecord[3] = m_sIconName;
             aFolderRecord[4] = ((int) m_nObjectType).ToString ();

@@ -191,9 +191,9 @@ public abstract class WalletObject : IWalletObject
         // prevent OID collision in case we are called during each 20ms tick
         if (bEnsureNewOID)
         {
-            // The fixed offset moves the OID away from ones made in the same tick, e.g. 1000
-            // becomes 124456.
-            nOID += 123456;
+            // A fresh OID from the shared counter, so it clashes neither with OIDs in use nor
+            // with ones generated later.
+            nOID = WalletModel.GenerateOID();
         }  
 
         m_nOID = nOID;

@@ -115,15 +115,18 @@ public sealed class WalletObjects : ICollection
     //----------------------------------------------------------------------------
     internal int InternalInsertObject(WalletObject aObject)
     {
-        // _Find is linear and returns -1 or a real index, never a complement, so a new object goes
-        // to index 0 (~-1) and an existing OID is inserted again in front of the entry already
-        // there.
+        // _Find gives the complement of the insertion point for a new OID, so the list stays
+        // ordered by OID; an object with an OID already there replaces that entry.
         int nIndex = _Find(aObject.OID);
         if(nIndex < 0)
         {
             nIndex = ~nIndex;
+            m_vObjects.Insert(nIndex, aObject);
         }
-        m_vObjects.Insert(nIndex, aObject);
+        else
+        {
+            m_vObjects[nIndex] = aObject;
+        }
         // Setting the collection is what lets later changes to the object save the table.
         aObject.SetObjectsCollection(this);
         return nIndex;
@@ -153,14 +156,20 @@ public sealed class WalletObjects : ICollection
     //----------------------------------------------------------------------------
     private int _Find(int nOID)
     {
+        // The list is ordered by OID; a missing OID gives the complement of its insertion point.
         for(int i = 0; i < m_vObjects.Count; i++)
         {
-            if(((WalletObject)m_vObjects[i]).OID == nOID)
+            int nObjectOID = ((WalletObject)m_vObjects[i]).OID;
+            if(nObjectOID == nOID)
             {
                 return i;
             }
+            if(nObjectOID > nOID)
+            {
+                return ~i;
+            }
         }
-        return -1;
+        return ~m_vObjects.Count;
     }
 
 }

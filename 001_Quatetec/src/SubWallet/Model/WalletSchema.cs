@@ -161,8 +161,6 @@ namespace Quatetec.SubWallet.Model
 				m_sTableIconName = aXmlReader.ReadElementString();
 			if ( aXmlReader.IsStartElement( "RecordIconName" ) )
 				m_sRecordIconName = aXmlReader.ReadElementString();
-			// WriteXml never writes PresetName, ExternalNameColumn, ExternalNotesColumn or
-			// IsKeychainSchema, so a read and write round trip loses them.
 			if ( aXmlReader.IsStartElement( "IsKeychainSchema" ) )
 				m_fIsKeychainSchema = aXmlReader.ReadElementContentAsBoolean();
 			// An empty <Fields/> is skipped whole; calling ReadStartElement and ReadEndElement on
@@ -205,12 +203,20 @@ namespace Quatetec.SubWallet.Model
 			aXmlWriter.WriteStartElement( "WalletSchema" );
 			aXmlWriter.WriteElementString( "GUID", m_sSchemaGUID );
 			aXmlWriter.WriteElementString( "Name", m_sName );
+			if ( m_sPresetName != null )
+				aXmlWriter.WriteElementString( "PresetName", m_sPresetName );
 			if ( m_sDescription != null )
 				aXmlWriter.WriteElementString( "Description", m_sDescription );
+			if ( m_sExternalNameColumn != null )
+				aXmlWriter.WriteElementString( "ExternalNameColumn", m_sExternalNameColumn );
+			if ( m_sExternalNotesColumn != null )
+				aXmlWriter.WriteElementString( "ExternalNotesColumn", m_sExternalNotesColumn );
 			if ( m_sTableIconName != null )
 				aXmlWriter.WriteElementString( "TableIconName", m_sTableIconName );
 			if ( m_sRecordIconName != null )
 				aXmlWriter.WriteElementString( "RecordIconName", m_sRecordIconName );
+			if ( m_fIsKeychainSchema )
+				aXmlWriter.WriteElementString( "IsKeychainSchema", XmlConvert.ToString( m_fIsKeychainSchema ) );
 			aXmlWriter.WriteStartElement( "Fields" );
 			foreach ( WalletSchemaField field in m_vaFields )
 			{
@@ -408,13 +414,17 @@ namespace Quatetec.SubWallet.Model
 				aXmlWriter.WriteElementString( "Description", m_sDescription );
 			aXmlWriter.WriteElementString( "Mandatory", XmlConvert.ToString( m_fMandatory ) );
 			aXmlWriter.WriteElementString( "Visible", XmlConvert.ToString( m_fVisible ) );
-			// Only Text, Password, Number and Decimal write length limits, while ReadXml also
-			// accepts them for Token, Multiline, URL, EMail and Phone, so those lose their limits
-			// on save.
+			// Length limits are written for the same types ReadXml reads them for.
 			if (    m_nType == WalletFieldType.Text 
 				 || m_nType == WalletFieldType.Password 
 				 || m_nType == WalletFieldType.Number
-				 || m_nType == WalletFieldType.Decimal )
+				 || m_nType == WalletFieldType.Decimal
+				 || m_nType == WalletFieldType.Token
+				 || m_nType == WalletFieldType.Multiline
+				 || m_nType == WalletFieldType.URL
+				 || m_nType == WalletFieldType.EMail
+				 || m_nType == WalletFieldType.Phone
+			   )
 			{
 				// Default values are left out; ReadXml restores them when the elements are absent.
 				if ( m_nMinLength != 0 )
