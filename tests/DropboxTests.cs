@@ -421,6 +421,77 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ContainerThatFailedToExtractIsClosedAndExtractedOnTheNextCall()
+        {
+            const string sName = "DbCut";
+            string[] vGuids = PutInCloud(sName, "Alpha");
+            DateTime tCreated = DateTime.UtcNow.AddMinutes(-5);
+            string sContainer = PutContainerInCloud(sName, tCreated, vGuids[0]);
+            WalletManager aManager = TestStart.Start();
+            try
+            {
+                var aFile = new KeychainContainerFile(new KeychainInfo(aManager, Local(sName + ".spm")), aManager.ModifiedTimes, null, TimeHelper.GetTimestamp(tCreated, false));
+                // A download cut short: the container is not whole yet.
+                File.WriteAllBytes(Local(sContainer), File.ReadAllBytes(Cloud(sContainer)).Take(3).ToArray());
+                Assert.False(aFile.ExtractEntries());
+                using (File.Open(Local(sContainer), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+
+                File.Copy(Cloud(sContainer), Local(sContainer), true);
+                Assert.True(aFile.ExtractEntries());
+                Assert.True(File.Exists(Local(sName + "_" + vGuids[0] + ".spe")));
+            }
+            finally
+            {
+                CleanUp(aManager, sName);
+            }
+        }
+
+        [Fact]
+        public void ContainerIsNotWrittenWhileAnEntryCannotBeRead()
+        {
+            const string sName = "DbBusy";
+            string[] vGuids = TestStart.WriteKeychain(Android.Host.DocumentsFolder, sName, PW,
+                Enumerable.Range(1, 10).Select(n => ("Entry " + n, EntryType.Password, new Dictionary<string, string>())).ToArray());
+            string sOld = sName + "_" + TimeHelper.GetString(TimeHelper.GetTimestamp(DateTime.UtcNow.AddMinutes(-5), false), false) + ".entries";
+            File.WriteAllBytes(Local(sOld), new byte[] { 2, 0, 0, 0, (byte)'[', (byte)']' });
+            WalletManager aManager = TestStart.Start();
+            try
+            {
+                var aFile = new KeychainContainerFile(new KeychainInfo(aManager, Local(sName + ".spm")), aManager.ModifiedTimes);
+                // One entry is being saved right now.
+                using (File.Open(Local(sName + "_" + vGuids[4] + ".spe"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    Assert.False(aFile.CreateFile());
+                Assert.Equal(new[] { sOld }, Directory.GetFiles(Android.Host.DocumentsFolder, sName + "_*.entries").Select(Path.GetFileName));
+            }
+            finally
+            {
+                CleanUp(aManager, sName);
+            }
+        }
+
+        [Fact]
+        public void DeletedWalletGoesFromCloud()
+        {
+            const string sName = "DbWlt";
+            File.WriteAllText(Cloud(sName + ".wlt"), "legacy wallet");
+            File.Copy(Cloud(sName + ".wlt"), Local(sName + ".wlt"));
+            WalletManager aManager = TestStart.Start();
+            try
+            {
+                Connect(aManager);
+                WalletInfo aInfo = aManager.FindWallet(sName + ".wlt");
+                Assert.True(aManager.CanDeleteWalletFromCloud(aInfo));
+                Complete<CloudDeleteFileAsyncCompletedEventArgs>(aManager, () => { aManager.DeleteWallet(aInfo, true); return true; });
+                Assert.False(File.Exists(Local(sName + ".wlt")));
+                Assert.False(File.Exists(Cloud(sName + ".wlt")));
+            }
+            finally
+            {
+                CleanUp(aManager, sName);
+            }
+        }
+
+        [Fact]
         public void DeletedKeychainGoesFromCloudAndFromAnotherDevice()
         {
             const string sName = "DbGone";

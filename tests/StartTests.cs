@@ -116,6 +116,16 @@ namespace Security.Tests
                 .Select(s => new KeychainInfo(aManager, Path.Combine(sDir, s)))
                 .Select(w => w.WalletName + (w.IsKeychain ? " keychain" : ""));
             Assert.Equal(new[] { "Home keychain", "Home", "Old", "Box", "notes.txt" }, vNames);
+
+            // the list holds the documents folder's legacy wallets (.wlt) and .esf files beside the keychains
+            string[] vListed = { "ListOld.wlt", "ListBox.esf" };
+            foreach (string s in vListed)
+                File.WriteAllText(Path.Combine(sDir, s), "");
+            aManager.RefreshWalletList();
+            Assert.All(vListed, s => Assert.Equal(typeof(WalletInfo), aManager.FindWallet(s)?.GetType()));
+            foreach (string s in vListed)
+                File.Delete(Path.Combine(sDir, s));
+            aManager.RefreshWalletList();
         }
     }
 }

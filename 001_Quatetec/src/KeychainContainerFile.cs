@@ -122,10 +122,9 @@ namespace Quatetec
                     else
                     {
                         aInfo = m_vModifiedTimes[sKey];
-                        // This compares against the raw value, not the round-tripped one, so a
-                        // value differing only in precision still counts as a change and shifts
-                        // PrevLocalModified.
-                        if (aInfo.Modified != value)
+                        // This compares against the round-tripped value, so a value differing
+                        // only in precision does not count as a change.
+                        if (aInfo.Modified != dtModified)
                         {
                             // The old time is kept so WasLocalQuickSave can measure the gap
                             // between the last two changes.
@@ -576,7 +575,8 @@ namespace Quatetec
                 return false;
             }
             AppBase.AppBase.Singleton.Logging.Log("Container: Extract DeletedEntries count: " + ((m_vDeletedEntries == null) ? "null" : m_vDeletedEntries.Count.ToString()));
-            // Entries are extracted only once per instance; a later call just reports success.
+            // Entries are extracted only once per instance; a call after a successful one just
+            // reports success.
             if (m_vEntries != null)
             {
                 return true;
@@ -588,7 +588,7 @@ namespace Quatetec
             {
                 // Layout: 4-byte little-endian header length, UTF-8 JSON array header, then the
                 // entry bytes back to back in header order.
-                BinaryReader br = new BinaryReader(new FileStream(FilePath, FileMode.Open));
+                using BinaryReader br = new BinaryReader(new FileStream(FilePath, FileMode.Open));
                 // the first 4 bytes denote the size of the initialization header in bytes (structured as a JSON object)
                 byte[] vInitSize = br.ReadBytes(4);
                 int nInitSize = BitConverter.ToInt32(vInitSize, 0);
@@ -599,6 +599,7 @@ namespace Quatetec
                 if (vArr == null)
                 {
                     AppBase.AppBase.Singleton.Logging.Message("Error loading init file header. No Array");
+                    m_vEntries = null;
                     return false;
                 }
                 ntotal = vArr.Length;
@@ -663,6 +664,7 @@ namespace Quatetec
             catch (Exception e)
             {
                 AppBase.AppBase.Singleton.Logging.Exception(e, "Cannot read or open init file.", true);
+                m_vEntries = null;
                 return false;
             }
             // DeleteOldFiles then removes every other local container file, keeping only this one.
@@ -762,12 +764,21 @@ namespace Quatetec
                         }
                     }
                     while (nTries < 3);
+                    if (nTries == 3)
+                    {
+                        throw new IOException("Cannot read entry " + sTheFilePath);
+                    }
                 }
                 bw.Close();
             }
             catch (IOException e)
             {
                 AppBase.AppBase.Singleton.Logging.Exception(e, "Cannot write init file.", true);
+                if (bw != null)
+                {
+                    bw.Close();
+                    File.Delete(sDir);
+                }
                 m_vEntries = null;
                 return false;
             }

@@ -152,7 +152,8 @@ namespace Quatetec
 						CloudStartMergeKeychainEntries();
 					}
 					else {
-						m_aCloud.DeleteFile( sFilePath );
+						m_aCloudWalletInfo = aWalletInfo;
+						m_aCloud.DeleteFile( aWalletInfo.FileName );
 					}
 				}
 
@@ -451,8 +452,7 @@ namespace Quatetec
 			// Bundling happens only when nothing is waiting to be pulled, so the container is
 			// never built from entries that are about to be overwritten. It then replaces every
 			// queued single-entry push with one container upload.
-			if (this.m_vFilesToPull.Count == 0 && m_containerfile.IsThresholdExceeded()) {
-				m_containerfile.CreateFile();
+			if (this.m_vFilesToPull.Count == 0 && m_containerfile.IsThresholdExceeded() && m_containerfile.CreateFile()) {
 				m_vFilesToPush.Clear();
 				m_vFilesToPush.Add( m_containerfile.FilePath );
 			}
@@ -501,11 +501,10 @@ namespace Quatetec
 			string sSpmFilename = sFilenameWithoutExt + ".spm";
 			string sWltFilename = sFilenameWithoutExt + ".wlt";
 			string sEsfFilename = sFilenameWithoutExt + ".esf";
-			// Only .spm header names reach the combined list. Names ending .wlt or .esf, and every
-			// other extension, are left out.
-			if (sFileName == sEsfFilename || sFileName == sWltFilename) { return; }
+			// Only .spm, .wlt and .esf names reach the combined list. Every other extension is left
+			// out.
 			if (listCombinedFilenames.Contains(sFileName)) { return; }
-			if (sFileName == sSpmFilename) {
+			if (sFileName == sSpmFilename || sFileName == sWltFilename || sFileName == sEsfFilename) {
 				listCombinedFilenames.Add(sFileName);
 			}
 		}
