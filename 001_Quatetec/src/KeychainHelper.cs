@@ -13,10 +13,10 @@ namespace Quatetec
                 if (m_sMyDocumentsPath == null)
                 {
                     m_sMyDocumentsPath = _GetMyDocumentsPath();
-                    // An empty path is cached as well, so later calls skip this block and reach
-                    // CreateDirectory with it.
+                    // An empty path is not cached, so later calls ask for the path again.
                     if ((m_sMyDocumentsPath == null) || (m_sMyDocumentsPath == ""))
                     {
+                        m_sMyDocumentsPath = null;
                         return null;
                     }
                     if (!Directory.Exists(m_sMyDocumentsPath))

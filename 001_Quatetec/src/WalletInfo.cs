@@ -141,7 +141,7 @@ namespace Quatetec
 
                 // Only a changed UTC value is stored and announced, so setting the same time again
                 // raises no change notification.
-                if (tUTC != m_tModifiedTime)
+                if (tUTC != ModifiedTime)
                 {
                     m_aManager.ModifiedTimes[m_sFilePath] = tUTC;
                     m_aManager.NotifyWalletInfoChanged(this);

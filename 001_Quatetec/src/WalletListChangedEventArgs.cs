@@ -33,6 +33,10 @@ namespace Quatetec
 
         public bool AfterFindAllFiles
         {
+            get
+            {
+                return m_fAfterFindAllFiles;
+            }
             set
             {
                 m_fAfterFindAllFiles = value;
