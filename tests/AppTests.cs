@@ -1,5 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml.Linq;
 using Android.Content;
 using Quatetec.AppBase;
 using Quatetec.Util;
@@ -10,6 +15,33 @@ namespace Security.Tests
     [Collection("App")]
     public class AppTests
     {
+        // An app object that reads its manifest from Xml and has DataPath as its data folder.
+        private class ManifestApp : Quatetec.AppBase.AppBase
+        {
+            public string Xml = File.ReadAllText(Path.Combine(TestHost.RepoRoot, "001_Quatetec", "Assets", "Manifest.xml"));
+            public string DataPath;
+            public override Stream OpenAsset(string sAssetName) { return new MemoryStream(Encoding.UTF8.GetBytes(Xml)); }
+            public override AppSettings CreateSettings(string sPublisher, string sBaseName, string sFileName) { return null; }
+            protected override string _GetAppDataPath(Environment.SpecialFolder nSpecialFolder) { return DataPath; }
+            protected override string _GetMyDocumentsPath() { return DataPath; }
+            public void LoadManifest() { _LoadManifest(); }
+        }
+
+        // Writes the hash as Manifest.xml's comment describes it.
+        private static string WithHash(string sXml)
+        {
+            XDocument doc = XDocument.Parse(sXml);
+            var md5 = IncrementalHash.CreateHash(HashAlgorithmName.MD5);
+            md5.AppendData(new byte[16]);
+            foreach (XElement e in doc.Root.Descendants().Where(e => !e.HasElements && e.Name != "Hash"))
+            {
+                md5.AppendData(Encoding.Unicode.GetBytes(e.Name.LocalName));
+                md5.AppendData(Encoding.Unicode.GetBytes(e.Value));
+            }
+            doc.Root.Element("Hash").Value = Convert.ToBase64String(md5.GetHashAndReset());
+            return doc.ToString();
+        }
+
         [Fact]
         public void CreateAppSingletonLoadsPackagedManifest()
         {
@@ -20,6 +52,33 @@ namespace Security.Tests
             Assert.Contains(DateTime.Now.Year.ToString(), app.Manifest.AppCopyright);
             Assert.DoesNotContain("{{year}}", app.Manifest.AppCopyright);
             Assert.Equal(Android.Host.DocumentsFolder, app.AppDataPath);
+        }
+
+        [Fact]
+        public void ManifestLoadsOnlyWithItsHashAndKeepsAboutTextALocalizedSectionOmits()
+        {
+            var app = new ManifestApp();
+            Assert.True(new AppManifest().LoadManifestXml(app));
+
+            // changed after its hash was written
+            app.Xml = app.Xml.Replace("syncs them", "syncs it");
+            Assert.False(new AppManifest().LoadManifestXml(app));
+
+            // a section for the current language with its shop heading only
+            app.Xml = WithHash(app.Xml.Replace("  <Hash>", "  <Localized Lang=\"" + CultureInfo.CurrentUICulture.TwoLetterISOLanguageName
+                + "\"><AppShopLinkHeadingText>Shop</AppShopLinkHeadingText></Localized>\n  <Hash>"));
+            var manifest = new AppManifest();
+            Assert.True(manifest.LoadManifestXml(app));
+            Assert.Equal("Shop", manifest.AppShopLinkHeadingText);
+            Assert.StartsWith("Security keeps your passwords", manifest.AppAbout);
+        }
+
+        [Fact]
+        public void MissingAppDataPathIsLoggedAndReadsAsNull()
+        {
+            var app = new ManifestApp();
+            app.LoadManifest();
+            Assert.Null(app.AppDataPath);
         }
 
         [Fact]

@@ -7,6 +7,14 @@ namespace Security.Tests
     public class NtpTests
     {
         [Fact]
+        public void TimestampIsTheTenCharactersAfterTheLastUnderscoreOfTheFileName()
+        {
+            Assert.Equal(1700000000L, TimeHelper.GetTimestampFromFilename("Home_1700000000.entries"));
+            Assert.Null(TimeHelper.GetTimestampFromFilename("Home_17000000xy.entries"));
+            Assert.Null(TimeHelper.GetTimestampFromFilename("Home_Backup_x.entries"));
+        }
+
+        [Fact]
         public void NetworkTimeIsTheServersTime()
         {
             // The stand-in answers NTP on 127.0.0.1:123 with this machine's clock.

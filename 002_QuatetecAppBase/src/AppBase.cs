@@ -40,7 +40,7 @@ namespace Quatetec.AppBase
 
         public string Caption { get { return m_sCaption; } }
 
-        public string AppBuild { get { return m_aAssemblyName.VersionCompatibility.ToString(); } }
+        public string AppBuild { get { return m_aAssemblyName.Version.ToString(); } }
 
         /// <summary>
         /// Resolved once and cached; the folder is created on first use.
@@ -49,17 +49,17 @@ namespace Quatetec.AppBase
         {
             get
             {
-                // An empty result is logged and null is returned without caching, so the lookup
-                // runs again on the next read.
+                // An empty or null result is logged and null is returned; "" is kept, so later reads
+                // return "" without another lookup.
                 if (m_sAppDataPath == null)
                 {
                     try
                     {
-                        m_sAppDataPath = _GetAppDataPath(Environment.SpecialFolder.ApplicationData);
+                        m_sAppDataPath = _GetAppDataPath(Environment.SpecialFolder.ApplicationData) ?? "";
                         if ((m_sAppDataPath == null) || (m_sAppDataPath == ""))
                         {
                             // Logging itself builds its file path from AppDataPath, so this call
-                            // re-enters this getter before the log object exists.
+                            // re-enters this getter before the log object exists and gets "".
                             Logging.Message("No AppDataPath!");
                             return null;
                         }

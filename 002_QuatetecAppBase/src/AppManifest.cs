@@ -113,8 +113,8 @@ namespace Quatetec.AppBase
             }
 
             String sCurrentLangId = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
-            // Later matching sections override earlier ones; a match also replaces the defaults
-            // with null for any element that section omits.
+            // Later matching sections override earlier ones; a match also replaces the default shop
+            // texts with null when that section omits them, while an omitted AppAbout keeps its text.
             while (aXmlReader.IsStartElement( "Localized" ))
             {
                 String sLang = aXmlReader.GetAttribute( "Lang" );
@@ -127,7 +127,7 @@ namespace Quatetec.AppBase
                 // case, e.g. "de".
                 if (sLang == sCurrentLangId)
                 {
-                    AppAbout = sAppAbout;
+                    AppAbout = sAppAbout ?? AppAbout;
                     AppShopLinkHeadingText = sAppShopLinkHeadingText;
                     AppShopLinkBodyText = sAppShopLinkBodyText;
                 }

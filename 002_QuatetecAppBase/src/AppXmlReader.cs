@@ -120,6 +120,8 @@ namespace Quatetec.AppBase
         {
             string sHash = ComputeHash();
             string sXmlHash = ReadHash();
+            if (sHash != sXmlHash)
+                throw new XmlException("AppXmlReader: Hash mismatch!");
         }
         #endregion Accessors
 

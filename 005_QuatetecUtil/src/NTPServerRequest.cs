@@ -97,7 +97,7 @@ namespace Quatetec.Util
 			try
 			{
 				//hard coded to port number 123 since NTP uses this port
-				IPEndPoint ipEndPoint = new IPEndPoint(Dns.GetHostEntry(ntpServer).AddressList[0], 123);
+				IPEndPoint ipEndPoint = new IPEndPoint(Array.Find(Dns.GetHostEntry(ntpServer).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork), 123);
 
 				using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
 				{

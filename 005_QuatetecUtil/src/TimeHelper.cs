@@ -63,7 +63,12 @@ namespace Quatetec.Util
 
 			// The timestamp is the 10 characters right after the last underscore; with no
 			// underscore this starts at index 0.
-			string sTimestamp = sFileName.Substring(sFileName.LastIndexOf(@"_") + 1, nTimestampSize);
+			int nStart = sFileName.LastIndexOf(@"_") + 1;
+			if (sFileName.Length < nStart + nTimestampSize)
+			{
+				return null;
+			}
+			string sTimestamp = sFileName.Substring(nStart, nTimestampSize);
 			long l = 0;
 			if (long.TryParse(sTimestamp, out l) == false)
 			{
