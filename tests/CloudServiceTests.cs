@@ -246,5 +246,41 @@ namespace Security.Tests
                 OnUi(() => { aManager.ModifiedTimes.Save(true); aManager.RefreshWalletList(); return true; });
             }
         }
+
+        [Fact]
+        public void GoogleFindsFileBeyondFirstListingPage()
+        {
+            Assert.NotNull(TestHost.App);
+            // 100 files fill Google's default listing page; the file sorts after them.
+            string sCloud = CloudHost.Folder("google");
+            string[] vFillers = Enumerable.Range(0, 100).Select(i => Path.Combine(sCloud, "Page" + i.ToString("000") + ".spe")).ToArray();
+            foreach (string sFiller in vFillers)
+                File.WriteAllBytes(sFiller, new byte[1]);
+            const string sName = "PageZ.spe";
+            byte[] vContent = Guid.NewGuid().ToByteArray();
+            File.WriteAllBytes(Path.Combine(sCloud, sName), vContent);
+            string sPulled = Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N") + ".spe");
+            var aCloud = (OAuth2CloudService)CloudFactory.Create("Google");
+            try
+            {
+                SignIn(aCloud);
+                var aPulled = Wait<CloudPullFileAsyncCompletedEventArgs>(h => aCloud.PullFileCompleted += h, h => aCloud.PullFileCompleted -= h,
+                    () => aCloud.PullFile(sName, sPulled));
+                Assert.Null(aPulled.Error);
+                Assert.Equal(vContent, File.ReadAllBytes(sPulled));
+
+                var aDeleted = Wait<CloudDeleteFileAsyncCompletedEventArgs>(h => aCloud.DeleteFileCompleted += h, h => aCloud.DeleteFileCompleted -= h,
+                    () => aCloud.DeleteFile(sName));
+                Assert.Null(aDeleted.Error);
+                Assert.False(File.Exists(Path.Combine(sCloud, sName)));
+            }
+            finally
+            {
+                aCloud.DeleteCredentials();
+                aCloud.Dispose();
+                foreach (string sFile in vFillers.Append(Path.Combine(sCloud, sName)).Append(sPulled))
+                    File.Delete(sFile);
+            }
+        }
     }
 }

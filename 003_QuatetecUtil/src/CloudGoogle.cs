@@ -200,7 +200,7 @@ namespace Quatetec.Util
 			catch (Exception ex)
 			{
 
-				if ((ex as WebException).Response != null)
+				if ((ex as WebException)?.Response != null)
 				{
 					Stream aExceptionResponseStream = (ex as WebException).Response.GetResponseStream();
 					if (aExceptionResponseStream != null)
@@ -211,6 +211,7 @@ namespace Quatetec.Util
 						}
 					}
 				}
+				OnCancelledComplete(new AsyncCompletedEventArgs(ex, false, EnumCloudActions.UPLOAD_FILE.ToString()));
 			}
 		}
 
@@ -252,7 +253,7 @@ namespace Quatetec.Util
 
 		#region Search/List files with filter files
 
-		private void _FindFileByName(string sFilename)
+		private void _FindFileByName(string sFilename, string sPageToken = null)
 		{
 			//List all user files driv: https://www.googleapis.com/drive/v2/files
 			//Doesn't not work with my api key and oauth token: 
@@ -263,6 +264,8 @@ namespace Quatetec.Util
 			// item's title.
 			m_sFilenameToFind = sFilename;
 			string sUrl = m_sRootUrl + "/files?key=" + m_sApiKey;
+			if (sPageToken != null)
+				sUrl += "&pageToken=" + sPageToken;
 			m_sCurrentAction = EnumCloudActions.FIND_FILE.ToString();
 			_DownloadString(new Uri(sUrl), EnumCloudActions.FIND_FILE.ToString());
 		}
@@ -296,6 +299,13 @@ namespace Quatetec.Util
 
 		private void _DeleteFile_DeleteFile(string sId)
 		{
+			if (sId == "")
+			{
+				Exception aEx = new Exception("File not found");
+				State = CloudState.Authorized;
+				OnDeleteFileCompleted(new CloudDeleteFileAsyncCompletedEventArgs(m_sFileNameToDelete, new AsyncCompletedEventArgs(aEx, false, EnumCloudActions.FILE_NOT_FOUND.ToString())));
+				return;
+			}
 			SetupWebClientAuthHeaders();
 			string sUrl = "https://www.googleapis.com/drive/v2/files/" + sId;
 			_UploadString(new Uri(sUrl), "DELETE", "", EnumCloudActions.DELETE_FILE.ToString());
@@ -384,6 +394,12 @@ namespace Quatetec.Util
 								_FindFileByName_Finish(aFile.RevisionID, aFileObject["webContentLink"].ValueAsString);
 								return;
 							}
+					}
+					//Next Page request needed?
+					if (aObject.ContainsKey("nextPageToken"))
+					{
+						_FindFileByName(m_sFilenameToFind, aObject["nextPageToken"].ValueAsString);
+						return;
 					}
 					//Find File not found or not found:
 					_FindFileByName_Finish("", "");

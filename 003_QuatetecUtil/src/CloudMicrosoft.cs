@@ -219,7 +219,7 @@ namespace Quatetec.Util
       SetupWebClientAuthHeaders();
       m_sFilenameToFind = sFilename;
 
-      string sUri = m_sRootUrl + "/drive/special/approot:/" + m_sFilenameToFind;
+      string sUri = m_sRootUrl + "/drive/special/approot:/" + UrlQueryParam.PercentEncode(m_sFilenameToFind);
 
       m_sCurrentAction = "FIND_FILE";
       _DownloadString(new Uri(sUri), "FIND_FILE");
@@ -250,7 +250,7 @@ namespace Quatetec.Util
     private void _DeleteFile_DeleteFile()
     {
       SetupWebClientAuthHeaders();
-      string sFileRessourceUrl = m_sRootUrl + "/drive/special/approot:/" + m_sFileNameToDelete;
+      string sFileRessourceUrl = m_sRootUrl + "/drive/special/approot:/" + UrlQueryParam.PercentEncode(m_sFileNameToDelete);
       // The empty body is sent with the DELETE verb; the outcome arrives in
       // OnUploadStringCompleted under "DELETE_FILE".
       _UploadString(new Uri(sFileRessourceUrl), "DELETE", "", "DELETE_FILE");
@@ -407,6 +407,13 @@ namespace Quatetec.Util
     {
       CloudPushFileAsyncCompletedEventArgs args = null;
       string sUserState = e.UserState.ToString();
+      // A failed or cancelled step of a push has no result; it ends the push with its error.
+      if (e.Cancelled || e.Error != null)
+      {
+        State = GetAuthState();
+        OnPushFileCompleted(new CloudPushFileAsyncCompletedEventArgs(null, e));
+        return;
+      }
       ((Quatetec.AppBase.AppBase)Quatetec.AppBase.AppBase.Singleton).Logging.Message(sUserState, false);
       ((Quatetec.AppBase.AppBase)Quatetec.AppBase.AppBase.Singleton).Logging.Message(e.Result.ToString(), false);
       string sResult = System.Text.Encoding.UTF8.GetString(e.Result);
@@ -440,10 +447,17 @@ namespace Quatetec.Util
       string[] vFiles = (string[])e.UserState;
       string sTempDownloadFile = vFiles[0];
       string sTargetFile = vFiles[1];
-      // The existing target is removed first, because File.Move fails when the destination exists.
-      // This runs even when the download reported an error.
-      File.Delete(sTargetFile);
-      File.Move(sTempDownloadFile, sTargetFile);
+      // On failure only the temp file is removed, and the existing target stays as it was.
+      if (e.Cancelled || e.Error != null)
+      {
+        File.Delete(sTempDownloadFile);
+      }
+      else
+      {
+        // The existing target is removed first, because File.Move fails when the destination exists.
+        File.Delete(sTargetFile);
+        File.Move(sTempDownloadFile, sTargetFile);
+      }
       State = GetAuthState();
       OnPullFileCompleted(new CloudPullFileAsyncCompletedEventArgs(m_sFileToPull, e));
     }
