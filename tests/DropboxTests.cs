@@ -124,6 +124,18 @@ namespace Security.Tests
                 Assert.Null(aPulled.Error);
                 Assert.Equal("pushed content", File.ReadAllText(sLocal));
 
+                // A missing file's pull fails; a pull its handler starts at once goes through.
+                File.Delete(sLocal);
+                CloudPullFileAsyncCompletedEventArgs aMissing = null;
+                EventHandler<CloudPullFileAsyncCompletedEventArgs> fRetry = null;
+                fRetry = (s, e) => { aCloud.PullFileCompleted -= fRetry; aMissing = e; aCloud.PullFile(sName, sLocal); };
+                aCloud.PullFileCompleted += fRetry;
+                aCloud.PullFile("missing-" + sName, sLocal);
+                WaitFor(() => aMissing != null && aPulled != aMissing, "PullFileCompleted of the second pull");
+                Assert.NotNull(aMissing.Error);
+                Assert.Null(aPulled.Error);
+                Assert.Equal("pushed content", File.ReadAllText(sLocal));
+
                 aCloud.DeleteFile(sName);
                 WaitFor(() => aDeleted != null, "DeleteFileCompleted");
                 Assert.Null(aDeleted.Error);
@@ -139,6 +151,32 @@ namespace Security.Tests
                 CloudStandIn.StandIn.ExpiresIn = 3600;
                 Ui(() => aManager.ConnectCloud(null));
                 File.Delete(sLocal);
+            }
+        }
+
+        [Fact]
+        public void RefusedCodeEndsSignInAndAnotherCodeSignsIn()
+        {
+            Assert.NotNull(TestHost.App);
+            Assert.NotNull(CloudHost.StandIn);
+            CloudDropbox2 aCloud = (CloudDropbox2)CloudFactory.Create("Dropbox2");
+            try
+            {
+                AsyncCompletedEventArgs aRefused = null;
+                aCloud.Authorized += (s, e) => aRefused = aRefused ?? e;
+                aCloud.DoAuth();
+                aCloud.BuildAuthorizationUrl();
+                Assert.True(aCloud.RequestToken("code-unknown"));
+                WaitFor(() => aRefused != null, "Authorized");
+                Assert.NotNull(aRefused.Error);
+                Assert.Equal(CloudState.Null, aCloud.State);
+
+                CloudServiceTests.SignIn(aCloud);
+            }
+            finally
+            {
+                aCloud.DeleteCredentials();
+                aCloud.Dispose();
             }
         }
 

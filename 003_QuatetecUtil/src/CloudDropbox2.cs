@@ -121,6 +121,7 @@ namespace Quatetec.Util
         {
             SetupWebClientAuthHeaders();
             m_aWebClient.Headers[HttpRequestHeader.ContentType] = "application/json";
+            m_aWebClient.Headers.Remove("Dropbox-API-Arg");
 
             string sUrl = m_sRootUrl + ((sCursor == null) ? "2/files/list_folder" : "2/files/list_folder/continue");
 
@@ -223,6 +224,7 @@ namespace Quatetec.Util
 
             SetupWebClientAuthHeaders();
             m_aWebClient.Headers[HttpRequestHeader.ContentType] = "application/json";
+            m_aWebClient.Headers.Remove("Dropbox-API-Arg");
 
             m_sCurrentAction = "DELETE_FILE";
             string sUrl = "https://api.dropboxapi.com/2/files/delete_v2";

@@ -415,9 +415,9 @@ namespace Quatetec.Util
             {
                 throw new InvalidOperationException();
             }
-            // This returns false while a token exchange or refresh is the current action, so a
+            // This returns false while a token exchange or refresh is still in flight, so a
             // second code cannot start a request that the busy WebClient would drop.
-            if(m_sCurrentAction == "CHECK_FOR_ACCESS_TOKEN")
+            if(m_sCurrentAction == "CHECK_FOR_ACCESS_TOKEN" && m_aWebClient.IsBusy)
             {
                 return false;
             }
@@ -939,6 +939,9 @@ namespace Quatetec.Util
             State = GetAuthState();
             switch (aCurrentState)
             {
+                case CloudState.Authorizing:
+                    _Auth_Finish(aAsyncArgs, false);
+                    break;
                 case CloudState.PushingFile:
                     OnPushFileCompleted(new CloudPushFileAsyncCompletedEventArgs(null, aAsyncArgs));
                     break;
@@ -1011,8 +1014,6 @@ namespace Quatetec.Util
                     var nStatusCode = GetContentFromErrorException(ref sContentInner, e.Error);
                     Console.WriteLine("Error on DownloadFile: [" + nStatusCode.ToString() + "] " + sContentInner + " | " + e.UserState?.ToString());
                     ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("Error on DownloadFile:  [" + nStatusCode.ToString() + "] " + sContentInner + " " + e.UserState?.ToString());
-                    // OnErrorComplete already resets the state, so the assignment below changes
-                    // nothing on this path.
                     OnErrorComplete(e);
                 }
                 else
@@ -1020,9 +1021,6 @@ namespace Quatetec.Util
                     Console.WriteLine("DownloadFile cancelled");
                     OnCancelledComplete(new AsyncCompletedEventArgs(e.Error, e.Cancelled, e.UserState));
                 }
-                // This runs after the completion handler, so it undoes any state a handler may
-                // have set when starting a new operation.
-                State = GetAuthState();
             }
             else
             {
