@@ -155,6 +155,112 @@ namespace Security.Tests
             }
         }
 
+        private static CloudPullFileAsyncCompletedEventArgs Pull(ICloudService aCloud, string sName, string sLocal)
+        {
+            return Wait<CloudPullFileAsyncCompletedEventArgs>(h => aCloud.PullFileCompleted += h, h => aCloud.PullFileCompleted -= h, () => aCloud.PullFile(sName, sLocal));
+        }
+
+        [Fact]
+        public void MagentaSignsInAgainAndPullsWithStoredAccountGaps()
+        {
+            Assert.NotNull(TestHost.App);
+            string sCloud = CloudHost.Folder("magenta");
+            string sLocalDir = Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(sLocalDir);
+            Directory.CreateDirectory(sCloud);
+            string sName = "CloudMagenta_gaps.spe";
+            byte[] vContent = Guid.NewGuid().ToByteArray();
+            File.WriteAllBytes(Path.Combine(sCloud, sName), vContent);
+            string sPulled = Path.Combine(sLocalDir, sName);
+            var vClouds = new List<OAuth2CloudService> { (OAuth2CloudService)CloudFactory.Create("Magenta") };
+            OAuth2CloudService aCloud = vClouds[0];
+            try
+            {
+                // Signing in again after the credentials were deleted fetches the account data anew.
+                SignIn(aCloud);
+                aCloud.DeleteCredentials();
+                SignIn(aCloud);
+
+                // A name with '#' stays whole in the cloud, for the push and the delete.
+                File.WriteAllBytes(sPulled, vContent);
+                string sHashName = "CloudMagenta #1.spe";
+                var aPushed = Wait<CloudPushFileAsyncCompletedEventArgs>(h => aCloud.PushFileCompleted += h, h => aCloud.PushFileCompleted -= h,
+                    () => aCloud.PushFile(sPulled, sHashName, DateTime.UtcNow));
+                Assert.Null(aPushed.Error);
+                Assert.Equal(vContent, File.ReadAllBytes(Path.Combine(sCloud, sHashName)));
+                var aDeleted = Wait<CloudDeleteFileAsyncCompletedEventArgs>(h => aCloud.DeleteFileCompleted += h, h => aCloud.DeleteFileCompleted -= h,
+                    () => aCloud.DeleteFile(sHashName));
+                Assert.Null(aDeleted.Error);
+                Assert.False(File.Exists(Path.Combine(sCloud, sHashName)));
+
+                // A pull that fails reports its error, and the local file stays as it was.
+                var aPulled = Pull(aCloud, "CloudMagenta_missing.spe", sPulled);
+                Assert.IsType<WebException>(aPulled.Error);
+                Assert.Equal(vContent, File.ReadAllBytes(sPulled));
+
+                // Stored account data with an empty account id: the pull fetches the id first, then goes on.
+                var aCrypt = (Quatetec.Crypto.CrySimpleCrypt)typeof(OAuth2CloudService).GetField("m_aCrypt", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(aCloud);
+                string sEMail = (string)typeof(CloudMagenta).GetField("m_sEMail", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(aCloud);
+                aCloud.m_aSettings.SetValue("Magenta_AccessAuth", aCrypt.Encrypt("&" + sEMail));
+                vClouds.Add((OAuth2CloudService)CloudFactory.Create("Magenta"));
+                File.Delete(sPulled);
+                aPulled = Pull(vClouds[1], sName, sPulled);
+                Assert.Null(aPulled.Error);
+                Assert.Equal(vContent, File.ReadAllBytes(sPulled));
+
+                // The same, but the service no longer takes the access token: the pull reports that error.
+                aCloud.m_aSettings.SetValue("Magenta_AccessAuth", aCrypt.Encrypt("&" + sEMail));
+                vClouds.Add((OAuth2CloudService)CloudFactory.Create("Magenta"));
+                CloudStandIn.StandIn.ExpireAccessTokens();
+                aPulled = Pull(vClouds[2], sName, sPulled);
+                Assert.NotNull(aPulled.Error);
+                Assert.Equal(sName, aPulled.FileName);
+            }
+            finally
+            {
+                foreach (OAuth2CloudService aEach in vClouds)
+                {
+                    aEach.DeleteCredentials();
+                    aEach.Dispose();
+                }
+                Directory.Delete(sLocalDir, true);
+                Directory.Delete(sCloud, true);
+            }
+        }
+
+        [Fact]
+        public void MagentaListingWithoutAppFolderLeavesListenersNextOperationItsRequest()
+        {
+            Assert.NotNull(TestHost.App);
+            string sCloud = CloudHost.Folder("magenta");
+            if (Directory.Exists(sCloud))
+                Directory.Delete(sCloud, true);
+            // A large file: the push is still under way when the listing goes on to create the folder.
+            string sLocal = Path.Combine(Path.GetTempPath(), "CloudMagenta_next_" + Guid.NewGuid().ToString("N") + ".spe");
+            File.WriteAllBytes(sLocal, new byte[16 << 20]);
+            var aCloud = (OAuth2CloudService)CloudFactory.Create("Magenta");
+            EventHandler<CloudFindAllFilesAsyncCompletedEventArgs> fnNext = (s, e) => aCloud.PushFile(sLocal, Path.GetFileName(sLocal), DateTime.UtcNow);
+            try
+            {
+                SignIn(aCloud);
+                // The listing answers 404 (the folder is then created), and its listener pushes a file at once:
+                // the push gets the service's own answer (stored, or 409 while the folder is still missing).
+                aCloud.FindAllFilesCompleted += fnNext;
+                var aPushed = Wait<CloudPushFileAsyncCompletedEventArgs>(h => aCloud.PushFileCompleted += h, h => aCloud.PushFileCompleted -= h, aCloud.FindAllFiles);
+                Assert.True(aPushed.Error == null || aPushed.Error is WebException, aPushed.Error?.ToString());
+                WaitFor(() => Directory.Exists(sCloud));
+            }
+            finally
+            {
+                aCloud.FindAllFilesCompleted -= fnNext;
+                aCloud.DeleteCredentials();
+                aCloud.Dispose();
+                File.Delete(sLocal);
+                if (Directory.Exists(sCloud))
+                    Directory.Delete(sCloud, true);
+            }
+        }
+
         /// <summary>Runs a wallet manager call on the UI thread, as the app makes it.</summary>
         private static T OnUi<T>(Func<T> fnCall)
         {

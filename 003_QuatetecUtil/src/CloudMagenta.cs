@@ -14,7 +14,8 @@ namespace Quatetec.Util
     /// Cloud storage client for MagentaCLOUD. It signs in with OAuth2/OpenID, then stores files
     /// over WebDAV under files/&lt;ANID&gt;/&lt;app folder&gt;. The WebDAV calls use Basic-style
     /// credentials built from the e-mail address and an app password, not the bearer token. Only
-    /// one HttpWebRequest is in flight at a time, held in m_aHttpRequest.
+    /// one HttpWebRequest is in flight at a time, held in m_aHttpRequest (a folder creation that
+    /// the next operation overtakes runs beside it).
     /// </summary>
     public class CloudMagenta : OAuth2CloudService
     {
@@ -395,6 +396,10 @@ namespace Quatetec.Util
                     {
                         fNotFound = true;
                     }
+                    if (aHttpResponse != null)
+                    {
+                        aHttpResponse.Close();
+                    }
                 }
 
                 AsyncCompletedEventArgs aArgs = new AsyncCompletedEventArgs(ex, m_fCancelled && true, null);
@@ -402,8 +407,8 @@ namespace Quatetec.Util
             }
 
             // The request is cleared and the state is set back to Authorized before listeners run.
-            // That way a handler can start a new operation, and the MKCOL that follows finds
-            // m_aHttpRequest free.
+            // That way a handler can start a new operation, and the MKCOL that follows leaves
+            // m_aHttpRequest to it.
             _FinishHttpRequest();
 
             this.OnFindAllFilesCompleted(aAsyncArgs);
@@ -452,8 +457,14 @@ namespace Quatetec.Util
         private void _CreateAppFolder()
         {
             string sUrl = m_aUrls["res.folder"] + m_sANID + m_sAppFolderName;
-            m_aHttpRequest = _BeginHttpRequest(sUrl, "MKCOL");
-            m_aHttpRequest.BeginGetResponse(_CreateAppFolderCallback, null);
+            HttpWebRequest aHttpRequest = _BeginHttpRequest(sUrl, "MKCOL");
+            // A listener of the listing may have started the next operation already. The folder
+            // request then keeps to itself and leaves m_aHttpRequest to that operation.
+            if (m_aHttpRequest == null)
+            {
+                m_aHttpRequest = aHttpRequest;
+            }
+            aHttpRequest.BeginGetResponse(_CreateAppFolderCallback, aHttpRequest);
         }
         /// <summary>
         /// MKCOL usually returns an empty body, so the XML load throws and is caught. Success and
@@ -462,10 +473,11 @@ namespace Quatetec.Util
         private void _CreateAppFolderCallback(IAsyncResult asyncResult)
         {
             XmlDocument aDocument = new XmlDocument();
+            HttpWebRequest aHttpRequest = (HttpWebRequest)asyncResult.AsyncState;
 
             try
             {
-                using (Stream aFileList = ((HttpWebResponse)m_aHttpRequest.EndGetResponse(asyncResult)).GetResponseStream())
+                using (Stream aFileList = ((HttpWebResponse)aHttpRequest.EndGetResponse(asyncResult)).GetResponseStream())
                 {
                     aDocument.Load(aFileList);
                     XmlElement aRoot = aDocument.DocumentElement;
@@ -475,7 +487,10 @@ namespace Quatetec.Util
             {
             }
 
-            _FinishHttpRequest();
+            if (m_aHttpRequest == aHttpRequest)
+            {
+                _FinishHttpRequest();
+            }
         }
         #endregion
 
@@ -528,9 +543,9 @@ namespace Quatetec.Util
         #region _PushFile_PushFile
         private void _PushFile_PushFile()
         {
-            // The file name is appended without escaping. Characters such as spaces or '#' in
-            // m_sFileNameToPush go into the URL as they are.
-            string sUrl = m_aUrls["res.file"] + m_sANID + m_sAppFolderName + "/" + m_sFileNameToPush;
+            // The file name is escaped, so characters such as spaces or '#' in m_sFileNameToPush
+            // stay part of the name.
+            string sUrl = m_aUrls["res.file"] + m_sANID + m_sAppFolderName + "/" + Uri.EscapeDataString(m_sFileNameToPush);
             m_aHttpRequest = _BeginHttpRequest(sUrl, "PUT");
             // The local path travels as the async state, so the callback reads it back rather than
             // reading the field.
@@ -577,6 +592,7 @@ namespace Quatetec.Util
                 // The upload time comes from the server's Date header. If the header is missing,
                 // it is DateTime.MinValue.
                 DateTime.TryParse(aHttpResponse.Headers["Date"], out dtModified);
+                aHttpResponse.Close();
 
                 CloudFile aNewFile = new CloudFile()
                 {
@@ -607,7 +623,7 @@ namespace Quatetec.Util
         #region _PullFile_PullFile
         public void _PullFile_PullFile()
         {
-            string sUrl = m_aUrls["res.file"] + m_sANID + m_sAppFolderName + "/" + m_sFileNameToPull;
+            string sUrl = m_aUrls["res.file"] + m_sANID + m_sAppFolderName + "/" + Uri.EscapeDataString(m_sFileNameToPull);
             m_aHttpRequest = _BeginHttpRequest(sUrl, "GET");
             // The local target path is passed as state. The remote name comes from
             // m_sFileNameToPull.
@@ -662,8 +678,8 @@ namespace Quatetec.Util
             }
             catch (Exception ex)
             {
-                // On failure the exception text is passed where a path goes on success.
-                aAsyncArgs = new CloudPullFileAsyncCompletedEventArgs(ex.ToString());
+                AsyncCompletedEventArgs aArgs = new AsyncCompletedEventArgs(ex, m_fCancelled && true, null);
+                aAsyncArgs = new CloudPullFileAsyncCompletedEventArgs((string)aResult.AsyncState, aArgs);
             }
 
             _FinishHttpRequest();
@@ -704,7 +720,7 @@ namespace Quatetec.Util
         #region _DeleteFile_DeleteFile
         private void _DeleteFile_DeleteFile()
         {
-            string sUrl = m_aUrls["res.file"] + m_sANID + m_sAppFolderName + "/" + m_sFileNameToDelete;
+            string sUrl = m_aUrls["res.file"] + m_sANID + m_sAppFolderName + "/" + Uri.EscapeDataString(m_sFileNameToDelete);
             m_aHttpRequest = _BeginHttpRequest(sUrl, "DELETE");
             m_aHttpRequest.BeginGetResponse(_DeleteFileCallback, m_sFileNameToDelete);
         }
@@ -718,6 +734,7 @@ namespace Quatetec.Util
                 // On success the args carry the remote name. On failure the exception text goes in
                 // the same position.
                 int nFileSize = (int)aHttpResponse.ContentLength;
+                aHttpResponse.Close();
 
                 aAsyncArgs = new CloudDeleteFileAsyncCompletedEventArgs(m_sFileNameToDelete, new AsyncCompletedEventArgs(null, false, State));
             }
@@ -768,6 +785,11 @@ namespace Quatetec.Util
             m_aSettings.DeleteValue("Magenta_ANID");
             m_aSettings.DeleteValue("Magenta_EMailAddress");
             m_aSettings.DeleteValue("Magenta_AppPassword");
+            m_sANID = null;
+            m_sEMail = null;
+            m_sAppPassword = null;
+            m_sInitialRefreshToken = "";
+            m_aCredential = null;
         }
         #endregion
 
@@ -873,6 +895,12 @@ namespace Quatetec.Util
                         m_aWebClient.Headers[HttpRequestHeader.Authorization] = "Bearer " + m_sAccessToken;
 
                         this._DownloadString(new System.Uri(m_aUrls["res.getapppassword"]), "MAGENTACLOUD_GETAPPPASSWORD");
+                    }
+                    else if (m_nState != CloudState.Authorizing)
+                    {
+                        // The app password is known already, so the pending operation goes on.
+                        _StoreTokens();
+                        _Prepare_Finish();
                     }
                 }
                 else if (sAction == "MAGENTACLOUD_GETAPPPASSWORD")
@@ -1033,10 +1061,7 @@ namespace Quatetec.Util
                     }
                 case CloudState.PullingFile:
                     {
-                        // For PullingFile the plain args are cast to
-                        // CloudPullFileAsyncCompletedEventArgs. That cast yields null unless the
-                        // caller passed that subtype.
-                        aEventArgs = aAsyncArgs;
+                        aEventArgs = new CloudPullFileAsyncCompletedEventArgs(m_sFileToPull, aAsyncArgs);
                         break;
                     }
                 case CloudState.PushingFile:
@@ -1163,14 +1188,15 @@ namespace Quatetec.Util
                 m_dtAccessTokenExpires = dtAccessTokenExpires;
                 m_sRefreshToken = sRefreshToken;
 
-                // The user info call runs only when ANID or e-mail is unknown. Otherwise nothing
-                // is started here, although true is returned.
-                if (m_sANID == null || m_sEMail == null)
+                // The user info call runs only when ANID (null or empty) or e-mail is unknown. Its
+                // reply goes on from there, so false is returned. Otherwise nothing is started here.
+                if (m_sANID == null || m_sANID.Length == 0 || m_sEMail == null)
                 {
                     m_aWebClient.Headers[HttpRequestHeader.Accept] = "application/json";
 
                 m_aWebClient.Headers[HttpRequestHeader.Authorization] = "Bearer " + m_sAccessToken;
                 this._DownloadString(new System.Uri(m_aUrls["res.userinfo"]), "MAGENTACLOUD_USERINFO");
+                    return false;
                 }
 
                 return true;
@@ -1207,9 +1233,10 @@ namespace Quatetec.Util
                             byte[] vResult = e.Result;
                             string sResult = vResult.ToString();
                         }
-                        catch (WebException ex)
+                        catch (System.Reflection.TargetInvocationException ex)
                         {
-                            WebResponse aResponse = ex.Response;
+                            WebException aWebException = ex.InnerException as WebException;
+                            WebResponse aResponse = (aWebException != null) ? aWebException.Response : null;
                             if (aResponse != null)
                             {
                                 Stream aStream = aResponse.GetResponseStream();
@@ -1273,9 +1300,16 @@ namespace Quatetec.Util
             string sLocalFile = aArgs[1];
 
             // File.Move fails if the target exists, so the old file is deleted first. File.Delete
-            // raises no error when the file is missing.
-            File.Delete(sLocalFile);
-            File.Move(sTempFile, sLocalFile);
+            // raises no error when the file is missing. A failed download removes only the temp file.
+            if (e.Cancelled || e.Error != null)
+            {
+                File.Delete(sTempFile);
+            }
+            else
+            {
+                File.Delete(sLocalFile);
+                File.Move(sTempFile, sLocalFile);
+            }
 
             State = GetAuthState();
             OnPullFileCompleted(new CloudPullFileAsyncCompletedEventArgs(m_sFileToPull, e));
