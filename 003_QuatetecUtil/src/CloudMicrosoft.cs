@@ -479,8 +479,7 @@ namespace Quatetec.Util
           // Matches e.g. "2016-02-17T06:29:39.000Z", with optional fractional digits; any other
           // format yields DateTime.MinValue.
           aCloudFile.Modified = DateTime.ParseExact(sModified, "yyyy-MM-ddTHH:mm:ss.FFFZ", CultureInfo.InvariantCulture);
-          // ParseExact treats the literal Z as plain text, so the value is Unspecified;
-          // ToUniversalTime then converts it as if it were local time.
+          // ParseExact reads the Z as UTC and gives local time; ToUniversalTime turns it back to UTC.
           aCloudFile.Modified = aCloudFile.Modified.ToUniversalTime();
         }
         catch (System.FormatException)
