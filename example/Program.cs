@@ -24,12 +24,12 @@ namespace Example
             }
 
             string sRoot = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(sRoot, "001_Quatetec")))
+            while (!File.Exists(Path.Combine(sRoot, "Security.csproj")))
                 sRoot = Path.GetDirectoryName(sRoot);
 
             Android.Host.DocumentsFolder = Path.GetFullPath(args[0]);
-            Android.Host.AssetsFolder = Path.Combine(sRoot, "001_Quatetec", "Assets");
-            Android.Host.StringsXml = Path.Combine(sRoot, "001_Quatetec", "Resources", "values", "Strings.xml");
+            Android.Host.AssetsFolder = Path.Combine(sRoot, "Assets");
+            Android.Host.StringsXml = Path.Combine(sRoot, "Resources", "values", "Strings.xml");
 
             Android.Host.Launch<StartActivity>();
             Android.Host.WaitUntilIdle();

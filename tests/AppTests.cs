@@ -18,7 +18,7 @@ namespace Security.Tests
         // An app object that reads its manifest from Xml and has DataPath as its data folder.
         private class ManifestApp : Quatetec.AppBase.AppBase
         {
-            public string Xml = File.ReadAllText(Path.Combine(TestHost.RepoRoot, "001_Quatetec", "Assets", "Manifest.xml"));
+            public string Xml = File.ReadAllText(Path.Combine(TestHost.RepoRoot, "Assets", "Manifest.xml"));
             public string DataPath;
             public override Stream OpenAsset(string sAssetName) { return new MemoryStream(Encoding.UTF8.GetBytes(Xml)); }
             public override AppSettings CreateSettings(string sPublisher, string sBaseName, string sFileName) { return null; }

@@ -24,7 +24,7 @@ namespace Security.Tests
             get
             {
                 string sDir = AppContext.BaseDirectory;
-                while (!Directory.Exists(Path.Combine(sDir, "001_Quatetec")))
+                while (!File.Exists(Path.Combine(sDir, "Security.csproj")))
                     sDir = Path.GetDirectoryName(sDir);
                 return sDir;
             }
@@ -51,8 +51,8 @@ namespace Security.Tests
                     if (g_aApp == null)
                     {
                         string sRoot = RepoRoot;
-                        Android.Host.AssetsFolder = Path.Combine(sRoot, "001_Quatetec", "Assets");
-                        Android.Host.StringsXml = Path.Combine(sRoot, "001_Quatetec", "Resources", "values", "Strings.xml");
+                        Android.Host.AssetsFolder = Path.Combine(sRoot, "Assets");
+                        Android.Host.StringsXml = Path.Combine(sRoot, "Resources", "values", "Strings.xml");
                         string sDocuments = Path.Combine(Path.GetTempPath(), "SecurityTests-" + Guid.NewGuid().ToString("N"));
                         Android.Host.DocumentsFolder = sDocuments;
                         AppDomain.CurrentDomain.ProcessExit += delegate { try { Directory.Delete(sDocuments, true); } catch { } };
