@@ -107,8 +107,8 @@ namespace Quatetec
                 // The value is round-tripped through its JSON string form so that the stored time
                 // has the same precision as one read back by Load; otherwise a reloaded time could
                 // differ from the in-memory one.
-                string s1 = JsonParser.DateTimeToString(value, true);
-                DateTime dtModified = JsonParser.StringToDateTime(s1);
+                string sModified = JsonParser.DateTimeToString(value, true);
+                DateTime dtModified = JsonParser.StringToDateTime(sModified);
                 FileModifiedTimeInfo aInfo;
                 bool fDirty = false;
                 {
@@ -191,7 +191,6 @@ namespace Quatetec
             List<FileModifiedTimeInfo> vInfos = new List<FileModifiedTimeInfo>();
             foreach (KeyValuePair<string, FileModifiedTimeInfo> aPair in m_vModifiedTimes)
             {
-                string sKey = aPair.Key;
                 FileModifiedTimeInfo aInfo = aPair.Value;
                 if (File.Exists(aInfo.FilePath))
                 {
@@ -483,8 +482,7 @@ namespace Quatetec
                 return false;
             }
             string sFileName = Path.GetFileName(sFilePath);
-            bool fResult2 = KeychainContainerFile.GetTimestampFromFilename(sFileName, aInfo.WalletName).HasValue;
-            return fResult2;
+            return KeychainContainerFile.GetTimestampFromFilename(sFileName, aInfo.WalletName).HasValue;
         }
 
         private static long? GetLatestTimestamp(KeychainInfo aInfo, List<string> list)
@@ -610,7 +608,6 @@ namespace Quatetec
                     // this is a known entry file
                     string sEntryFileName = aObj["filename"].ValueAsString;
                     int nEntrySize = (int)aObj["size"].ValueAsNumber;
-                    string sEntryModified = aObj["modified"].ValueAsString;
                     DateTime dtModified = aObj["modified"].ValueAsDateTime;
                     // Names with separators or relative parts are skipped so that no file can be
                     // written outside the keychain folder; the offset still advances to stay
@@ -680,7 +677,6 @@ namespace Quatetec
         public bool CreateFile()
         {
             AppBase.AppBase.Singleton.Logging.Log("Create Init-File for: " + m_aInfo.FilePath);
-            KeychainInfo aInfo = m_aInfo;
             AppBase.AppBase.Singleton.Logging.Log("Container: CreateFile");
             m_vEntries = new Dictionary<string, KeychainContainerFileEntry>();
             string sOut = @"{}";
@@ -699,10 +695,9 @@ namespace Quatetec
                 string sFileName = Path.GetFileName(sTheFilePath);
                 long nSize = new FileInfo(sTheFilePath).Length;
                 DateTime time = m_aModifiedTimes[sTheFilePath];
-                string sTime = time.ToString(@"yyyy-MM-ddTHH:mm:ss.fffZ");
                 JsonValue entry = new JsonValue(JsonType.JSON_OBJECT);
                 entry["filename"] = new JsonValue(JsonType.JSON_STRING, sFileName);
-                entry["size"] = new JsonValue(JsonType.JSON_NUMBER, (double)nSize);
+                entry["size"] = new JsonValue(JsonType.JSON_NUMBER, nSize);
                 entry["modified"] = new JsonValue(m_aModifiedTimes[sTheFilePath]);
                 vArr[nIndex] = entry;
                 m_vEntries[sFileName] = new KeychainContainerFileEntry(sFileName, (int)nSize, time);

@@ -20,7 +20,6 @@ namespace Quatetec
 			m_aKeychain = new KeychainEx();
 			m_aKeychain.Create();
 			m_aKeychain.FullPath = sFilePath;
-			var aa = m_aKeychain.FullPath;
 		}
 
 		public override SubFileResult Create(string sPassword)
@@ -30,10 +29,10 @@ namespace Quatetec
 			return eResult;
 		}
 
-		public override int CompareTo(Object obj)
+		public override int CompareTo(Object aObject)
 		{
-			string test = obj is KeychainInfo ? (obj as KeychainInfo).FilePath : obj.ToString();
-			return m_sFilePath.CompareTo(test);
+			string sOtherFilePath = aObject is KeychainInfo ? (aObject as KeychainInfo).FilePath : aObject.ToString();
+			return m_sFilePath.CompareTo(sOtherFilePath);
 		}
 
 		public override string FileName
@@ -179,7 +178,6 @@ namespace Quatetec
 				if (!m_aKeychain.IsKeychainEntryfile(file))
 					continue;
 
-				var entryId = file.Substring(file.LastIndexOf('_') + 1, file.LastIndexOf('.') - (file.LastIndexOf('_') + 1));
 				var guid = WalletManager.GetEntryGuidFromFilename(Path.GetFileName(file), WalletName);
 				if (m_aKeychain.DeletedEntries.Contains(guid))
 				{

@@ -45,7 +45,7 @@ namespace Quatetec
             int nIndex = 0;
             foreach (GenericEntry e in list)
             {
-                WalletObject aObject = new KeychainWalletObject(this as WalletFolder, (Wallet as KeychainWallet), e);
+                WalletObject aObject = new KeychainWalletObject(this, (Wallet as KeychainWallet), e);
                 objectList[nIndex] = aObject;
                 nIndex++;
             }
@@ -107,13 +107,10 @@ namespace Quatetec
             GenericEntry.EntryType type = (GenericEntry.EntryType)(this.OID-10);
             List<GenericEntry> list = m_aKeychain.GetEntriesByType(type);
 
-            WalletObject[] objectList = new WalletObject[list.Count];
-            int nIndex = 0;
             foreach (GenericEntry e in list)
             {
                 WalletObject aObject = new KeychainWalletRecordObject(this, e);
                 Objects.InternalInsertObject(aObject);
-                nIndex++;
             }
 
             return true;
@@ -127,11 +124,11 @@ namespace Quatetec
         {
             if ((m_sTableGUID != null) && (m_sTableGUID != ""))
             {
-                foreach(object o in this.Objects)
+                foreach(object aObject in this.Objects)
 				{
-					var obj = o as KeychainWalletRecordObject;
-					if (obj.Dirty)
-						obj.Save();
+					var aRecordObject = aObject as KeychainWalletRecordObject;
+					if (aRecordObject.Dirty)
+						aRecordObject.Save();
                 }
             }
         }
@@ -205,7 +202,6 @@ namespace Quatetec
         public KeychainWalletRecordObject(KeychainWalletRecordFolder aFolder, GenericEntry entry) : base(aFolder)
         {
             m_entry = entry;
-            var a1 = gfoidl.HashFunktionen.CRC32.CRC32OfString(m_entry.GetGuid());
             m_nOID = gfoidl.HashFunktionen.CRC32.GetHash(m_entry.GetGuid());
         }
 
@@ -411,7 +407,6 @@ namespace Quatetec
         public KeychainWalletObject(WalletFolder aFolder, KeychainWallet wallet, GenericEntry entry)
         {
             m_entry = entry;
-            var a1 = gfoidl.HashFunktionen.CRC32.CRC32OfString(m_entry.GetGuid());
             m_nOID = gfoidl.HashFunktionen.CRC32.GetHash(m_entry.GetGuid());
             m_aFolder = aFolder;
             m_nObjectType = WalletObjectType.Record;
@@ -573,7 +568,7 @@ namespace Quatetec
             rec[1] = "-1";
             rec[2] = aKeychain.Name;
             rec[3] = "Wallet.ico";
-            rec[4] = 2.ToString();
+            rec[4] = ((int)WalletObjectType.Folder).ToString();
             rec[5] = "";
             rec[6] = "";
 
@@ -601,7 +596,7 @@ namespace Quatetec
 					rec[1] = 0.ToString();
 					rec[2] = TxtImpl.Get("SchemaFoldername__" + schema.RawName, null);
 					rec[3] = schema.TableIconName;
-					rec[4] = 3.ToString();
+					rec[4] = ((int)WalletObjectType.Table).ToString();
 					rec[5] = schema.SchemaGUID;
 					rec[6] = "00000000-0000-0000-0000-000000000000";
 					aFolder = WalletFolderFactory.CreateFolder(m_aWallet, rec);

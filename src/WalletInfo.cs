@@ -215,7 +215,7 @@ namespace Quatetec
             string sMarkerFilename = GetDeletedMarkerFilename(sFileName);
             // The deletion time comes from a network time request in UTC, not the device clock.
             string sUTCNow = NTPServerRequest.Get().ToString("yyyy-MM-ddTHH:mm:ssZ");
-            string sMarkerFileFullPath = Path.Combine(((Quatetec.AppBase.AppBase)Quatetec.AppBase.AppBase.Singleton).MyDocumentsPath, sMarkerFilename);
+            string sMarkerFileFullPath = Path.Combine(Quatetec.AppBase.AppBase.Singleton.MyDocumentsPath, sMarkerFilename);
 
             // An existing marker is never overwritten, so the first recorded deletion time is
             // kept.
@@ -246,7 +246,7 @@ namespace Quatetec
                 m_sFilePath,
                 512,
                 sPassword,
-                0,
+                SubFileSecurityFlags.None,
                 MainBase.WALLETTYPEGUID,
                 0,
                 SubFileCipher.AESwithHamacSHA256);
@@ -300,7 +300,7 @@ namespace Quatetec
 
             // Security flags and file GUID are cleared even when no container was open, so a
             // closed wallet never keeps stale values.
-            m_nSecFlags = 0;
+            m_nSecFlags = SubFileSecurityFlags.None;
             m_tFileGuid = Guid.Empty;
         }
 
@@ -312,7 +312,7 @@ namespace Quatetec
         {
             if (m_aSubFile != null)
             {
-                SubFileResult nResult = m_aSubFile.ChangePassword(sNewPassword, 0, 0);
+                SubFileResult nResult = m_aSubFile.ChangePassword(sNewPassword, SubFileSecurityFlags.None, 0);
                 // Security flags are refreshed even when the password change fails, so they always
                 // reflect the container's current state.
                 m_nSecFlags = m_aSubFile.SecurityFlags;

@@ -59,10 +59,10 @@ namespace Quatetec
 
 			m_fnInvoker 		= fnInvoker;
 			m_vWalletList		= new List<WalletInfo>();
-			m_sWalletListFilePath = Path.Combine( ((AppBase.AppBase)AppBase.AppBase.Singleton).AppDataPath, "WalletManager.json" );
+			m_sWalletListFilePath = Path.Combine( AppBase.AppBase.Singleton.AppDataPath, "WalletManager.json" );
 
 			ICloudService aUsedCloudService = null;
-			string sCloudServiceName = ((AppBase.AppBase)AppBase.AppBase.Singleton).Settings.GetValue( "WalletManager_CloudService" );
+			string sCloudServiceName = AppBase.AppBase.Singleton.Settings.GetValue( "WalletManager_CloudService" );
 			if ( sCloudServiceName != null && sCloudServiceName != "NONE" ) {
 				aUsedCloudService = CloudFactory.Create( sCloudServiceName );
 			}
@@ -102,14 +102,14 @@ namespace Quatetec
 				if ( aWalletInfo as KeychainInfo != null ) {
 					return;
 				}
-				string sNewFilePath = Path.Combine( ((AppBase.AppBase)AppBase.AppBase.Singleton).MyDocumentsPath, sNewFileName );
+				string sNewFilePath = Path.Combine( AppBase.AppBase.Singleton.MyDocumentsPath, sNewFileName );
 				File.Move( aWalletInfo.FilePath, sNewFilePath );
 				aWalletInfo.FilePath		= sNewFilePath;
 				aWalletInfo.ModifiedTime	= DateTime.MinValue;
 				RefreshWalletList( false );
 			}
 			catch( Exception e ) {
-				((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception( e, "Rename wallet", true );
+				AppBase.AppBase.Singleton.Logging.Exception( e, "Rename wallet", true );
 			}
 		}
 		public bool CanDeleteWalletFromCloud(WalletInfo aWalletInfo ) {
@@ -162,11 +162,11 @@ namespace Quatetec
 				RefreshWalletList( false );
 			}
 			catch( Exception e ) {
-				((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception( e, "Delete Wallet/Keychain", true );
+				AppBase.AppBase.Singleton.Logging.Exception( e, "Delete Wallet/Keychain", true );
 			}
 		}
 		public WalletInfo CreateWallet(string sFileName, string sPassword, bool bIsKeychain = false) {
-			string sFilePath = Path.Combine( ((AppBase.AppBase)AppBase.AppBase.Singleton).MyDocumentsPath, sFileName );
+			string sFilePath = Path.Combine( AppBase.AppBase.Singleton.MyDocumentsPath, sFileName );
 			WalletInfo aWalletInfo;
 			if(bIsKeychain) {
 				aWalletInfo = new KeychainInfo( this, sFilePath, Util.NTPServerRequest.Get() );
@@ -325,12 +325,12 @@ namespace Quatetec
 		}
 
 		public void MergeKeychainFiles( KeychainInfo aInfo = null, List<string> vDeletedEntries = null ) {
-			((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Log( "Merge: Start" );
+			AppBase.AppBase.Singleton.Logging.Log( "Merge: Start" );
 			if ( m_aCloud != null ) {
-				((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Log( "CloudState " + m_aCloud.State.ToString() );
+				AppBase.AppBase.Singleton.Logging.Log( "CloudState " + m_aCloud.State.ToString() );
 			}
 			if ( !CloudAvailable || !CloudAuthorized || m_vCloudFiles == null ) {
-				((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Log( "Merge: Skip CloudAvailable " + CloudAvailable.ToString() + " CloudAuthorized " + CloudAuthorized.ToString() + " m_vCloudFiles " + (m_vCloudFiles == null ? "null" : m_vCloudFiles.Count.ToString()) );
+				AppBase.AppBase.Singleton.Logging.Log( "Merge: Skip CloudAvailable " + CloudAvailable.ToString() + " CloudAuthorized " + CloudAuthorized.ToString() + " m_vCloudFiles " + (m_vCloudFiles == null ? "null" : m_vCloudFiles.Count.ToString()) );
 				return;
 			}
 
@@ -359,15 +359,15 @@ namespace Quatetec
 			}
 			aInfo.CleanupLocalDeletedEntries();
 			if ( vDeletedEntries == null ) { vDeletedEntries = new List<string>(); }
-			((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Log( "Merge: DeletedEntries count: " + ( vDeletedEntries == null ? "null" : vDeletedEntries.Count.ToString() ) );
+			AppBase.AppBase.Singleton.Logging.Log( "Merge: DeletedEntries count: " + ( vDeletedEntries == null ? "null" : vDeletedEntries.Count.ToString() ) );
 
 			// Repair missing dates:
 			RepairMissingModifiedTimes( aInfo.GetLocalFiles( true, true, false, false ) );
 
 			long? nModifiedLocal = KeychainContainerFile.GetLatestLocalTimestamp( aInfo );
 			long? nModifiedCloud = KeychainContainerFile.GetLatestCloudTimeStamp( aInfo, m_vCloudFiles );
-			((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Log( "Merge: Latest Local  " + nModifiedLocal.ToString() );
-			((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Log( "Merge: Latest Cloud  " + nModifiedCloud.ToString() );
+			AppBase.AppBase.Singleton.Logging.Log( "Merge: Latest Local  " + nModifiedLocal.ToString() );
+			AppBase.AppBase.Singleton.Logging.Log( "Merge: Latest Cloud  " + nModifiedCloud.ToString() );
 
 			if( nModifiedLocal.HasValue) {
 				// When the cloud container is newer, only the container is queued and the merge
@@ -413,25 +413,25 @@ namespace Quatetec
 					this.m_vFilesToDelete.Add(aCloudFile.FileName);
 				}
 				else {
-					string sCloudFileFile = Path.Combine(sDirectoryName, aCloudFile.FileName);
-					DateTime dtLocal = m_aModifiedTimes[sCloudFileFile];
+					string sLocalFilePath = Path.Combine(sDirectoryName, aCloudFile.FileName);
+					DateTime dtLocal = m_aModifiedTimes[sLocalFilePath];
 					double nDiffCloudLocalTimeSeconds = Math.Abs((aCloudFile.Modified - dtLocal).TotalSeconds);
 					// Drift of up to 17 seconds between the cloud and local stamps counts as
 					// equal, so clock skew or a re-stamped upload does not cause a transfer. A
 					// newer local file still counts when it was a quick save, even inside that
 					// window. Example: local 10:00:10, cloud 10:00:00 gives a 10 second gap, which
 					// is pushed only if the quick-save flag is set.
-					if ( nDiffCloudLocalTimeSeconds > 17 || dtLocal > aCloudFile.Modified && m_aModifiedTimes.WasLocalQuickSave(sCloudFileFile)) {
+					if ( nDiffCloudLocalTimeSeconds > 17 || dtLocal > aCloudFile.Modified && m_aModifiedTimes.WasLocalQuickSave(sLocalFilePath)) {
 						if ( dtLocal > aCloudFile.Modified ) {
 							// A local entry is pushed only if it is newer than its copy inside the
 							// container, so entries already bundled are not uploaded a second
 							// time.
-							if (m_containerfile.IsNewerThanContainerEntryVersion(sCloudFileFile)) {
-								this.m_vFilesToPush.Add(sCloudFileFile);
+							if (m_containerfile.IsNewerThanContainerEntryVersion(sLocalFilePath)) {
+								this.m_vFilesToPush.Add(sLocalFilePath);
 							}
 						}
 						else if ( dtLocal < aCloudFile.Modified ) {
-							this.m_vFilesToPull.Add(sCloudFileFile);
+							this.m_vFilesToPull.Add(sLocalFilePath);
 						}
 					}
 				}
@@ -482,11 +482,10 @@ namespace Quatetec
 			// handler runs.
 			if (m_vFilesToPull.Count > 0){
 				string sLocalFilename = m_vFilesToPull[0];
-				var sCloudFileName = Path.GetFileName(sLocalFilename);
 				m_aCloud.PullFile( Path.GetFileName( sLocalFilename ), sLocalFilename );
 			}
 			else if ( m_vFilesToPush.Count > 0 ) {
-				((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Log( "CloudStartMergeKeychainEntries " + m_aCloud.State.ToString() );
+				AppBase.AppBase.Singleton.Logging.Log( "CloudStartMergeKeychainEntries " + m_aCloud.State.ToString() );
 				string sLocalFilename = m_vFilesToPush[0];
 				m_aCloud.PushFile( sLocalFilename, Path.GetFileName( sLocalFilename ), this.m_aModifiedTimes[ sLocalFilename ] );
 			}
@@ -519,23 +518,23 @@ namespace Quatetec
 						// Another thread is already in:
 						fRepeat = true;
 						Thread.Sleep( 500 );
-						((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message( "*** Already in RefreshWalletList!" );
+						AppBase.AppBase.Singleton.Logging.Message( "*** Already in RefreshWalletList!" );
 					}
 					else {
 						// Normal case, we are the only ones
 						m_bRefreshingList = true;
-						((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Info( "*** RefreshWalletList locked." );
+						AppBase.AppBase.Singleton.Logging.Info( "*** RefreshWalletList locked." );
 						fRepeat = false;
 					}
 				}
 			}
 			while( fRepeat );
-			((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message( "*** Clear and RefreshWalletList!" );
+			AppBase.AppBase.Singleton.Logging.Message( "*** Clear and RefreshWalletList!" );
 			// The list is rebuilt from scratch. It is cleared before the try block, so if an
 			// exception is swallowed below, the list can stay empty or partial.
 			m_vWalletList.Clear();
 			try {
-				string sMyDocs = ((AppBase.AppBase)AppBase.AppBase.Singleton).MyDocumentsPath;
+				string sMyDocs = AppBase.AppBase.Singleton.MyDocumentsPath;
 				if ( m_aModifiedTimes == null ) {
 					m_aModifiedTimes = new FileModifiedTimes();
 				}
@@ -565,16 +564,16 @@ namespace Quatetec
 					string sFilePath = "";
 					// This is always true, because the path was just set to "".
 					if ( sFilePath == "" ) {
-						foreach( string sFilePath2 in vFilenames ) {
-							string sFilename2 = Path.GetFileName( sFilePath2 );
-							if( sFilename2 == sFilename) {
-								sFilePath = sFilePath2;
+						foreach( string sLocalFilePath in vFilenames ) {
+							string sLocalFilename = Path.GetFileName( sLocalFilePath );
+							if( sLocalFilename == sFilename) {
+								sFilePath = sLocalFilePath;
 								break;
 							}
 						}
 					}
 					if ( sFilePath == "" ) {
-						sFilePath = Path.Combine( ((AppBase.AppBase)AppBase.AppBase.Singleton).MyDocumentsPath, sFilename );
+						sFilePath = Path.Combine( AppBase.AppBase.Singleton.MyDocumentsPath, sFilename );
 					}
 					WalletInfo aInfo = null;
 					if ( Path.GetExtension( sFilename ) == ".spm" ) {
@@ -626,7 +625,7 @@ namespace Quatetec
 			// refreshes spinning forever.
 			lock ( _locker_refresh_list ) {
 				m_bRefreshingList = false;
-				((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Info( "*** RefreshWalletList unlocked." );
+				AppBase.AppBase.Singleton.Logging.Info( "*** RefreshWalletList unlocked." );
 			}
 		}
 		
@@ -646,9 +645,9 @@ namespace Quatetec
 			// Disconnecting removes the cloud credentials and deletes every local .wlt file. Only
 			// the change of service below clears the cached cloud listing.
 			if ( aCloud == null && m_aCloud != null ) {
-				((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message( "WalletManager.ConnectCloud Disconnect" );
+				AppBase.AppBase.Singleton.Logging.Message( "WalletManager.ConnectCloud Disconnect" );
 				m_aCloud.DeleteCredentials();
-				string sMyDocumentsPath	= ((AppBase.AppBase)AppBase.AppBase.Singleton).MyDocumentsPath;
+				string sMyDocumentsPath	= AppBase.AppBase.Singleton.MyDocumentsPath;
 				string[] vFilenames = Directory.GetFiles( sMyDocumentsPath );
 
 				foreach( string sFilename in vFilenames ) {
@@ -682,12 +681,12 @@ namespace Quatetec
 				}
 				if ( m_aCloud != null ) {
 					OnCloudAuthorizedChanged( EventArgs.Empty );
-					((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message( "WalletManager.ConnectCloud Setting Cloud Service " + m_aCloud.Name );
+					AppBase.AppBase.Singleton.Logging.Message( "WalletManager.ConnectCloud Setting Cloud Service " + m_aCloud.Name );
 				}
 				else {
-					((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message( "WalletManager.ConnectCloud Setting Cloud Service NONE" );
+					AppBase.AppBase.Singleton.Logging.Message( "WalletManager.ConnectCloud Setting Cloud Service NONE" );
 				}
-				((AppBase.AppBase)AppBase.AppBase.Singleton).Settings.SetValue( "WalletManager_CloudService", m_aCloud != null ? m_aCloud.Name : "NONE" );
+				AppBase.AppBase.Singleton.Settings.SetValue( "WalletManager_CloudService", m_aCloud != null ? m_aCloud.Name : "NONE" );
 			}
 
 			RefreshWalletList( false );
@@ -840,7 +839,7 @@ namespace Quatetec
 					}
 				}
 				else {
-					((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message( "Error pulling file " + e.FileName + ": " + ( e.Cancelled ? "Cancelled" : e.Error.ToString() ) );
+					AppBase.AppBase.Singleton.Logging.Message( "Error pulling file " + e.FileName + ": " + ( e.Cancelled ? "Cancelled" : e.Error.ToString() ) );
 					if ( aInfo == null ) {
 						if ( m_vFilesToPull.Count > 0 ) {
 							m_vFilesToPull.RemoveAt( 0 );
@@ -906,16 +905,14 @@ namespace Quatetec
 							m_vFilesToPush.RemoveAt( 0 );
 						}
 						else{
-							Dictionary<string, string> dic = new Dictionary<string, string>();
-							dic.Add( "current file", e.CloudFile.FileName );
-							((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message( "Cloud_PushFileCompleted " + e.CloudFile.FileName + " but list is empty" );
+							AppBase.AppBase.Singleton.Logging.Message( "Cloud_PushFileCompleted " + e.CloudFile.FileName + " but list is empty" );
 						}
 						// Special case: if keychain container file is pushed, we can delete cloud files!
 						if( KeychainContainerFile.IsContainerFile( e.CloudFile.FileName, this.m_aCloudMergeKeychainInfo ) ) {
 							foreach( CloudFile aCloudFile in GetKeychainCloudFiles( this.m_aCloudMergeKeychainInfo, true, false, true ) ) {
 								if( aCloudFile.FileName != e.CloudFile.FileName ) {
 									this.m_vFilesToDelete.Add( aCloudFile.FileName );
-									((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Log( "Container pushed: Delete " + aCloudFile.FileName );
+									AppBase.AppBase.Singleton.Logging.Log( "Container pushed: Delete " + aCloudFile.FileName );
 								}
 							}
 						}
@@ -927,7 +924,7 @@ namespace Quatetec
 					}
 				}
 				else {
-					((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message( "Error pushing file " + ( e.CloudFile == null ? "null" : e.CloudFile.FileName ) + ": " + ( e.Cancelled ? "Cancelled" : e.Error.ToString() ) );
+					AppBase.AppBase.Singleton.Logging.Message( "Error pushing file " + ( e.CloudFile == null ? "null" : e.CloudFile.FileName ) + ": " + ( e.Cancelled ? "Cancelled" : e.Error.ToString() ) );
 					// On error or cancel, the queue path drops the failed file and moves on. That
 					// file is not retried until the next merge. A single-wallet transfer (aInfo
 					// set) only logs the error.
@@ -936,8 +933,8 @@ namespace Quatetec
 							m_vFilesToPush.RemoveAt( 0 );
 						}
 						else {
-							((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.SendToRemote( "Cloud_PushFileCompleted", "OnErrorOrCancel but list is empty" + new Dictionary<string, string>{ { "current file", e.CloudFile.FileName} }, null, false );
-							((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message( "Cloud_PushFileCompleted_OnErrorOrCancel " + e.CloudFile.FileName + " but list is empty" );
+							AppBase.AppBase.Singleton.Logging.SendToRemote( "Cloud_PushFileCompleted", "OnErrorOrCancel but list is empty" + new Dictionary<string, string>{ { "current file", e.CloudFile.FileName} }, null, false );
+							AppBase.AppBase.Singleton.Logging.Message( "Cloud_PushFileCompleted_OnErrorOrCancel " + e.CloudFile.FileName + " but list is empty" );
 						}
 						if ( !CloudStartMergeKeychainEntries() ) {
 							this.m_aModifiedTimes.Save( false );

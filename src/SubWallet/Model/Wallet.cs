@@ -331,18 +331,18 @@ namespace Quatetec.SubWallet.Model
 
         public WalletSchema[] GetAllSchemas ()
         {
-            WalletSchema[] a1 = this.m_aModel.Schemas.GetSchemas ();
-            WalletSchema[] a2 = this._GetAllSchemas ();
+            WalletSchema[] aModelSchemas = this.m_aModel.Schemas.GetSchemas ();
+            WalletSchema[] aWalletSchemas = this._GetAllSchemas ();
 
             // Wallet schemas are inserted first and model schemas second, so for a duplicate GUID
             // the model's version wins.
             Hashtable aHash = new Hashtable ();
                         
-            foreach (WalletSchema aSchema in a2)
+            foreach (WalletSchema aSchema in aWalletSchemas)
             {
                 aHash[aSchema.SchemaGUID] = aSchema;
             }
-            foreach (WalletSchema aSchema in a1)
+            foreach (WalletSchema aSchema in aModelSchemas)
             {
                 aHash[aSchema.SchemaGUID] = aSchema;
             }
@@ -400,7 +400,7 @@ namespace Quatetec.SubWallet.Model
             SubDirEntry aEntry = this.m_aSubFile.RootDir.GetEntry (sStreamName);
             if (aEntry == null)
             {
-                SubDirEntryFlags nFlags = fEncrypted ? SubDirEntryFlags.Encrypted : 0;
+                SubDirEntryFlags nFlags = fEncrypted ? SubDirEntryFlags.Encrypted : SubDirEntryFlags.None;
                 aEntry = this.m_aSubFile.RootDir.CreateEntry (sStreamName, nFlags);
             }
 
@@ -510,13 +510,6 @@ namespace Quatetec.SubWallet.Model
             if (m_aSubFile == null)
             {   //keychain
                 ((KeychainWallet) this).LoadCategories ();
-            }
-
-            if (m_aHistoryFolder == null
-                && m_aModel.HistoryFolderPath != null)
-            {
-                WalletFolderInfo aHistoryFolderInfo = new WalletFolderInfo ();
-                aHistoryFolderInfo.Name = TxtImpl.Get ("folderfragment_historyfoldername");
             }
 
             return this.m_aCategoriesFolder;

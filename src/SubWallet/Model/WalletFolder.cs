@@ -267,7 +267,7 @@ namespace Quatetec.SubWallet.Model
                         WalletObject workObject = aKeyWallet.GetObject(oid);
                         if (workObject == null)
                         {
-                            ((Quatetec.AppBase.AppBase) Quatetec.AppBase.AppBase.Singleton).Logging.Message(
+                            Quatetec.AppBase.AppBase.Singleton.Logging.Message(
                                 "Category object not found for guid: "
                                 + entry.GetGuid()
                                 + " oid:" + oid.ToString());

@@ -42,7 +42,7 @@ namespace Quatetec.SubWallet.Model
         internal static WalletFolder CreateFolder (Wallet aWallet, CsvRecord aFolderRecord)
         {
             // An unparsable type falls back to 0.
-            WalletObjectType nObjectType = (WalletObjectType) TxtBase.TryParseInt32 (aFolderRecord[4], (int) 0);
+            WalletObjectType nObjectType = (WalletObjectType) TxtBase.TryParseInt32 (aFolderRecord[4], 0);
 
             bool bKeychain = aWallet is KeychainWallet;
 

@@ -13,7 +13,6 @@ namespace Quatetec.SubWallet.Model
 /// <summary>
 /// Collection holding all folders in the wallet.
 /// </summary>
-[System.Reflection.DefaultMemberAttribute("Item")]
 public class WalletFolders : IList
 {
     // Members
@@ -48,24 +47,24 @@ public class WalletFolders : IList
     {
         // The enumerator is invalid once the list changes, so each pass removes at most one
         // folder, breaks out and starts a fresh enumeration.
-        Boolean fFoundOne;
+        Boolean fNoneFound;
         do
         {
             // Stays true only when a whole pass removes nothing, which ends the loop.
-            fFoundOne = true;
+            fNoneFound = true;
             foreach(WalletFolder folderToInspect in m_vaFolders)
             {
                 // Parent OID 3 is the categories folder (see WalletModel.IsCategoriesSubFolder).
                 if (folderToInspect.ParentOID == 3)
                 {
                     m_vaFolders.Remove(folderToInspect);
-                    fFoundOne = false;
+                    fNoneFound = false;
 
                     break;
                 }  // -> a category folder
             }  // -> loop over all category folders
         }
-        while (fFoundOne == false);  // -> loop until no more category folders found
+        while (fNoneFound == false);  // -> loop until no more category folders found
      }
     //----------------------------------------------------------------------------
 

@@ -55,7 +55,7 @@ public sealed class WalletObjects : ICollection
     /// </summary>
     public bool DeleteObject(int nOID)
     {
-        WalletObject aObjectToRemove = (WalletObject)InternalRemoveObject(nOID);
+        WalletObject aObjectToRemove = InternalRemoveObject(nOID);
         if(aObjectToRemove != null)
         {
             // The delete hook runs only when the OID was found; otherwise nothing is saved.
