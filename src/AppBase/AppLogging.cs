@@ -109,7 +109,7 @@ namespace Quatetec.AppBase
             m_sFileName = Path.Combine(sDirectoryPath, sAppBaseName + "Error.txt");
         }
 
-        public void SendToRemote(string sMethodName, String sMessage, Dictionary<string, string> vProperties = null, Boolean fAddStatTrace = false)
+        public void SendToRemote(string sMethodName, String sMessage, Dictionary<string, string> vProperties = null, Boolean fAddStackTrace = false)
         {
             if (vProperties == null)
                 vProperties = new Dictionary<string, string>();
@@ -117,7 +117,7 @@ namespace Quatetec.AppBase
             // Overwrites any "Method" entry the caller passed in.
             vProperties["Method"] = sMethodName;
 
-            if (fAddStatTrace)
+            if (fAddStackTrace)
             {
                 var vStackTrace      = new StackTrace();
                 vProperties["StackTrace"] = vStackTrace.ToString();
