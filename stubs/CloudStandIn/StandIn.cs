@@ -1,4 +1,4 @@
-// Stand-in for the outside services the app's cloud clients reach (003_QuatetecUtil/src/Cloud*.cs):
+// Stand-in for the outside services the app's cloud clients reach (src/Util/Cloud*.cs):
 // the storage services Dropbox, Google Drive, OneDrive and MagentaCLOUD, their sign-in pages and
 // token endpoints, and an NTP time server (NTPServerRequest). It is one local program: an HTTP
 // proxy on 127.0.0.1 that answers "CONNECT host:443" with TLS for that host (certificate signed by
