@@ -91,13 +91,13 @@ namespace Quatetec.Util
             m_bUseWebView = true;
             m_aUrls = new Dictionary<string, string>();
             this.SetUrls();
-            string sAppProdId = ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppProdId.ToLower();
+            string sAppProdId = AppBase.AppBase.Singleton.Manifest.AppProdId.ToLower();
             string sTelekomWebPageRedirect = "https://vendor.example/scripts/products/" + sAppProdId + "/extauth/TelekomCloud.php";
             string sRedirectUrl = "smptelekom://TelekomActivity";
 
             // The installation GUID is sent as the OAuth state. The same GUID keys the web
             // redirect page below, so the two must stay equal.
-            SetState(((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppInstallationGUID);
+            SetState(AppBase.AppBase.Singleton.Manifest.AppInstallationGUID);
 
             string sEncryptedAccessAuth = m_aSettings.GetValue("Magenta_AccessAuth");
             string sEncryptedAccessApp = m_aSettings.GetValue("Magenta_AccessApp");
@@ -147,8 +147,8 @@ namespace Quatetec.Util
             // "...TelekomCloud.php?action=get&guid=<guid>&lang=<id>".
             this.SetRedirectUrl(
                 sRedirectUrl,
-                sTelekomWebPageRedirect + "?action=get&guid=" + ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppInstallationGUID + "&lang=" + ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.LanguageId,
-                sTelekomWebPageRedirect + "?action=reset&guid=" + ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppInstallationGUID + "&lang=" + ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.LanguageId
+                sTelekomWebPageRedirect + "?action=get&guid=" + AppBase.AppBase.Singleton.Manifest.AppInstallationGUID + "&lang=" + AppBase.AppBase.Singleton.Manifest.LanguageId,
+                sTelekomWebPageRedirect + "?action=reset&guid=" + AppBase.AppBase.Singleton.Manifest.AppInstallationGUID + "&lang=" + AppBase.AppBase.Singleton.Manifest.LanguageId
                 );
         }
         #endregion
@@ -191,7 +191,7 @@ namespace Quatetec.Util
         {
             // This scope overrides m_sRequestedScope for the token check and leaves out "profile".
             postParameters["scope"] = "openid magentacloud email offline_access";
-            ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("*** extending check for access token scope: " + postParameters["scope"]);
+            AppBase.AppBase.Singleton.Logging.Message("*** extending check for access token scope: " + postParameters["scope"]);
         }
         #endregion
 
@@ -477,10 +477,9 @@ namespace Quatetec.Util
 
             try
             {
-                using (Stream aFileList = ((HttpWebResponse)aHttpRequest.EndGetResponse(asyncResult)).GetResponseStream())
+                using (Stream aResponseStream = ((HttpWebResponse)aHttpRequest.EndGetResponse(asyncResult)).GetResponseStream())
                 {
-                    aDocument.Load(aFileList);
-                    XmlElement aRoot = aDocument.DocumentElement;
+                    aDocument.Load(aResponseStream);
                 }
             }
             catch (System.Exception ex)
@@ -733,7 +732,6 @@ namespace Quatetec.Util
                 HttpWebResponse aHttpResponse = (HttpWebResponse)m_aHttpRequest.EndGetResponse(aResult);
                 // On success the args carry the remote name. On failure the exception text goes in
                 // the same position.
-                int nFileSize = (int)aHttpResponse.ContentLength;
                 aHttpResponse.Close();
 
                 aAsyncArgs = new CloudDeleteFileAsyncCompletedEventArgs(m_sFileNameToDelete, new AsyncCompletedEventArgs(null, false, State));
@@ -867,24 +865,24 @@ namespace Quatetec.Util
                 else if (sAction == "MAGENTACLOUD_USERINFO")
                 {
                     JsonValue aResult = new JsonParser(e.Result).Parse();
-                    Dictionary<string, JsonValue> j1 = (Dictionary<string, JsonValue>)aResult.Value;
+                    Dictionary<string, JsonValue> vRoot = (Dictionary<string, JsonValue>)aResult.Value;
                     // The OCS reply is expected to have the shape {"ocs":{"data":{...}}}. A
                     // missing key throws, and the error goes to OnCancelledComplete.
-                    Dictionary<string, JsonValue> j2 = (Dictionary<string, JsonValue>)j1["ocs"].Value;
-                    Dictionary<string, JsonValue> j3 = (Dictionary<string, JsonValue>)j2["data"].Value;
+                    Dictionary<string, JsonValue> vOcs = (Dictionary<string, JsonValue>)vRoot["ocs"].Value;
+                    Dictionary<string, JsonValue> vData = (Dictionary<string, JsonValue>)vOcs["data"].Value;
 
-                    if (j3.ContainsKey("id"))
+                    if (vData.ContainsKey("id"))
                     {
-                        m_sANID = j3["id"].ValueAsString;
+                        m_sANID = vData["id"].ValueAsString;
                     }
-                    if (j3.ContainsKey("email"))
+                    if (vData.ContainsKey("email"))
                     {
-                        m_sEMail = j3["email"].ValueAsString;
+                        m_sEMail = vData["email"].ValueAsString;
                     }
                     // This is stored even when only one of the two fields was returned, keeping
                     // any earlier value for the other.
                     m_aSettings.SetValue("Magenta_AccessAuth", m_aCrypt.Encrypt(m_sANID + "&" + m_sEMail));
-                    ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("Writing Magenta_AccessAuth");
+                    AppBase.AppBase.Singleton.Logging.Message("Writing Magenta_AccessAuth");
 
                     // Only null triggers the app password fetch here. An empty string does not,
                     // unlike in _Prepare_RefreshToken.
@@ -906,13 +904,13 @@ namespace Quatetec.Util
                 else if (sAction == "MAGENTACLOUD_GETAPPPASSWORD")
                 {
                     JsonValue aResult = new JsonParser(e.Result).Parse();
-                    Dictionary<string, JsonValue> j1 = (Dictionary<string, JsonValue>)aResult.Value;
-                    Dictionary<string, JsonValue> j2 = (Dictionary<string, JsonValue>)j1["ocs"].Value;
-                    Dictionary<string, JsonValue> j3 = (Dictionary<string, JsonValue>)j2["data"].Value;
+                    Dictionary<string, JsonValue> vRoot = (Dictionary<string, JsonValue>)aResult.Value;
+                    Dictionary<string, JsonValue> vOcs = (Dictionary<string, JsonValue>)vRoot["ocs"].Value;
+                    Dictionary<string, JsonValue> vData = (Dictionary<string, JsonValue>)vOcs["data"].Value;
 
-                    if (j3.ContainsKey("apppassword"))
+                    if (vData.ContainsKey("apppassword"))
                     {
-                        m_sAppPassword = j3["apppassword"].ValueAsString;
+                        m_sAppPassword = vData["apppassword"].ValueAsString;
                     }
                     if (m_sEMail != null &&
                         m_sAppPassword != null)
@@ -925,7 +923,7 @@ namespace Quatetec.Util
                     // This is written even when no "apppassword" key came back. In that case it
                     // encrypts whatever value m_sAppPassword already held.
                     m_aSettings.SetValue("Magenta_AccessApp", m_aCrypt.Encrypt(m_sAppPassword));
-                    ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("Writing Magenta_AccessApp");
+                    AppBase.AppBase.Singleton.Logging.Message("Writing Magenta_AccessApp");
 
                     _StoreTokens();
 
@@ -946,10 +944,10 @@ namespace Quatetec.Util
                     CloudFindAllFilesAsyncCompletedEventArgs aEventArgs = null;
 
                     JsonValue aResult = new JsonParser(e.Result).Parse();
-                    Dictionary<string, JsonValue> j = (Dictionary<string, JsonValue>)aResult.Value;
+                    Dictionary<string, JsonValue> vRoot = (Dictionary<string, JsonValue>)aResult.Value;
                     // The listing reply holds a "members" array. Entries that _GetFileInfo cannot
                     // read come back as null and are dropped.
-                    JsonValue aMembers = j["members"];
+                    JsonValue aMembers = vRoot["members"];
 
                     foreach (JsonValue aFileObject in aMembers.ValueAsArray)
                     {
@@ -971,9 +969,9 @@ namespace Quatetec.Util
                 else if (sAction == "FIND_FILE")
                 {
                     JsonValue aResult = new JsonParser(e.Result).Parse();
-                    Dictionary<string, JsonValue> j = (Dictionary<string, JsonValue>)aResult.Value;
-                    string sDownloadUri = j["@content.downloadUrl"].ValueAsString;
-                    string sId = j["id"].ValueAsString;
+                    Dictionary<string, JsonValue> vRoot = (Dictionary<string, JsonValue>)aResult.Value;
+                    string sDownloadUri = vRoot["@content.downloadUrl"].ValueAsString;
+                    string sId = vRoot["id"].ValueAsString;
 
                     this._FindFileByName_Finish(sId, sDownloadUri);
                 }
@@ -1024,7 +1022,7 @@ namespace Quatetec.Util
             aHttpRequest.Method = sMethod;
             aHttpRequest.Credentials = m_aCredential;
             aHttpRequest.AllowWriteStreamBuffering = true;
-            aHttpRequest.UserAgent = ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppBaseName + "/" + ((AppBase.AppBase)AppBase.AppBase.Singleton).AppBuild;
+            aHttpRequest.UserAgent = AppBase.AppBase.Singleton.Manifest.AppBaseName + "/" + AppBase.AppBase.Singleton.AppBuild;
             return aHttpRequest;
         }
         #endregion
@@ -1124,7 +1122,7 @@ namespace Quatetec.Util
             // 3. finish 
             if (sScope == "userinfo")
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("*** HandleCheckForAccessToken - scope: " + sScope);
+                AppBase.AppBase.Singleton.Logging.Message("*** HandleCheckForAccessToken - scope: " + sScope);
 
                 // The initial refresh token is captured only once, so later refreshes do not
                 // overwrite it. It is kept in the third field of the stored tokens.
@@ -1152,12 +1150,12 @@ namespace Quatetec.Util
             }
             else if (sScope == "magentacloud")
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("*** HandleCheckForAccessToken - scope: " + sScope);
+                AppBase.AppBase.Singleton.Logging.Message("*** HandleCheckForAccessToken - scope: " + sScope);
                 // Returning false tells the caller that no request was started, so it must go on
                 // by itself.
                 if (m_dtAccessTokenExpires > DateTime.Now)
                 {
-                    ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("*** token not expired yet, skipping REFRESH_TOKEN");
+                    AppBase.AppBase.Singleton.Logging.Message("*** token not expired yet, skipping REFRESH_TOKEN");
                     return false;
                 }
 
@@ -1183,7 +1181,7 @@ namespace Quatetec.Util
             }
             else if (sScope == "magentacloud_userinfo")
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("*** HandleCheckForAccessToken - scope: " + sScope);
+                AppBase.AppBase.Singleton.Logging.Message("*** HandleCheckForAccessToken - scope: " + sScope);
                 m_sAccessToken = sAccessToken;
                 m_dtAccessTokenExpires = dtAccessTokenExpires;
                 m_sRefreshToken = sRefreshToken;
@@ -1203,7 +1201,7 @@ namespace Quatetec.Util
             }
             else
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("*** HandleCheckForAccessToken - unknown scope... " + sScope);
+                AppBase.AppBase.Singleton.Logging.Message("*** HandleCheckForAccessToken - unknown scope... " + sScope);
                 m_sAccessToken = sAccessToken;
                 m_dtAccessTokenExpires = dtAccessTokenExpires;
                 return true;
@@ -1227,7 +1225,7 @@ namespace Quatetec.Util
                 {
                     {
                         System.Console.WriteLine("Error on UploadData: " + e.Error.Message + " " + e.UserState);
-                        ((AppBase.AppBase)Quatetec.AppBase.AppBase.Singleton).Logging.Message("Error on UploadData: " + e.Error.Message + " " + e.UserState);
+                        AppBase.AppBase.Singleton.Logging.Message("Error on UploadData: " + e.Error.Message + " " + e.UserState);
                         try
                         {
                             byte[] vResult = e.Result;
@@ -1244,7 +1242,7 @@ namespace Quatetec.Util
                                 {
                                     using (StreamReader sr = new StreamReader(aStream))
                                     {
-                                        string sErrorResult1 = sr.ReadToEnd();
+                                        sr.ReadToEnd();
                                     }
                                 }
                             }
@@ -1261,8 +1259,8 @@ namespace Quatetec.Util
             {
                 string sAction = e.UserState.ToString();
 
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message(sAction, false);
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message(e.Result.ToString(), false);
+                AppBase.AppBase.Singleton.Logging.Message(sAction, false);
+                AppBase.AppBase.Singleton.Logging.Message(e.Result.ToString(), false);
 
                 if (sAction == "UPLOAD_FILE")
                 {
@@ -1326,7 +1324,6 @@ namespace Quatetec.Util
             try
             {
                 CloudFile aFile = new CloudFile();
-                Dictionary<string, JsonValue> j = (Dictionary<string, JsonValue>)aFileObject.Value;
 
                 aFile.FileName = aFileObject["name"].ValueAsString;
                 aFile.FileName = UrlQueryParam.PercentDecode(aFile.FileName);

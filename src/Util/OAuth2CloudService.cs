@@ -46,7 +46,7 @@ namespace Quatetec.Util
         /// Holds an HTTP status code that the next UploadString completion treats as expected
         /// rather than as an error. -1 means none. It is reset after one use.
         /// </summary>
-        protected int m_bIgnoreUploadStringStatusCode = -1;
+        protected int m_nIgnoreUploadStringStatusCode = -1;
         protected string m_sAccessToken = "";
         protected string m_sRefreshToken = "";
         protected DateTime m_dtAccessTokenExpires = DateTime.MinValue;
@@ -68,7 +68,7 @@ namespace Quatetec.Util
         protected string m_sRedirectUrl;
         public string ResponseType { get { return m_sResponseType; } }
         public bool UseWebView { get { return m_bUseWebView; } }
-        protected bool m_bUserState = false;
+        protected bool m_bUseState = false;
         protected bool m_bUseClaims = false;
         protected string m_sState;
         protected string m_sClaims;
@@ -100,7 +100,7 @@ namespace Quatetec.Util
             m_sDisplayName = sDisplayName;
             m_sClientId = sClientId;
             m_sClientSecret = sClientSecret;
-            m_bUserState = bUseState;
+            m_bUseState = bUseState;
             m_bUseClaims = bUseClaims;
             m_aUrls = new Dictionary<string, string>();
             m_aWebClient = new WebClient();
@@ -110,7 +110,7 @@ namespace Quatetec.Util
             // client id makes existing stored tokens fail to decrypt, and the constructor then
             // starts unauthorized.
             m_aCrypt.SetPassword(sClientId);
-            m_aSettings = ((AppBase.AppBase)AppBase.AppBase.Singleton).Settings;
+            m_aSettings = AppBase.AppBase.Singleton.Settings;
             m_sSettingName = m_sName + "_TokenSecret";
             m_nOAuthState = OAuthState.AuthorizationUrlBeginNotImplemented;
             // A stored entry means a previous sign-in. Decryption or split failures are swallowed,
@@ -159,7 +159,7 @@ namespace Quatetec.Util
             // The return keeps the operation from being started twice.
             if (m_sDiscoveryUrl != "" && m_aLinks == null)
             {
-                m_aWebClient.Headers[HttpRequestHeader.UserAgent] = ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppBaseName + "/" + ((AppBase.AppBase)AppBase.AppBase.Singleton).AppBuild;
+                m_aWebClient.Headers[HttpRequestHeader.UserAgent] = AppBase.AppBase.Singleton.Manifest.AppBaseName + "/" + AppBase.AppBase.Singleton.AppBuild;
                 _DownloadString(new Uri(m_sDiscoveryUrl), "DISCOVER_CONFIG");
                 return;
             }
@@ -175,7 +175,7 @@ namespace Quatetec.Util
         protected void SetState(string sState)
         {
             m_sState = sState;
-            m_bUserState = true;
+            m_bUseState = true;
         }
         protected void SetClaims(string sClaims)
         {
@@ -190,20 +190,20 @@ namespace Quatetec.Util
         }
         protected void SetRedirectUrl()
         {
-            string sAppId = ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppProdId.ToLower();
+            string sAppId = AppBase.AppBase.Singleton.Manifest.AppProdId.ToLower();
             string sBaseRedirectUrl = "https://www.vendor.example/scripts/products/" + sAppId + "/extauth/index.php?servicename=" + m_sName;
             // Setting m_sState here does not enable the state parameter. Only SetState sets
-            // m_bUserState.
-            m_sState = "guid=" + ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppInstallationGUID + "&lang=" + ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.LanguageId;
+            // m_bUseState.
+            m_sState = "guid=" + AppBase.AppBase.Singleton.Manifest.AppInstallationGUID + "&lang=" + AppBase.AppBase.Singleton.Manifest.LanguageId;
             m_sRedirectUrl = sBaseRedirectUrl + "&action=save";
             // When the caller has not set its own state, the installation guid and language go
             // into the redirect URL itself instead of the state parameter.
-            if (!m_bUserState)
+            if (!m_bUseState)
             {
                 m_sRedirectUrl += "&" + m_sState;
             }
-            m_sAuthCheckUrl = sBaseRedirectUrl + "&action=get&guid=" + ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppInstallationGUID;
-            m_sAuthCheckResetUrl = sBaseRedirectUrl + "&action=reset&guid=" + ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppInstallationGUID;
+            m_sAuthCheckUrl = sBaseRedirectUrl + "&action=get&guid=" + AppBase.AppBase.Singleton.Manifest.AppInstallationGUID;
+            m_sAuthCheckResetUrl = sBaseRedirectUrl + "&action=reset&guid=" + AppBase.AppBase.Singleton.Manifest.AppInstallationGUID;
         }
         protected virtual void SetUrls() { }
         void _Prepare_DiscoverConfig_Continue(string response)
@@ -239,7 +239,7 @@ namespace Quatetec.Util
             }
             else
             {
-                m_aWebClient.Headers[HttpRequestHeader.UserAgent] = ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppBaseName + "/" + ((AppBase.AppBase)AppBase.AppBase.Singleton).AppBuild;
+                m_aWebClient.Headers[HttpRequestHeader.UserAgent] = AppBase.AppBase.Singleton.Manifest.AppBaseName + "/" + AppBase.AppBase.Singleton.AppBuild;
                 var aData = new Dictionary<string, string>();
                 aData["client_id"] = m_sClientId;
                 aData["grant_type"] = "refresh_token";
@@ -359,7 +359,7 @@ namespace Quatetec.Util
                 + "&response_type=" + m_sResponseType
                 + "&scope=" + UrlQueryParam.PercentEncode(m_sRequestedScope)
                 + "&redirect_uri=" + UrlQueryParam.PercentEncode(m_sRedirectUrl);
-            if (m_bUserState)
+            if (m_bUseState)
             {
                 sUrl += "&state=" + UrlQueryParam.PercentEncode(m_sState);
             }
@@ -368,7 +368,7 @@ namespace Quatetec.Util
                 sUrl += "&claims=" + (UrlQueryParam.PercentEncode(m_sClaims));
             }
             // When a forward URI is used, a second "state" parameter is appended. The server then
-            // receives two state values if m_bUserState is also set.
+            // receives two state values if m_bUseState is also set.
             if (m_bUseForwardUri)
             {
                 sUrl += "&state=" + (UrlQueryParam.PercentEncode("forward_uri=" + m_sForwardUri));
@@ -409,7 +409,7 @@ namespace Quatetec.Util
             m_aAuthTimer.Stop();
             _DownloadString(new Uri(m_sAuthCheckUrl), "POLL_FOR_CODE");
         }
-        public bool RequestToken(string sVerifier)
+        public bool RequestToken(string sAuthCode)
         {
             if (m_nOAuthState != OAuthState.AuthorizationUrlWithoutAccessToken)
             {
@@ -421,9 +421,9 @@ namespace Quatetec.Util
             {
                 return false;
             }
-            m_sAuthCode = sVerifier;
-            // A null verifier restarts the authorization flow instead of exchanging a code.
-            if (sVerifier == null)
+            m_sAuthCode = sAuthCode;
+            // A null code restarts the authorization flow instead of exchanging a code.
+            if (sAuthCode == null)
             {
                 DoAuth();
                 return false;
@@ -468,7 +468,7 @@ namespace Quatetec.Util
             get { return m_nState; }
             protected set
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Log("OAuth2CloudService: Set State " + value.ToString());
+                AppBase.AppBase.Singleton.Logging.Log("OAuth2CloudService: Set State " + value.ToString());
                 // Every assignment is logged, but StateChanged fires only on an actual change.
                 if (value != m_nState)
                 {
@@ -498,13 +498,13 @@ namespace Quatetec.Util
         }
         void LogRequest(Uri uri, string method, string action, string data = "")
         {
-            string sHost = uri.AbsoluteUri;
-            ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message(method + ";" + sHost + ";" + action, false);
-            Log(method + ";" + sHost + ";" + action, false);
+            string sUrl = uri.AbsoluteUri;
+            AppBase.AppBase.Singleton.Logging.Message(method + ";" + sUrl + ";" + action, false);
+            Log(method + ";" + sUrl + ";" + action, false);
             if (data != "")
             {
                 var parts = data.Split('&');
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("data : ", false);
+                AppBase.AppBase.Singleton.Logging.Message("data : ", false);
                 Log("data : ", false);
                 for (int i = 0; i < parts.Length; i++)
                 {
@@ -518,7 +518,7 @@ namespace Quatetec.Util
                     {
                         sPart = sPart.Substring(0, nSeparator) + "=***";
                     }
-                    ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message(sPart, false);
+                    AppBase.AppBase.Singleton.Logging.Message(sPart, false);
                     Log(sPart, false);
                 }
             }
@@ -530,7 +530,7 @@ namespace Quatetec.Util
         {
             if (m_aWebClient.IsBusy)
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.SendToRemote("_UploadString", "Webclient is busy", new Dictionary<string, string> { { "current action", m_sCurrentAction.ToString() }, { "skipped action", userToken.ToString() } });
+                AppBase.AppBase.Singleton.Logging.SendToRemote("_UploadString", "Webclient is busy", new Dictionary<string, string> { { "current action", m_sCurrentAction }, { "skipped action", userToken.ToString() } });
             }
             else
             {
@@ -545,15 +545,14 @@ namespace Quatetec.Util
                 }
                 catch (WebException ex)
                 {
-                    string responseText;
                     // A synchronous WebException may carry a null Response, in which case this
                     // block throws a NullReferenceException.
                     using (var reader = new System.IO.StreamReader(ex.Response.GetResponseStream()))
-                    { responseText = reader.ReadToEnd(); }
+                    { reader.ReadToEnd(); }
                 }
                 catch (Exception ex)
                 {
-                    ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception(ex, "UploadString");
+                    AppBase.AppBase.Singleton.Logging.Exception(ex, "UploadString");
                 }
             }
         }
@@ -561,7 +560,7 @@ namespace Quatetec.Util
         {
             if (m_aWebClient.IsBusy)
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.SendToRemote("_DownloadString", "Webclient is busy", new Dictionary<string, string> { { "current action", m_sCurrentAction.ToString() }, { "skipped action", userToken.ToString() } });
+                AppBase.AppBase.Singleton.Logging.SendToRemote("_DownloadString", "Webclient is busy", new Dictionary<string, string> { { "current action", m_sCurrentAction }, { "skipped action", userToken.ToString() } });
             }
             else
             {
@@ -574,7 +573,7 @@ namespace Quatetec.Util
                 }
                 catch (Exception ex)
                 {
-                    ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception(ex, "DownloadString");
+                    AppBase.AppBase.Singleton.Logging.Exception(ex, "DownloadString");
                 }
             }
         }
@@ -582,7 +581,7 @@ namespace Quatetec.Util
         {
             if (m_aWebClient.IsBusy)
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.SendToRemote("_UploadData", "Webclient is busy", new Dictionary<string, string> { { "current action", m_sCurrentAction.ToString() }, { "skipped action", userToken.ToString() } });
+                AppBase.AppBase.Singleton.Logging.SendToRemote("_UploadData", "Webclient is busy", new Dictionary<string, string> { { "current action", m_sCurrentAction }, { "skipped action", userToken.ToString() } });
             }
             else
             {
@@ -595,7 +594,7 @@ namespace Quatetec.Util
                 }
                 catch (Exception ex)
                 {
-                    ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception(ex, "UploadData");
+                    AppBase.AppBase.Singleton.Logging.Exception(ex, "UploadData");
                 }
             }
         }
@@ -603,7 +602,7 @@ namespace Quatetec.Util
         {
             if (m_aWebClient.IsBusy)
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.SendToRemote("_DownloadFile", "Webclient is busy", new Dictionary<string, string> { { "current action", m_sCurrentAction.ToString() }, { "skipped action", userToken.ToString() } });
+                AppBase.AppBase.Singleton.Logging.SendToRemote("_DownloadFile", "Webclient is busy", new Dictionary<string, string> { { "current action", m_sCurrentAction }, { "skipped action", userToken.ToString() } });
             }
             else
             {
@@ -616,7 +615,7 @@ namespace Quatetec.Util
                 }
                 catch (Exception ex)
                 {
-                    ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Exception(ex, "DownloadFile");
+                    AppBase.AppBase.Singleton.Logging.Exception(ex, "DownloadFile");
                 }
             }
         }
@@ -662,10 +661,10 @@ namespace Quatetec.Util
                 // method returns true so the caller can pass the response on as if it were a
                 // normal completion. The iIgnoreCode argument is not read. The comparison uses the
                 // field.
-                if (m_bIgnoreUploadStringStatusCode != (int)nStatusCode)
+                if (m_nIgnoreUploadStringStatusCode != (int)nStatusCode)
                 {
                     Console.WriteLine("Error on " + e.ToString() + ": [" + nStatusCode.ToString() + "] " + sContentInner + " | " + e.UserState?.ToString());
-                    ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("Error on " + e.ToString() + ": [" + nStatusCode.ToString() + "] " + sContentInner + " | " + e.UserState?.ToString());
+                    AppBase.AppBase.Singleton.Logging.Message("Error on " + e.ToString() + ": [" + nStatusCode.ToString() + "] " + sContentInner + " | " + e.UserState?.ToString());
                     OnErrorComplete(e);
                 }
                 else
@@ -675,7 +674,7 @@ namespace Quatetec.Util
             }
             else
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("Cancelled on " + e.ToString() + ": " + e.UserState?.ToString());
+                AppBase.AppBase.Singleton.Logging.Message("Cancelled on " + e.ToString() + ": " + e.UserState?.ToString());
                 OnCancelledComplete(e);
             }
             return false;
@@ -687,15 +686,15 @@ namespace Quatetec.Util
                 // When the skipped status comes back, the marker is reset to -1 first, so it
                 // applies to one response only. The subclass then receives the failed args through
                 // OnUploadStringCompleted and must check e.Error itself.
-                if (HandleErrorOrCancel(e, m_bIgnoreUploadStringStatusCode))
+                if (HandleErrorOrCancel(e, m_nIgnoreUploadStringStatusCode))
                 {
-                    m_bIgnoreUploadStringStatusCode = -1;
+                    m_nIgnoreUploadStringStatusCode = -1;
                     OnUploadStringCompleted(sender, e);
                 }
                 return;
             }
             string sAction = e.UserState.ToString();
-            ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message(sAction, false);
+            AppBase.AppBase.Singleton.Logging.Message(sAction, false);
             // Token responses are never echoed to the log, because the body carries the access and
             // refresh tokens in clear text.
             bool bTokenResponse = sAction == "CHECK_FOR_ACCESS_TOKEN" || sAction == "REFRESH_TOKEN";
@@ -704,12 +703,12 @@ namespace Quatetec.Util
                 try
                 {
                     string sFormatted = JsonConvert.SerializeObject(JObject.Parse(e.Result), Formatting.Indented);
-                    ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message(sFormatted, false);
+                    AppBase.AppBase.Singleton.Logging.Message(sFormatted, false);
                     Log("Response " + sAction + "\n" + sFormatted, false);
                 }
                 catch (Exception)
                 {
-                    ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message(e.Result, false);
+                    AppBase.AppBase.Singleton.Logging.Message(e.Result, false);
                     Log("Response " + sAction + "\n" + e.Result, false);
                 }
             }
@@ -751,11 +750,11 @@ namespace Quatetec.Util
                         // any other service the response is dropped without an event.
                         if (Name == "Magenta")
                         {
-                            string sScope2 = "";
-                            string sAccessToken2 = "";
-                            string sRefreshToken2 = "";
-                            DateTime dtAccessTokenExpires2 = DateTime.Now;
-                            if (!ParseTokensResponse(e.Result, ref sAccessToken2, ref sRefreshToken2, ref dtAccessTokenExpires2, ref sScope2))
+                            string sNewScope = "";
+                            string sNewAccessToken = "";
+                            string sNewRefreshToken = "";
+                            DateTime dtNewAccessTokenExpires = DateTime.Now;
+                            if (!ParseTokensResponse(e.Result, ref sNewAccessToken, ref sNewRefreshToken, ref dtNewAccessTokenExpires, ref sNewScope))
                             {
                                 if (m_nState == CloudState.Authorizing)
                                     _Auth_Finish(e, false);
@@ -766,8 +765,8 @@ namespace Quatetec.Util
                             {
                                 // The scope is overwritten with a fixed value before it is handed
                                 // to HandleCheckForAccessToken, whatever the server returned.
-                                sScope2 = "magentacloud_userinfo";
-                                if (HandleCheckForAccessToken(sAccessToken2, sRefreshToken2, dtAccessTokenExpires2, sScope2))
+                                sNewScope = "magentacloud_userinfo";
+                                if (HandleCheckForAccessToken(sNewAccessToken, sNewRefreshToken, dtNewAccessTokenExpires, sNewScope))
                                     if (m_nState == CloudState.FindingAllFiles || m_nState == CloudState.PullingFile || m_nState == CloudState.PushingFile || m_nState == CloudState.DeletingFile || m_nState == CloudState.Authorized)
                                     {
                                         _StoreTokens();
@@ -834,7 +833,6 @@ namespace Quatetec.Util
             // instead.
             if (vResult.ContainsKey("error"))
             {
-                var sError = vResult["error"].ValueAsString;
                 return false;
             }
             else
@@ -869,7 +867,7 @@ namespace Quatetec.Util
                     var sContentInner = "";
                     var nStatusCode = GetContentFromErrorException(ref sContentInner, e.Error);
                     Console.WriteLine("Error on DownloadString: [" + nStatusCode.ToString() + "] " + sContentInner + " | " + e.UserState?.ToString());
-                    ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("Error on DownloadString: [" + nStatusCode.ToString() + "] " + sContentInner + " | " + e.UserState?.ToString());
+                    AppBase.AppBase.Singleton.Logging.Message("Error on DownloadString: [" + nStatusCode.ToString() + "] " + sContentInner + " | " + e.UserState?.ToString());
                 }
                 else
                 {
@@ -882,8 +880,8 @@ namespace Quatetec.Util
             else
             {
                 string sAction = e.UserState.ToString();
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message(sAction, false);
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message(e.Result, false);
+                AppBase.AppBase.Singleton.Logging.Message(sAction, false);
+                AppBase.AppBase.Singleton.Logging.Message(e.Result, false);
                 try
                 {
                     switch (sAction)
@@ -975,7 +973,7 @@ namespace Quatetec.Util
                         var sContentInner = "";
                         var nStatusCode = GetContentFromErrorException(ref sContentInner, e.Error);
                         Console.WriteLine("Error on _UploadData: [" + nStatusCode.ToString() + "] " + sContentInner + " | " + e.UserState?.ToString());
-                        ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("Error on _UploadData:  [" + nStatusCode.ToString() + "] " + sContentInner + " " + e.UserState?.ToString());
+                        AppBase.AppBase.Singleton.Logging.Message("Error on _UploadData:  [" + nStatusCode.ToString() + "] " + sContentInner + " " + e.UserState?.ToString());
                     }
                     else
                     {
@@ -985,7 +983,7 @@ namespace Quatetec.Util
                 }
                 else
                 {
-                    ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message(e.ToString(), false);
+                    AppBase.AppBase.Singleton.Logging.Message(e.ToString(), false);
                     try
                     {
                         OnUploadDataCompleted(sender, e);
@@ -1013,7 +1011,7 @@ namespace Quatetec.Util
                     var sContentInner = "";
                     var nStatusCode = GetContentFromErrorException(ref sContentInner, e.Error);
                     Console.WriteLine("Error on DownloadFile: [" + nStatusCode.ToString() + "] " + sContentInner + " | " + e.UserState?.ToString());
-                    ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message("Error on DownloadFile:  [" + nStatusCode.ToString() + "] " + sContentInner + " " + e.UserState?.ToString());
+                    AppBase.AppBase.Singleton.Logging.Message("Error on DownloadFile:  [" + nStatusCode.ToString() + "] " + sContentInner + " " + e.UserState?.ToString());
                     OnErrorComplete(e);
                 }
                 else
@@ -1024,7 +1022,7 @@ namespace Quatetec.Util
             }
             else
             {
-                ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Message(e.ToString(), false);
+                AppBase.AppBase.Singleton.Logging.Message(e.ToString(), false);
                 try
                 {
                     OnDownloadFileCompleted(sender, e);
@@ -1143,7 +1141,7 @@ namespace Quatetec.Util
         virtual public void PushFile(string sLocalFilePath, string sCloudFileName, DateTime tModified)
         {
             Log("Start PushFile");
-            ((AppBase.AppBase)AppBase.AppBase.Singleton).Logging.Log("OAuth2CloudService: PushFile m_nState " + m_nState.ToString());
+            AppBase.AppBase.Singleton.Logging.Log("OAuth2CloudService: PushFile m_nState " + m_nState.ToString());
             m_sFileToPush = sLocalFilePath;
             m_sFileNameToPush = sCloudFileName;
             m_tFileToPushModified = tModified;
