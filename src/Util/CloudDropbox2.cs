@@ -161,9 +161,6 @@ namespace Quatetec.Util
             MemoryStream aPayload = new MemoryStream();
             System.IO.BinaryWriter writer = new System.IO.BinaryWriter(aPayload);
             writer.Write(vPayload);
-            // GetBuffer returns the whole internal buffer, which may be longer than the written
-            // bytes. ToArray below returns only the written length, and that is what gets sent.
-            string sPayload = System.Text.Encoding.ASCII.GetString(aPayload.GetBuffer());
 
             SetupWebClientAuthHeaders();
             m_aWebClient.Headers[HttpRequestHeader.ContentType] = "application/octet-stream";
@@ -171,7 +168,6 @@ namespace Quatetec.Util
             // bytes. The header is removed again in the upload completion handler.
             m_aWebClient.Headers["Dropbox-API-Arg"] = sData;
             
-            aPayload.ToArray();
             _UploadData(new Uri(sUrl), "POST", aPayload.ToArray(), "UPLOAD_FILE");
         }
 
@@ -239,20 +235,20 @@ namespace Quatetec.Util
             {
                 if (sAction == "FIND_ALL_FILES")
                 {
-                    CloudFindAllFilesAsyncCompletedEventArgs cancelEventLoop = null;
+                    CloudFindAllFilesAsyncCompletedEventArgs aFindAllFilesArgs = null;
                     // Assumes a JSON object with an "entries" array. Any other shape throws and is
                     // reported through the catch below as a cancelled operation.
                     Dictionary<string, JsonValue> oResult = new JsonParser(e.Result).Parse().Value as Dictionary<string, JsonValue>;
                     // https://www.dropbox.com/developers/documentation/http/documentation#files-list_folder
-                    foreach (JsonValue ov in oResult["entries"].ValueAsArray)
+                    foreach (JsonValue oEntry in oResult["entries"].ValueAsArray)
                     {
-                        Dictionary<string, JsonValue> oFile = ov.Value as Dictionary<string, JsonValue>;
+                        Dictionary<string, JsonValue> oFile = oEntry.Value as Dictionary<string, JsonValue>;
                         string sName = oFile["name"].ValueAsString;
                         bool bIsWallet_wlt = sName.EndsWith(".wlt");
                         bool bIsWallet_spm = sName.EndsWith(".spm");
                         // Folders and deleted entries have no "size", so _GetFileInfo returns null
                         // and they are skipped.
-                        CloudFile aCloudFile = _GetFileInfo(ov);
+                        CloudFile aCloudFile = _GetFileInfo(oEntry);
                         if (aCloudFile != null)
                         {
                             m_vFindAllFiles.Add(aCloudFile);
@@ -265,22 +261,22 @@ namespace Quatetec.Util
                         _FindAllFiles_FindAllFiles(sCursor);
                         return;
                     }
-                    cancelEventLoop = new CloudFindAllFilesAsyncCompletedEventArgs(m_vFindAllFiles.ToArray(), e);
+                    aFindAllFilesArgs = new CloudFindAllFilesAsyncCompletedEventArgs(m_vFindAllFiles.ToArray(), e);
                     State = CloudState.Authorized;
 
                     // Notify
-                    OnFindAllFilesCompleted(cancelEventLoop);
+                    OnFindAllFilesCompleted(aFindAllFilesArgs);
                     return;
                 }
                 else if (sAction == "DELETE_FILE")
                 {
-                    CloudDeleteFileAsyncCompletedEventArgs cancelEventDelete = null;
-                    cancelEventDelete = new CloudDeleteFileAsyncCompletedEventArgs(m_sFileNameToDelete, e);
+                    CloudDeleteFileAsyncCompletedEventArgs aDeleteFileArgs = null;
+                    aDeleteFileArgs = new CloudDeleteFileAsyncCompletedEventArgs(m_sFileNameToDelete, e);
 
                     State = CloudState.Authorized;
 
                     // Notify
-                    OnDeleteFileCompleted(cancelEventDelete);
+                    OnDeleteFileCompleted(aDeleteFileArgs);
                     return;
                 }
             }
@@ -305,7 +301,7 @@ namespace Quatetec.Util
 
         protected override void OnUploadDataCompleted(object sender, UploadDataCompletedEventArgs e)
         {
-            CloudPushFileAsyncCompletedEventArgs cancelEvent = null;
+            CloudPushFileAsyncCompletedEventArgs aPushFileArgs = null;
 
             // A cancel, an error or an empty result all report the push with a null file. The
             // event is still raised, so the caller always gets a completion.
@@ -323,7 +319,7 @@ namespace Quatetec.Util
                     AppBase.AppBase.Singleton.Logging.Message("OnUploadData Cancelled");
                 }
 
-                cancelEvent = new CloudPushFileAsyncCompletedEventArgs(null, e);
+                aPushFileArgs = new CloudPushFileAsyncCompletedEventArgs(null, e);
             }
             else
             {
@@ -339,13 +335,12 @@ namespace Quatetec.Util
                     try
                     { 
                         JsonValue oResult = JsonValue.Parse(System.Text.Encoding.UTF8.GetString(e.Result));
-                        Dictionary<string, JsonValue> oFileObject = oResult.Value as Dictionary<string, JsonValue>;
-                        cancelEvent = new CloudPushFileAsyncCompletedEventArgs(_GetFileInfo(oResult), e);
+                        aPushFileArgs = new CloudPushFileAsyncCompletedEventArgs(_GetFileInfo(oResult), e);
                     }
                     catch (Exception ex)
                     {
-                        var cancelEvent2 = new AsyncCompletedEventArgs(ex, false, e?.UserState);
-                        cancelEvent = new CloudPushFileAsyncCompletedEventArgs(null, cancelEvent2);
+                        var aErrorArgs = new AsyncCompletedEventArgs(ex, false, e?.UserState);
+                        aPushFileArgs = new CloudPushFileAsyncCompletedEventArgs(null, aErrorArgs);
                     }
                 }
             }
@@ -353,7 +348,7 @@ namespace Quatetec.Util
             State = GetAuthState();
             AppBase.AppBase.Singleton.Logging.Log("Dropbox: Set State donw" + m_nState.ToString());
             // Notify
-            OnPushFileCompleted(cancelEvent);
+            OnPushFileCompleted(aPushFileArgs);
         }
 
         protected override void OnDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
@@ -390,7 +385,6 @@ namespace Quatetec.Util
             try
             {
                 CloudFile oCloudFile = new CloudFile();
-                var oFileObjectValue = aFileObject.Value;
                     oCloudFile.FileName = aFileObject["name"].ValueAsString;
                     string sFileSize = aFileObject["size"].ValueAsString;
                     oCloudFile.FileSize = int.Parse(sFileSize);

@@ -207,7 +207,7 @@ namespace Quatetec.Util
 					{
 						using (StreamReader aExceptionReader = new StreamReader(aExceptionResponseStream))
 						{
-							string sResult = aExceptionReader.ReadToEnd();
+							aExceptionReader.ReadToEnd();
 						}
 					}
 				}
@@ -330,10 +330,10 @@ namespace Quatetec.Util
 				}
 				else if (sState == EnumCloudActions.DELETE_FILE.ToString())
 				{
-					CloudDeleteFileAsyncCompletedEventArgs aFindAllFilesCompletedEventArgs = null;
-					aFindAllFilesCompletedEventArgs = new CloudDeleteFileAsyncCompletedEventArgs(m_sFileNameToDelete, e);
+					CloudDeleteFileAsyncCompletedEventArgs aDeleteFileCompletedEventArgs = null;
+					aDeleteFileCompletedEventArgs = new CloudDeleteFileAsyncCompletedEventArgs(m_sFileNameToDelete, e);
 					State = CloudState.Authorized;
-					OnDeleteFileCompleted(aFindAllFilesCompletedEventArgs);
+					OnDeleteFileCompleted(aDeleteFileCompletedEventArgs);
 					return;
 				}
 			}
@@ -366,8 +366,8 @@ namespace Quatetec.Util
 					//Next Page request needed?
 					if (aObject.ContainsKey("nextPageToken"))
 					{
-						string sNextPageNumber = aObject["nextPageToken"].ValueAsString;
-						_FindAllFiles_FindAllFiles(sNextPageNumber);
+						string sNextPageToken = aObject["nextPageToken"].ValueAsString;
+						_FindAllFiles_FindAllFiles(sNextPageToken);
 						return;
 					}
 

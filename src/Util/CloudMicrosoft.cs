@@ -111,15 +111,15 @@ namespace Quatetec.Util
       string sBody = "{ \"item\": { \"name\" : \"" + sFileNameJsonEscaped + "\",\"@microsoft.graph.conflictBehavior\": \"replace\", \"fileSystemInfo\": {  \"lastModifiedDateTime\": \"" + sLastModifiedDateTime + "\" } } }";
 
       {
-        MemoryStream run = new MemoryStream();
-        BinaryWriter binaryWriter = new BinaryWriter(run);
+        MemoryStream aHttpContent = new MemoryStream();
+        BinaryWriter binaryWriter = new BinaryWriter(aHttpContent);
         binaryWriter.Write(System.Text.Encoding.UTF8.GetBytes(sBody));
 
         SetupWebClientAuthHeaders();
         m_aWebClient.Headers[HttpRequestHeader.ContentType] = "application/json";
         // The response carries "uploadUrl"; OnUploadDataCompleted picks it up under this user
         // state and continues with _PushFile_Upload.
-        _UploadData(new Uri(sFileRessourceUrl), "POST", run.ToArray(), "UPLOAD_FILE_CREATE_SESSION");
+        _UploadData(new Uri(sFileRessourceUrl), "POST", aHttpContent.ToArray(), "UPLOAD_FILE_CREATE_SESSION");
       }
 
     }
@@ -137,14 +137,11 @@ namespace Quatetec.Util
       m_aWebClient.Headers[HttpRequestHeader.ContentRange] = sContentRange;
 
       {
-        MemoryStream run = new MemoryStream();
-        BinaryWriter binaryWriter = new BinaryWriter(run);
+        MemoryStream aHttpContent = new MemoryStream();
+        BinaryWriter binaryWriter = new BinaryWriter(aHttpContent);
         binaryWriter.Write(vContent);
 
-        var asstr = System.Text.Encoding.ASCII.GetString(run.GetBuffer());
-        var asstr2 = run.ToArray();
-
-        _UploadData(new Uri(sUploadUrl), "PUT", run.ToArray(), "UPLOAD_FILE");
+        _UploadData(new Uri(sUploadUrl), "PUT", aHttpContent.ToArray(), "UPLOAD_FILE");
       }
     }
     /// <summary>
@@ -153,7 +150,6 @@ namespace Quatetec.Util
     /// </summary>
     private void _PushFile_PushFile(string sId)
     {
-      string sFilename = Path.GetFileName(m_sFileToPush);
       byte[] vContent = File.ReadAllBytes(m_sFileToPush);
 
       SetupWebClientAuthHeaders();
@@ -165,33 +161,29 @@ namespace Quatetec.Util
       sFileRessourceUrl = m_sRootUrl + "/drive/special/approot/children";
       sFileRessourceUrl = "https://api.onedrive.com/v1.0/drive/special/approot/children";
       m_tFileToPushModified = DateTime.Now.AddDays(-300);
-      string r = "\r\n";
-      System.Text.StringBuilder query = new System.Text.StringBuilder();
-      query.Append("--e5994346-7313-423b-8cfa-2272ae22dc6f" + r);
-      query.Append("Content-ID: <metadata>" + r);
-      query.Append("Content-Type: application/json" + r);
-      query.Append(r);
-      query.Append("{ \"item\": { \"name\": \"test.txt\", \"@microsoft.graph.conflictBehavior\": \"rename\", \"fileSystemInfo\": {  \"lastModifiedDateTime\": \"2016-02-17T06:29:39.000Z\" } } }" + r);
-      query.Append(r);
-      query.Append("--e5994346-7313-423b-8cfa-2272ae22dc6f" + r);
-      query.Append("Content-ID: <content>" + r);
-      query.Append("Content-Type: text/plain" + r);
-      query.Append(r);
-      query.Append("test data" + r);
-      query.Append(r);
-      query.Append("--e5994346-7313-423b-8cfa-2272ae22dc6f--" + r);
-      query.ToString();
+      string nl = "\r\n";
+      System.Text.StringBuilder sb = new System.Text.StringBuilder();
+      sb.Append("--e5994346-7313-423b-8cfa-2272ae22dc6f" + nl);
+      sb.Append("Content-ID: <metadata>" + nl);
+      sb.Append("Content-Type: application/json" + nl);
+      sb.Append(nl);
+      sb.Append("{ \"item\": { \"name\": \"test.txt\", \"@microsoft.graph.conflictBehavior\": \"rename\", \"fileSystemInfo\": {  \"lastModifiedDateTime\": \"2016-02-17T06:29:39.000Z\" } } }" + nl);
+      sb.Append(nl);
+      sb.Append("--e5994346-7313-423b-8cfa-2272ae22dc6f" + nl);
+      sb.Append("Content-ID: <content>" + nl);
+      sb.Append("Content-Type: text/plain" + nl);
+      sb.Append(nl);
+      sb.Append("test data" + nl);
+      sb.Append(nl);
+      sb.Append("--e5994346-7313-423b-8cfa-2272ae22dc6f--" + nl);
 
       {
-        MemoryStream run = new MemoryStream();
-        BinaryWriter binaryWriter = new BinaryWriter(run);
-        byte[] buffer = System.Text.Encoding.UTF8.GetBytes(query.ToString());
+        MemoryStream aHttpContent = new MemoryStream();
+        BinaryWriter binaryWriter = new BinaryWriter(aHttpContent);
+        byte[] buffer = System.Text.Encoding.UTF8.GetBytes(sb.ToString());
         binaryWriter.Write(buffer);
 
-        var asstr = System.Text.Encoding.ASCII.GetString(run.GetBuffer());
-        var asstr2 = run.ToArray();
-
-        _UploadData(new Uri(sFileRessourceUrl), "POST", run.ToArray(), "UPLOAD_FILE");
+        _UploadData(new Uri(sFileRessourceUrl), "POST", aHttpContent.ToArray(), "UPLOAD_FILE");
       }
     }
 
@@ -297,13 +289,13 @@ namespace Quatetec.Util
           CloudFindAllFilesAsyncCompletedEventArgs args = null;
 
           var json = new JsonParser(e.Result).Parse();
-          var obj = (json.Value as Dictionary<string, JsonValue>);
+          var vRoot = (json.Value as Dictionary<string, JsonValue>);
           // Only entries with a "file" key are kept, so folders are skipped; entries _GetFileInfo
           // cannot read come back null and are dropped.
-          foreach (JsonValue aFileObject in obj["value"].ValueAsArray)
+          foreach (JsonValue aFileObject in vRoot["value"].ValueAsArray)
           {
-            var files = (aFileObject.Value as Dictionary<string, JsonValue>);
-            bool isFile = files.ContainsKey("file");
+            var vItem = (aFileObject.Value as Dictionary<string, JsonValue>);
+            bool isFile = vItem.ContainsKey("file");
             if (isFile == true)
             {
               CloudFile aCloudFile = _GetFileInfo(aFileObject);
@@ -315,10 +307,10 @@ namespace Quatetec.Util
           }
           // Paged listing: the next request reuses the same user state, and the event fires only
           // after the last page.
-          bool hasNextPage = obj.ContainsKey("@odata.nextLink");
+          bool hasNextPage = vRoot.ContainsKey("@odata.nextLink");
           if (hasNextPage == true)
           {
-            var url = obj["@odata.nextLink"].ValueAsString;
+            var url = vRoot["@odata.nextLink"].ValueAsString;
             _DownloadString(new Uri(url), "FIND_ALL_FILES");
             return;
           }
@@ -331,11 +323,11 @@ namespace Quatetec.Util
         if (sUserState == "FIND_FILE")
         {
           var json = new JsonParser(e.Result).Parse();
-          var obj = (json.Value as Dictionary<string, JsonValue>);
+          var vRoot = (json.Value as Dictionary<string, JsonValue>);
           // A missing "@content.downloadUrl" or "id" key throws, and the error is reported through
           // OnCancelledComplete.
-          string sDownloadUri = obj["@content.downloadUrl"].ValueAsString;
-          string sId = obj["id"].ValueAsString;
+          string sDownloadUri = vRoot["@content.downloadUrl"].ValueAsString;
+          string sId = vRoot["id"].ValueAsString;
           _FindFileByName_Finish(sId, sDownloadUri);
           return;
         }
@@ -414,8 +406,8 @@ namespace Quatetec.Util
         OnPushFileCompleted(new CloudPushFileAsyncCompletedEventArgs(null, e));
         return;
       }
-      ((Quatetec.AppBase.AppBase)Quatetec.AppBase.AppBase.Singleton).Logging.Message(sUserState, false);
-      ((Quatetec.AppBase.AppBase)Quatetec.AppBase.AppBase.Singleton).Logging.Message(e.Result.ToString(), false);
+      Quatetec.AppBase.AppBase.Singleton.Logging.Message(sUserState, false);
+      Quatetec.AppBase.AppBase.Singleton.Logging.Message(e.Result.ToString(), false);
       string sResult = System.Text.Encoding.UTF8.GetString(e.Result);
       // First step of a push: the session response gives the URL the content goes to.
       if (sUserState == "UPLOAD_FILE_CREATE_SESSION")
@@ -469,7 +461,6 @@ namespace Quatetec.Util
       try
       {
         CloudFile aCloudFile = new CloudFile();
-        object objValue = aFileObject.Value;
         aCloudFile.FileName = aFileObject["name"].ValueAsString;
         // The size is cast to int, so files of 2 GiB or more do not fit.
         aCloudFile.FileSize = (int)aFileObject["size"].ValueAsNumber;

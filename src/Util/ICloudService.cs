@@ -37,7 +37,7 @@ namespace Quatetec.Util {
       /// <summary>
       /// tModified is passed separately from the local file.
       /// </summary>
-      void PushFile(string sLocalFilePath,string sCloudFileNam,DateTime tModified);
+      void PushFile(string sLocalFilePath,string sCloudFileName,DateTime tModified);
       void PullFile(string sCloudFileName,string sLocalFilePath);
       void DeleteFile(string sFileName);
       void Cancel();
