@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
-using System.Linq;
 using System.Text;
 
 namespace Quatetec.Encryption
@@ -225,8 +224,8 @@ namespace Quatetec.Encryption
                 }
                 else
                 {
-                    string[] aS = new string[] { "url", "autofill", "autofillenabled", "deleted_entries" };
-                    foreach (string s in aS)
+                    string[] asMetaKeys = new string[] { "url", "autofill", "autofillenabled", "deleted_entries" };
+                    foreach (string s in asMetaKeys)
                     {
                         if (data.Data.ContainsKey(s))
                             m_data[s] = data.Data[s];
@@ -243,7 +242,7 @@ namespace Quatetec.Encryption
             protected void _SetEncryptionData()
             {
                 LastModified = (Int32)(DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1))).TotalSeconds;
-                GenericEntryJsonData d = new GenericEntryJsonData
+                GenericEntryJsonData data = new GenericEntryJsonData
                 {
                     Title = this.Title,
                     CreatedAt = this.CreatedAt,
@@ -253,7 +252,7 @@ namespace Quatetec.Encryption
                     UserData = this.m_userdata
                 };
 
-                string json = JsonConvert.SerializeObject(d);
+                string json = JsonConvert.SerializeObject(data);
                 byte[] bytes = System.Text.Encoding.UTF8.GetBytes(json);
 
                 m_ec.SetPassword(m_password, false);
@@ -537,8 +536,6 @@ namespace Quatetec.Encryption
             }
 
             IEnumerable<string> asKeychainEntryFiles = System.IO.Directory.EnumerateFiles(Path, Name + "*.spe");
-            List<string> lFiles = asKeychainEntryFiles.ToList();
-            var nEntriesOpend = 0;
             foreach (var sActualFileName in asKeychainEntryFiles)
             {
                 if (IsKeychainEntryfile(sActualFileName))
@@ -583,8 +580,6 @@ namespace Quatetec.Encryption
                                     nTries++;
                                 }
                             } while (nTries < 3);
-
-                            nEntriesOpend++;
                         }
                     }
                 }
