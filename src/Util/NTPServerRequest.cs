@@ -63,8 +63,6 @@ namespace Quatetec.Util
 		/// </summary>
 		public static DateTime GetNetworkTime()
 		{
-			DateTime dtNet = DateTime.MinValue;
-
 			for (int i = 0; i < m_vServers.Length; i++)
 			{
 				string sServer = m_vServers[i];
@@ -78,7 +76,7 @@ namespace Quatetec.Util
 				}
 			}
 
-			return dtNet;
+			return DateTime.MinValue;
 		}
 
 		/// <summary>
@@ -86,18 +84,16 @@ namespace Quatetec.Util
 		/// </summary>
 		public static DateTime GetNetworkTime(DateTime dtDefault, string sServer)
 		{
-			var ntpServer = sServer;
-
 			//preparing a 48 byte request
-			var ntpRequest = new byte[48];
+			var ntpData = new byte[48];
 
 			//NTP request header first byte is 27 in decinmal, 0x1B
-			ntpRequest[0] = 0x1B;
+			ntpData[0] = 0x1B;
 
 			try
 			{
 				//hard coded to port number 123 since NTP uses this port
-				IPEndPoint ipEndPoint = new IPEndPoint(Array.Find(Dns.GetHostEntry(ntpServer).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork), 123);
+				IPEndPoint ipEndPoint = new IPEndPoint(Array.Find(Dns.GetHostEntry(sServer).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork), 123);
 
 				using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
 				{
@@ -106,8 +102,8 @@ namespace Quatetec.Util
 					//stops code hang if NTP is blocked
 					socket.ReceiveTimeout = 3000;
 
-					socket.Send(ntpRequest);
-					socket.Receive(ntpRequest);
+					socket.Send(ntpData);
+					socket.Receive(ntpData);
 					socket.Close();
 				}
 
@@ -116,21 +112,21 @@ namespace Quatetec.Util
 				const byte serverReplyTime = 40;
 
 				//Get the seconds part
-				ulong intPart = BitConverter.ToUInt32(ntpRequest, serverReplyTime);
+				ulong intPart = BitConverter.ToUInt32(ntpData, serverReplyTime);
 
 				//Get the seconds fraction
-				ulong fractPart = BitConverter.ToUInt32(ntpRequest, serverReplyTime + 4);
+				ulong fractPart = BitConverter.ToUInt32(ntpData, serverReplyTime + 4);
 
 				//Convert From big-endian to little-endian
-				ulong intPart2 = SwapEndianness(intPart);
-				ulong fractPart2 = SwapEndianness(fractPart);
+				intPart = SwapEndianness(intPart);
+				fractPart = SwapEndianness(fractPart);
 
 				// The fraction is in units of 2^-32 seconds; e.g. fraction 0x80000000 gives 500
 				// ms.
-				ulong milliseconds = (intPart2 * 1000) + ((fractPart2 * 1000) / 0x100000000L);
+				ulong milliseconds = (intPart * 1000) + ((fractPart * 1000) / 0x100000000L);
 
 				//**UTC** time
-				DateTime networkDateTime = (new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).AddMilliseconds((long)milliseconds).ToUniversalTime();
+				DateTime networkDateTime = (new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).AddMilliseconds(milliseconds).ToUniversalTime();
 
 				return networkDateTime;
 			}

@@ -41,23 +41,23 @@ namespace Quatetec.Util
 			else if ((eMaxClasses & PasswordCharClasses.Lower) != 0) nCharsetBits = 338816;
 			else if ((eMaxClasses & PasswordCharClasses.Digits) != 0) nCharsetBits = 217705;
 			// Adding 32768 before the shift rounds to the nearest whole bit.
-			int nBitsPerChars = nCharsetBits * sPassword.Length + 32768 >> 16;
+			int nStrength = nCharsetBits * sPassword.Length + 32768 >> 16;
 			if (nIterations > 0)
 			{
 				// Adds roughly log2 of the iteration count, capped at 10 bits from 1024 iterations
 				// up.
-				if (nIterations >= 1024) nBitsPerChars += 10;
-				else if (nIterations >= 512) nBitsPerChars += 9;
-				else if (nIterations >= 256) nBitsPerChars += 8;
-				else if (nIterations >= 128) nBitsPerChars += 7;
-				else if (nIterations >= 64) nBitsPerChars += 6;
-				else if (nIterations >= 32) nBitsPerChars += 5;
-				else if (nIterations >= 16) nBitsPerChars += 4;
-				else if (nIterations >= 8) nBitsPerChars += 3;
-				else if (nIterations >= 4) nBitsPerChars += 2;
-				else if (nIterations >= 2) nBitsPerChars += 1;
+				if (nIterations >= 1024) nStrength += 10;
+				else if (nIterations >= 512) nStrength += 9;
+				else if (nIterations >= 256) nStrength += 8;
+				else if (nIterations >= 128) nStrength += 7;
+				else if (nIterations >= 64) nStrength += 6;
+				else if (nIterations >= 32) nStrength += 5;
+				else if (nIterations >= 16) nStrength += 4;
+				else if (nIterations >= 8) nStrength += 3;
+				else if (nIterations >= 4) nStrength += 2;
+				else if (nIterations >= 2) nStrength += 1;
 			}
-			return nBitsPerChars;
+			return nStrength;
 		}
 
 		public static PasswordRating GetRating(int nStrength)
@@ -94,14 +94,14 @@ namespace Quatetec.Util
 				}
 				else if (i >= 2)
 				{
-					bool fFirstAlt = "aeiou".IndexOf(sb[i - 2]) >= 0;
-					bool fSecondAlt = "aeiou".IndexOf(sb[i - 1]) >= 0;
+					bool fPrevPrevVowel = "aeiou".IndexOf(sb[i - 2]) >= 0;
+					bool fPrevVowel = "aeiou".IndexOf(sb[i - 1]) >= 0;
 
 					// After 'v' or 'w' a vowel is forced; after two vowels a consonant, after two
 					// consonants a vowel, otherwise any letter.
 					if ("vw".IndexOf(sb[i - 1]) >= 0) sCharset = "aeiou"; // 5
-					else if (fFirstAlt && fSecondAlt) sCharset = "bcdfghjklmnpqrstvwxyz"; // 21
-					else if (!fFirstAlt && !fSecondAlt) sCharset = "aeiou"; // 5
+					else if (fPrevPrevVowel && fPrevVowel) sCharset = "bcdfghjklmnpqrstvwxyz"; // 21
+					else if (!fPrevPrevVowel && !fPrevVowel) sCharset = "aeiou"; // 5
 					else sCharset = "abcdefghijklmnopqrstuvwxyz"; // 26
 				}
 

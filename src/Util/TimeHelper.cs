@@ -42,9 +42,9 @@ namespace Quatetec.Util
 		/// Zero-pads to 10 digits for seconds or 13 for milliseconds, so timestamps sort as
 		/// strings.
 		/// </summary>
-		public static string GetString(long nTimeStamp, bool bUserMilliseconds)
+		public static string GetString(long nTimeStamp, bool bUseMilliseconds)
 		{
-			if (bUserMilliseconds == false)
+			if (bUseMilliseconds == false)
 				return nTimeStamp.ToString("D10");
 
 			return nTimeStamp.ToString("D13");
@@ -69,13 +69,13 @@ namespace Quatetec.Util
 				return null;
 			}
 			string sTimestamp = sFileName.Substring(nStart, nTimestampSize);
-			long l = 0;
-			if (long.TryParse(sTimestamp, out l) == false)
+			long nTimestamp = 0;
+			if (long.TryParse(sTimestamp, out nTimestamp) == false)
 			{
 				return null;
 			}
 
-			return l;
+			return nTimestamp;
 		}
 	}
 }
